@@ -1,0 +1,23 @@
+using System.Windows;
+using System.Windows.Threading;
+
+namespace IconChanger2026.Previewing
+{
+    internal enum PreviewSourceChoice
+    {
+        /// <summary>
+        /// First member, so a default or unset value means Cancel.
+        /// </summary>
+        Cancel,
+        Current,
+        Draft
+    }
+
+    internal enum PreviewGroup
+    {
+        FileTypes,
+        Apps,
+        Folders,
+        System
+    }
+}
