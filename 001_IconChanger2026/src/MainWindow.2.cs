@@ -220,7 +220,7 @@ namespace IconChanger2026
             catch (Exception ex) { ShowError(T("Die Nexus-Sicherung konnte nicht wiederhergestellt werden.", "The Nexus backup could not be restored."), ex); }
         }
 
-        void Nexus_DragEnter(object sender, DragEventArgs e)
+        internal void Nexus_DragEnter(object sender, DragEventArgs e)
         {
             // Copy is offered only for a valid PNG. The border highlight follows that same
             // decision.
@@ -229,16 +229,16 @@ namespace IconChanger2026
             e.Handled = true;
         }
 
-        void Nexus_DragLeave(object sender, DragEventArgs e) => ResetBorder(sender);
+        internal void Nexus_DragLeave(object sender, DragEventArgs e) => ResetBorder(sender);
 
-        void Nexus_DragOver(object sender, DragEventArgs e)
+        internal void Nexus_DragOver(object sender, DragEventArgs e)
         {
             // The effect is recomputed on every move, because DragEnter's value does not persist.
             e.Effects = ValidImage(PngDroppedFile(e)) ? DragDropEffects.Copy : DragDropEffects.None;
             e.Handled = true;
         }
 
-        async void Nexus_Drop(object sender, DragEventArgs e)
+        internal async void Nexus_Drop(object sender, DragEventArgs e)
         {
             ResetBorder(sender);
             var source = PngDroppedFile(e);
@@ -282,7 +282,7 @@ namespace IconChanger2026
             else await StageBuilderNexus(target, source);
         }
 
-        void Nexus_Reset_Click(object sender, RoutedEventArgs e)
+        internal void Nexus_Reset_Click(object sender, RoutedEventArgs e)
         {
             if (sender is not Button { DataContext: NexusDockItem target }) return;
             // In builder mode a reset only unstages the item. Nexus itself is not touched.
@@ -451,7 +451,7 @@ namespace IconChanger2026
             catch (Exception ex) { ShowError(T("Die Start11-Sicherung konnte nicht wiederhergestellt werden.", "The Start11 backup could not be restored."), ex); }
         }
 
-        void Start11_DragEnter(object sender, DragEventArgs e)
+        internal void Start11_DragEnter(object sender, DragEventArgs e)
         {
             // Copy is offered only for a valid PNG, and the highlight mirrors that decision.
             e.Effects = ValidImage(PngDroppedFile(e)) ? DragDropEffects.Copy : DragDropEffects.None;
@@ -459,6 +459,6 @@ namespace IconChanger2026
             e.Handled = true;
         }
 
-        void Start11_DragLeave(object sender, DragEventArgs e) => ResetBorder(sender);
+        internal void Start11_DragLeave(object sender, DragEventArgs e) => ResetBorder(sender);
     }
 }

@@ -1,6 +1,4 @@
 using Microsoft.Win32;
-using IconChanger2026.Package;
-using IconChanger2026.Package.Builder;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Diagnostics;

@@ -1,5 +1,3 @@
-using IconChanger2026.Models;
-using IconChanger2026.Services;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -389,7 +387,7 @@ namespace IconChanger2026
         /// <summary>
         /// Unknown editions fall back to their raw identifier, so the report always has a label.
         /// </summary>
-        private static string EditionDisplayName(string edition, bool english) => edition switch
+        private static string EditionDisplayName(string edition, bool english = false) => edition switch
         {
             "IconChanger2026" => "IconChanger 2026",
             "InternalBeta" when !english => "Interne Beta",

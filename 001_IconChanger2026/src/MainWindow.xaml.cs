@@ -10,13 +10,13 @@ namespace IconChanger2026;
 
 public partial class MainWindow : Window
 {
-private void Start11_DragOver(object sender, DragEventArgs e)
+internal void Start11_DragOver(object sender, DragEventArgs e)
 {
     e.Effects = ValidImage(PngDroppedFile(e)) ? DragDropEffects.Copy : DragDropEffects.None;
     e.Handled = true;
 }
 
-private async void Start11_Drop(object sender, DragEventArgs e)
+internal async void Start11_Drop(object sender, DragEventArgs e)
 {
     ResetBorder(sender);
     string? source = PngDroppedFile(e);
@@ -76,7 +76,7 @@ private async void Start11_Drop(object sender, DragEventArgs e)
     }
 }
 
-private void Start11_Reset_Click(object sender, RoutedEventArgs e)
+internal void Start11_Reset_Click(object sender, RoutedEventArgs e)
 {
     if (sender is not Button { DataContext: Start11Item target })
         return;
@@ -151,22 +151,22 @@ private async void OpenPortableDockConfig_Click(object sender, RoutedEventArgs e
     catch (Exception ex) { ShowError(T("Die gewählte Dock-Konfiguration konnte nicht gelesen werden.", "The selected dock configuration could not be read."), ex); }
 }
 
-private void PortableDock_DragEnter(object sender, DragEventArgs e)
+internal void PortableDock_DragEnter(object sender, DragEventArgs e)
 {
     e.Effects = ValidImage(PngDroppedFile(e)) ? DragDropEffects.Copy : DragDropEffects.None;
     Highlight(sender, e.Effects == DragDropEffects.Copy);
     e.Handled = true;
 }
 
-private void PortableDock_DragLeave(object sender, DragEventArgs e) => ResetBorder(sender);
+internal void PortableDock_DragLeave(object sender, DragEventArgs e) => ResetBorder(sender);
 
-private void PortableDock_DragOver(object sender, DragEventArgs e)
+internal void PortableDock_DragOver(object sender, DragEventArgs e)
 {
     e.Effects = ValidImage(PngDroppedFile(e)) ? DragDropEffects.Copy : DragDropEffects.None;
     e.Handled = true;
 }
 
-private async void PortableDock_Drop(object sender, DragEventArgs e)
+internal async void PortableDock_Drop(object sender, DragEventArgs e)
 {
     ResetBorder(sender);
     string? source = PngDroppedFile(e);
@@ -204,7 +204,7 @@ private async void PortableDock_Drop(object sender, DragEventArgs e)
     catch (Exception ex) { ShowError(T("Das Dock-Icon konnte nicht geändert werden.", "The dock icon could not be changed."), ex); }
 }
 
-private void PortableDock_Reset_Click(object sender, RoutedEventArgs e)
+internal void PortableDock_Reset_Click(object sender, RoutedEventArgs e)
 {
     if (sender is not Button { DataContext: PortableDockItem target })
         return;
@@ -227,11 +227,11 @@ private void PortableDock_Reset_Click(object sender, RoutedEventArgs e)
 /// prompt, and in that case the change is not run. When Nexus was not running, the change runs
 /// directly and no prompt is shown.
 /// </summary>
-private bool RunNexusChange(Action change, bool confirmRestart)
+private bool RunNexusChange(Action change, bool createBackup = true)
 {
     bool wasRunning = NexusService.IsRunning;
     string? executable = null;
-    if (wasRunning && confirmRestart && MessageBox.Show(T("Nexus muss für diese Änderung kurz beendet und anschließend neu gestartet werden. Fortfahren?", "Nexus must be stopped briefly for this change and will then be restarted. Continue?"), Title, MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+    if (wasRunning && createBackup && MessageBox.Show(T("Nexus muss für diese Änderung kurz beendet und anschließend neu gestartet werden. Fortfahren?", "Nexus must be stopped briefly for this change and will then be restarted. Continue?"), Title, MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
         return false;
     try
     {
@@ -603,22 +603,22 @@ private void Window_Drop(object sender, DragEventArgs e)
     }
 }
 
-private void Target_DragEnter(object sender, DragEventArgs e)
+internal void Target_DragEnter(object sender, DragEventArgs e)
 {
     e.Effects = ValidImage(DroppedFile(e)) ? DragDropEffects.Copy : DragDropEffects.None;
     Highlight(sender, e.Effects == DragDropEffects.Copy);
     e.Handled = true;
 }
 
-private void Target_DragLeave(object sender, DragEventArgs e) => ResetBorder(sender);
+internal void Target_DragLeave(object sender, DragEventArgs e) => ResetBorder(sender);
 
-private void Target_DragOver(object sender, DragEventArgs e)
+internal void Target_DragOver(object sender, DragEventArgs e)
 {
     e.Effects = ValidImage(DroppedFile(e)) ? DragDropEffects.Copy : DragDropEffects.None;
     e.Handled = true;
 }
 
-private async void Target_Drop(object sender, DragEventArgs e)
+internal async void Target_Drop(object sender, DragEventArgs e)
 {
     ResetBorder(sender);
     string? source = DroppedFile(e);

@@ -8,21 +8,6 @@ using System.Windows.Media;
 
 namespace IconChanger2026;
 
-/// <summary>A Nexus dock icon surfaced through the normal IconChanger2026 workflow.</summary>
-internal sealed class NexusDockItem
-{
-    public string Id { get; set; } = "";
-    public string Name { get; set; } = "";
-    public string RootSubKey { get; set; } = NexusService.DefaultRoot;
-    public string RegistrySubKey { get; set; } = "";
-    public string RegistryValueName { get; set; } = "";
-    public RegistryValueKind RegistryValueKind { get; set; } = RegistryValueKind.String;
-    public string? IconPath { get; set; }
-    public ImageSource? Icon { get; set; }
-
-    public override string ToString() => Name;
-}
-
 internal sealed record NexusSavedValue(string RootSubKey, string RegistrySubKey, string RegistryValueName, string Value, int ValueKind, DateTime CapturedUtc);
 
 /// <summary>

@@ -10,6 +10,11 @@ namespace IconChanger2026;
 
 public sealed class WallpaperSource
 {
+    public WallpaperSource() { }
+
+    [System.Diagnostics.CodeAnalysis.SetsRequiredMembers]
+    public WallpaperSource(string id, string name, string path) => (Id, Name, Path) = (id, name, path);
+
     /// <summary>
     /// Without an explicit Id, each instance gets a new random GUID in 32-digit form without
     /// dashes.

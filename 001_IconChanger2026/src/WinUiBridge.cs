@@ -12,7 +12,7 @@ public static class WinUiBridge
 {
     public static IReadOnlyList<string> SavePackagePreview(string package, string output, bool english) =>
         IconChanger2026.Previewing.PackagePreviewService.Save(IconChanger2026.Previewing.PackagePreviewService.Render(
-            IconChanger2026.Previewing.PackagePreviewService.Read(package), english), output);
+            IconChanger2026.Previewing.PackagePreviewService.Read(package, PackageBuilder.PackageService.Edition("IconChanger2026").Rank), english), output);
     public static object? ReadCursorForPackage(string inf) { var s=CursorSchemeService.Import(inf); return new{s.Name,s.InfPath,s.Files}; }
 
     public static IReadOnlyList<WinUiTargetRow> LoadTargets(string group, bool english)
@@ -547,7 +547,7 @@ public static class WinUiBridge
     {
         // Drive icons always require administrator rights. Shortcuts require them only when they
         // lie below the all-users Start menu.
-        if (target.Kind is IconTargetKind.HardDrive or IconTargetKind.Removable) return true;
+        if (target.Kind is IconTargetKind.Drive) return true;
         if (target.Kind != IconTargetKind.Shortcut || string.IsNullOrWhiteSpace(target.Path)) return false;
         var commonStart = Environment.GetFolderPath(Environment.SpecialFolder.CommonStartMenu);
         // If the CommonStartMenu lookup returns nothing, the path is built from

@@ -469,7 +469,7 @@ public partial class App : Application {
                 // and it must be selected.
                 ProfileCatalog.Record(targets[0], e.Args[1]);
                 ProfileService.Export(e.Args[2], "Self test", "Roundtrip");
-                var (_, preview) = ProfileService.Inspect(e.Args[2], targets, [], [], []);
+                var (_, preview) = ProfileService.Inspect(e.Args[2], targets, [], [], [], false);
                 Shutdown(preview.Count == 1 && preview[0].IsSelected ? 0 : 1);
             } catch { Shutdown(1); }
             return;

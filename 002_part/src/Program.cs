@@ -45,3 +45,28 @@ internal sealed record HostRow(
     [property: JsonPropertyName("targetPath")] string? TargetPath,
     [property: JsonPropertyName("appUserModelId")] string? AppUserModelId,
     [property: JsonPropertyName("previewPath")] string? PreviewPath);
+
+/// <summary>
+/// The core host: one JSON request in, one JSON response out. The WinUI front end starts it for
+/// every action.
+/// </summary>
+internal static class Program
+{
+    [STAThread]
+    static int Main(string[] args)
+    {
+        var response = Handle(Console.In.ReadToEnd());
+        Console.Out.Write(System.Text.Json.JsonSerializer.Serialize(response));
+        return response.Success ? 0 : 1;
+    }
+
+    internal static HostResponse Handle(string json)
+    {
+        try
+        {
+            var request = System.Text.Json.JsonSerializer.Deserialize<HostRequest>(json) ?? throw new InvalidDataException("Empty request.");
+            throw new NotSupportedException("Unknown command: " + request.Command);
+        }
+        catch (Exception ex) { return new HostResponse(false, ex.Message, null); }
+    }
+}

@@ -11,7 +11,6 @@ using System.Windows.Input;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using IconChanger2026.Preview;
-using IconChanger2026.Safety;
 
 namespace IconChanger2026.PackageBuilder;
 
@@ -45,7 +44,7 @@ public static class BuilderWinUiBridge
     {
         // Rows are sorted by section and then by name. Within the same target, the higher score
         // comes first.
-        return IconSearchService.Search(folder,recursive,english:english)
+        return IconSearchService.Search(folder,recursive,PackageService.Edition("IconChanger2026").Rank,english)
             .Select(ToDto)
             .Where(x=>CategoryMatches(x.SectionOrder,category))
             .OrderBy(x=>x.SectionOrder)

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Win32;
-using SharpCompress.Archives.Rar;
 
 namespace IconChanger2026.PackageBuilder;
 
@@ -131,7 +130,3 @@ internal sealed class BuilderRow : INotifyPropertyChanged
     public event PropertyChangedEventHandler? PropertyChanged;
     void Notify([System.Runtime.CompilerServices.CallerMemberName] string? name = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 }
-
-internal sealed record ProfileEntry(string Id, string Kind, string Name, string Locator, string IconFile, string Sha256, string? TargetPath = null, string? AppUserModelId = null);
-internal sealed record WallpaperPackageEntry(string Id, string Name, string File, string Sha256);
-internal sealed record CursorAssetPackageEntry(string Name, string File, string Sha256);

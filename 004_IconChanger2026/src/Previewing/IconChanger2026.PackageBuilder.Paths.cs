@@ -8,7 +8,7 @@ namespace IconChanger2026.Previewing
         /// <summary>
         /// First member, so a default or unset value means Cancel.
         /// </summary>
-        Cancel,
+        None,
         Current,
         Draft
     }

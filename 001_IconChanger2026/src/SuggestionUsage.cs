@@ -1,0 +1,3 @@
+namespace IconChanger2026;
+
+internal sealed record SuggestionUsage(string TargetId, string SourcePath, string Sha256);

@@ -1,0 +1,3 @@
+namespace IconChanger2026.PackageBuilder;
+
+internal sealed record ExportResult(string Edition, int Exported, int Skipped, string Path);
