@@ -64,7 +64,7 @@ internal static class Program
     {
         try
         {
-            var request = System.Text.Json.JsonSerializer.Deserialize<HostRequest>(json) ?? throw new InvalidDataException("Empty request.");
+            var request = System.Text.Json.JsonSerializer.Deserialize<HostRequest>(json) ?? throw new System.IO.InvalidDataException("Empty request.");
             throw new NotSupportedException("Unknown command: " + request.Command);
         }
         catch (Exception ex) { return new HostResponse(false, ex.Message, null); }

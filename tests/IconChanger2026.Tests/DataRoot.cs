@@ -1,13 +1,15 @@
 namespace IconChanger2026.Tests;
 
 /// <summary>
-/// A temporary data root for one test: ICONCHANGER_TEST_ROOT points the stores at it. Tests that
-/// use it share one collection, so they never run at the same time.
+/// A temporary data root for one test: ICONCHANGER_TEST_ROOT points the stores at it. The folder is
+/// the same for the whole test process (several stores read the variable once, in a static field)
+/// and is emptied after each test. Tests that use it share one collection, so they never run at
+/// the same time.
 /// </summary>
 public sealed class DataRoot : IDisposable
 {
     public const string Name = "data root";
-    public string Path { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ic26-test-" + Guid.NewGuid().ToString("N"));
+    public string Path { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ic26-test-" + Environment.ProcessId);
 
     public DataRoot()
     {
@@ -17,7 +19,6 @@ public sealed class DataRoot : IDisposable
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable("ICONCHANGER_TEST_ROOT", null);
         try { Directory.Delete(Path, true); } catch { }
     }
 }
