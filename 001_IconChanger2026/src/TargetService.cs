@@ -745,7 +745,7 @@ internal static class TargetService
         ShellService.RefreshIcons();
     }
 
-    static List<string> ReadDesktopIni(string path)
+    internal static List<string> ReadDesktopIni(string path)
     {
         // The stream is read as UTF-8 unless a byte-order mark says otherwise, which lets UTF-16
         // files written earlier be read back correctly.
@@ -756,7 +756,7 @@ internal static class TargetService
         return lines;
     }
 
-    static void UpdateShellSection(List<string> lines, string? replacement)
+    internal static void UpdateShellSection(List<string> lines, string? replacement)
     {
         // If there is no [.ShellClassInfo] section, one is inserted at the top. The section ends
         // at the next line that starts with '['.
@@ -778,7 +778,12 @@ internal static class TargetService
         if (replacement is not null) lines.Insert(section + 1, replacement);
     }
 
-    public static void SetShortcutIcon(string shortcutPath, string iconPath)
+    // ",0" is appended for index 0. An empty path is written as an empty IconLocation.
+    public static void SetShortcutIcon(string shortcutPath, string iconPath) =>
+        SetShortcutIconLocation(shortcutPath, string.IsNullOrEmpty(iconPath) ? "" : iconPath + ",0");
+
+    /// <summary>Writes an IconLocation in the "file,index" form as it is.</summary>
+    internal static void SetShortcutIconLocation(string shortcutPath, string location)
     {
         var type = Type.GetTypeFromProgID("WScript.Shell") ?? throw new InvalidOperationException("Windows Script Host is unavailable.");
         object? shell = null;
@@ -788,8 +793,7 @@ internal static class TargetService
             shell = Activator.CreateInstance(type)!;
             shortcut = type.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { shortcutPath })!;
             var shortcutType = shortcut.GetType();
-            // ",0" is appended for index 0. An empty path is written as an empty IconLocation.
-            shortcutType.InvokeMember("IconLocation", BindingFlags.SetProperty, null, shortcut, new object[] { string.IsNullOrEmpty(iconPath) ? "" : iconPath + ",0" });
+            shortcutType.InvokeMember("IconLocation", BindingFlags.SetProperty, null, shortcut, new object[] { location });
             shortcutType.InvokeMember("Save", BindingFlags.InvokeMethod, null, shortcut, null);
         }
         finally
@@ -801,7 +805,7 @@ internal static class TargetService
         }
     }
 
-    static string? GetShortcutIcon(string shortcutPath)
+    internal static string? GetShortcutIcon(string shortcutPath)
     {
         var type = Type.GetTypeFromProgID("WScript.Shell");
         // If Windows Script Host cannot be found, reading returns null, whereas setting
