@@ -57,46 +57,51 @@ public static class HighResolutionPreview
             Directory.CreateDirectory(root);
             var cached = Path.Combine(root, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key))) + ".png");
             if (File.Exists(cached)) return cached;
-
-            // Native extraction for resource icon indices; .ico files use their
-            // largest, deepest frame.
-            BitmapSource? source;
-            if (extension == ".ico")
-            {
-                using var stream = File.OpenRead(value);
-                source = BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad)
-                    .Frames
-                    .OrderByDescending(x => (long)x.PixelWidth * x.PixelHeight)
-                    .ThenByDescending(x => x.Format.BitsPerPixel)
-                    .FirstOrDefault();
-            }
-            else
-            {
-                source = ExtractResource(value, index);
-            }
-            if (source is null) return null;
-            source.Freeze();
-            // A unique temp name plus the overwriting move means concurrent callers never read a
-            // half-written PNG under the cached name.
-            var temp = cached + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            try
-            {
-                var encoder = new PngBitmapEncoder();
-                encoder.Frames.Add(BitmapFrame.Create(source));
-                using (var output = File.Create(temp)) encoder.Save(output);
-                File.Move(temp, cached, true);
-            }
-            finally
-            {
-                // Only left behind when encoding or the move failed.
-                if (File.Exists(temp)) File.Delete(temp);
-            }
-            return cached;
+            return Render(value, extension, index, cached);
         }
         catch
         {
             return null;
         }
+    }
+
+    /// <summary>The WPF and shell work stays here, so Resolve runs where WPF is absent and answers null.</summary>
+    private static string? Render(string value, string extension, int index, string cached)
+    {
+        // Native extraction for resource icon indices; .ico files use their
+        // largest, deepest frame.
+        BitmapSource? source;
+        if (extension == ".ico")
+        {
+            using var stream = File.OpenRead(value);
+            source = BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad)
+                .Frames
+                .OrderByDescending(x => (long)x.PixelWidth * x.PixelHeight)
+                .ThenByDescending(x => x.Format.BitsPerPixel)
+                .FirstOrDefault();
+        }
+        else
+        {
+            source = ExtractResource(value, index);
+        }
+        if (source is null) return null;
+        source.Freeze();
+        // A unique temp name plus the overwriting move means concurrent callers never read a
+        // half-written PNG under the cached name.
+        var temp = cached + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        try
+        {
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(source));
+            using (var output = File.Create(temp)) encoder.Save(output);
+            File.Move(temp, cached, true);
+        }
+        finally
+        {
+            // Only left behind when encoding or the move failed.
+            if (File.Exists(temp)) File.Delete(temp);
+        }
+        return cached;
     }
 
     private static BitmapSource? ExtractResource(string path, int index)
