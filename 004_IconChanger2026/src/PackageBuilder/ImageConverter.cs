@@ -26,7 +26,11 @@ internal static class ImageConverter
     }
 
     // The WPF work stays in these two methods, so the byte-level paths above run without it.
-    static byte[] RenderIco(string source) => BuildIco(Sizes.Select(size => (size, EncodePng(Scale(LargestFrame(source), size)))).ToList());
+    static byte[] RenderIco(string source)
+    {
+        BitmapSource image = LargestFrame(source);
+        return BuildIco(Sizes.Select(size => (size, EncodePng(Scale(image, size)))).ToList());
+    }
     static byte[] RenderPng(string source) => EncodePng(LargestFrame(source));
 
     /// <summary>
