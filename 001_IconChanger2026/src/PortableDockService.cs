@@ -16,7 +16,7 @@ internal static class PortableDockService
     private static readonly string StateFolder = Path.Combine(AppPaths.DataRoot, "PortableDocks");
     private static readonly string OriginalFile = Path.Combine(StateFolder, "originals.json");
     private static readonly string IconFolder = Path.Combine(StateFolder, "Icons");
-    public static List<PortableDockItem> LoadItems(string? explicitConfig = null)
+    public static List<PortableDockItem> LoadItems(string? explicitConfig = null, bool loadIcons = true)
     {
         // An existing explicit file replaces discovery entirely; a null or missing path falls back
         // to DiscoverConfigs.
@@ -46,7 +46,7 @@ internal static class PortableDockService
                     Name = name,
                     Target = target,
                     IconPath = icon,
-                    Icon = LoadBest(config, icon, target)
+                    Icon = loadIcons ? LoadBest(config, icon, target) : null
                 });
             }
         }

@@ -11,7 +11,7 @@ internal static class ProfileService
     private const string CurrentEdition = "IconChanger2026";
     private const int CurrentEditionRank = 5;
     private const string SignatureEntry = "signature.bin";
-    private static readonly byte[] PackageKey = Convert.FromBase64String("AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA=");
+    private static readonly byte[] PackageKey = PackageSignature.Key;
 
     public static PackageExportResult Export(string zipPath, string name, string description, bool builderMode = false, string targetEdition = CurrentEdition, IEnumerable<WallpaperSource>? wallpapers = null, string? defaultWallpaperId = null, CursorSchemeSource? cursorScheme = null) => ExportCatalog(zipPath, name, description, builderMode ? ProfileCatalog.BuilderAll() : ProfileCatalog.All(), targetEdition, wallpapers, defaultWallpaperId, cursorScheme);
 

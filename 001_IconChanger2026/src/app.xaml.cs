@@ -153,6 +153,7 @@ public partial class App : Application {
             try { TargetService.ResetDriveIcon(e.Args[1], e.Args[2]); Shutdown(0); } catch { Shutdown(1); }
             return;
         }
+        if(e.Args.Length == 2 && e.Args[0] == "--builder-self-test") { Shutdown(PackageBuilder.BuilderSelfTest.Run(e.Args[1])); return; }
         if(e.Args.Length == 1 && e.Args[0] == "--drive-targets-self-test") {
             try {
                 // Each drive maps to "drive:" plus the upper-cased first letter of its name, for

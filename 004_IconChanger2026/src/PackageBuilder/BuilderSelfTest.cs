@@ -579,7 +579,7 @@ internal static class BuilderSelfTest
             using (Stream output = archive.CreateEntry("profile.json", CompressionLevel.Optimal).Open()) output.Write(profile);
             // The package is signed with the same HMAC-SHA256 scheme as a real export, so the
             // import gets past the signature check and reaches duplicate handling.
-            using var hmac = new HMACSHA256(Convert.FromBase64String("UGxhY2Vob2xkZXJLZXk="));
+            using var hmac = new HMACSHA256(PackageSignature.Key);
             using Stream signature = archive.CreateEntry("signature.bin", CompressionLevel.NoCompression).Open();
             signature.Write(hmac.ComputeHash(profile));
         }

@@ -5,7 +5,7 @@ namespace IconChanger2026.PackageBuilder;
 
 internal static class IconPackagerExportService
 {
-    private sealed record ThemeSlot(string Section, string Key);
+    internal sealed record ThemeSlot(string Section, string Key);
     private sealed record Mapping(BuilderRow Row, string IconFile, IReadOnlyList<ThemeSlot> Slots);
 
     public static IconPackagerExportResult Export(string path, string name, string description, IEnumerable<BuilderRow> source)
@@ -196,7 +196,7 @@ internal static class IconPackagerExportService
     /// This builds the list of theme slots for one target. It returns false with a reason only when
     /// the list stays empty, or when a file-type extension is rejected.
     /// </summary>
-    private static bool TryMap(TargetDefinition target, out IReadOnlyList<ThemeSlot> slots, out string reason)
+    internal static bool TryMap(TargetDefinition target, out IReadOnlyList<ThemeSlot> slots, out string reason)
     {
         var result = new List<ThemeSlot>();
         slots = result;

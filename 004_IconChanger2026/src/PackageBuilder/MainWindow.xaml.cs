@@ -130,3 +130,34 @@ internal sealed class BuilderRow : INotifyPropertyChanged
     public event PropertyChangedEventHandler? PropertyChanged;
     void Notify([System.Runtime.CompilerServices.CallerMemberName] string? name = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 }
+
+/// <summary>
+/// The builder window's statics that the self-test calls: catalog paging and tile drops.
+/// </summary>
+internal static class MainWindow
+{
+    internal const int PageSize = 250;
+
+    /// <summary>
+    /// One zero-based page of at most PageSize items; a page outside the range is clamped.
+    /// </summary>
+    public static (int Total, int Pages, int Page, IReadOnlyList<T> Items) PageItems<T>(IEnumerable<T> source, int page)
+    {
+        List<T> all = source.ToList();
+        int pages = Math.Max(1, (all.Count + PageSize - 1) / PageSize);
+        page = Math.Clamp(page, 0, pages - 1);
+        return (all.Count, pages, page, all.Skip(page * PageSize).Take(PageSize).ToList());
+    }
+
+    /// <summary>
+    /// The first dropped image, swapped for the same-name ICO (or PNG for the PNG-only dock and
+    /// launcher targets) when that file exists beside it, as the folder search prefers them.
+    /// </summary>
+    public static string? ResolveDroppedIcon(IDataObject data, TargetDefinition? target)
+    {
+        string? file = (data.GetData(DataFormats.FileDrop) as string[])?.FirstOrDefault(x => NamingRules.ImageExtensions.Contains(Path.GetExtension(x)));
+        if (file is null) return null;
+        string preferred = Path.ChangeExtension(file, target?.Kind is "Nexus" or "Start11" or "QuickStartDock" or "FlickDock" ? ".png" : ".ico");
+        return File.Exists(preferred) ? preferred : file;
+    }
+}

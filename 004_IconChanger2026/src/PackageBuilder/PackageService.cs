@@ -13,7 +13,7 @@ internal static class PackageService
     /// limit in binary units.
     /// </summary>
     private const long MaxTotalIconBytes = 1500L * 1000 * 1000;
-    private static readonly byte[] PackageKey = Convert.FromBase64String("cGFja2FnZS1rZXktcGxhY2Vob2xkZXI=");
+    private static readonly byte[] PackageKey = PackageSignature.Key;
     /// <summary>
     /// Two names map to rank 5. Any unknown value throws, so callers never receive an unranked
     /// edition.

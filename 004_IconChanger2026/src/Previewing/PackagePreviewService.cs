@@ -588,6 +588,6 @@ namespace IconChanger2026.Previewing
             public List<object> Blocks { get; } = new List<object>();
             public int ContentHeight { get; set; }
         }
-        private static readonly byte[] PackageKey = Convert.FromBase64String("AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA=");
+        private static readonly byte[] PackageKey = PackageSignature.Key;
     }
 }
