@@ -46,12 +46,16 @@ internal static class PortableDockService
                     Name = name,
                     Target = target,
                     IconPath = icon,
-                    Icon = loadIcons ? LoadBest(config, icon, target) : null
                 });
             }
         }
+        if (loadIcons) items.ForEach(LoadIcon);
         return items.OrderBy(x => x.Product).ThenBy(x => x.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
     }
+    /// <summary>
+    /// The icons are loaded in their own method, so reading the INI files needs no WPF imaging.
+    /// </summary>
+    static void LoadIcon(PortableDockItem item) => item.Icon = LoadBest(item.ConfigPath, item.IconPath, item.Target);
     public static string SaveManagedPng(string source, PortableDockItem item)
     {
         Directory.CreateDirectory(IconFolder);

@@ -328,6 +328,8 @@ internal static class IconSearchService
         return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream));
     }
 
+    internal static void LoadPreview(BuilderRow row) => row.Preview = LoadPreview(row.IconPath);
+
     internal static ImageSource? LoadPreview(string path)
     {
         try

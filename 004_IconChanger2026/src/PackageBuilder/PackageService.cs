@@ -211,8 +211,11 @@ internal static class PackageService
                     MatchDe = sameTargetDifferentIcon ? "Alternative Doppelzuordnung aus Paket – nicht vorausgewählt" : "Aus IconChanger-Paket geladen",
                     MatchEn = sameTargetDifferentIcon ? "Alternative duplicate assignment from package – not preselected" : "Loaded from IconChanger package",
                     EditionAvailable = target.MinimumEditionRank <= rank,
-                    Preview = loadPreviews ? IconSearchService.LoadPreview(iconPath) : null, English = english,
+                    English = english,
                     IsSelected = !duplicateTarget });
+                // The preview is decoded in its own method, so an import without previews needs no
+                // WPF imaging at all.
+                if (loadPreviews) IconSearchService.LoadPreview(result[^1]);
             }
             var importedWallpapers = new List<WallpaperSource>();
             foreach (var wallpaper in manifest.Wallpapers ?? [])
