@@ -257,7 +257,7 @@ internal static class PortableDockService
         try { return Path.GetFullPath(value, Path.GetDirectoryName(config)!); }
         catch { return value; }
     }
-    static void SavePngFile(string source, string destination)
+    internal static void SavePngFile(string source, string destination)
     {
         if (!File.Exists(source)) throw new FileNotFoundException("Image file not found.", source);
         Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
