@@ -1,0 +1,66 @@
+using IconChanger2026.PackageBuilder;
+
+namespace IconChanger2026;
+
+/// <summary>
+/// The assignments of the IconPackager design applied now. The design's folder is the folder
+/// that holds every current system and file-type icon lying under a Stardock or IconPackager
+/// folder; the package builder's theme import then reads the registry state for its catalog and
+/// copies each icon traced back to that folder, and the copies are matched back to the targets
+/// already loaded.
+/// </summary>
+internal static class IconPackagerImportService
+{
+    public static List<IconPackagerImportItem> Load(IEnumerable<IconTarget> system, IEnumerable<IconTarget> fileTypes, bool english)
+    {
+        var targets = system.Concat(fileTypes).ToList();
+        var applied = targets.Select(x => { try { return IconFile(TargetService.CurrentIconPath(x)); } catch { return null; } })
+            .Where(x => x is not null && (x.Contains(@"\IconPackager\", StringComparison.OrdinalIgnoreCase) || x.Contains(@"\Stardock\", StringComparison.OrdinalIgnoreCase)))
+            .Select(x => Path.GetDirectoryName(x)!)
+            .ToList();
+        if (applied.Count == 0) return [];
+        var folder = applied.Aggregate(CommonFolder);
+        // Icons from two places could give a folder as wide as a drive; only a Stardock or
+        // IconPackager folder is searched.
+        if (!folder.Contains("IconPackager", StringComparison.OrdinalIgnoreCase) && !folder.Contains("Stardock", StringComparison.OrdinalIgnoreCase)) return [];
+        var workspace = Path.Combine(AppPaths.DataRoot, "IconPackagerImport");
+        try { Directory.Delete(workspace, true); } catch (DirectoryNotFoundException) { }
+        Directory.CreateDirectory(workspace);
+        ThemeImportService.ImportActiveIconPackagerMappings(folder, workspace, 0);
+        var name = Path.GetFileName(folder);
+        var result = new List<IconPackagerImportItem>();
+        foreach (var file in Directory.EnumerateFiles(Path.Combine(workspace, "_IconChangerMapped"), "*", SearchOption.AllDirectories).Order())
+        {
+            if (!NamingRules.TryParseCanonical(file, out var category, out var slot, out var variant)
+                || TargetCatalog.ResolveCanonical(category, slot!, variant!) is not { } definition) continue;
+            // The catalogs of the app and the package builder spell some ids differently
+            // ("system:thispc", "system:this-pc"), so the registry locator decides as well.
+            var target = targets.FirstOrDefault(x => x.Id.Replace("-", "").Equals(definition.Id.Replace("-", ""), StringComparison.OrdinalIgnoreCase)
+                || x.RegistrySubKey is not null && (x.RegistrySubKey + "|" + x.RegistryValueName).Equals(definition.Locator, StringComparison.OrdinalIgnoreCase));
+            if (target is null || result.Any(x => x.Target == target)) continue;
+            var item = new IconPackagerImportItem { Target = target, IconPath = file, PackageName = name };
+            item.IsSelected = item.IsAvailable;
+            item.SetLanguage(english);
+            result.Add(item);
+        }
+        return result;
+    }
+
+    /// <summary>"\"%SystemRoot%\x.ico\",0" gives the expanded bare path.</summary>
+    private static string? IconFile(string? location)
+    {
+        if (string.IsNullOrWhiteSpace(location)) return null;
+        var value = Environment.ExpandEnvironmentVariables(location.Trim());
+        var comma = value.LastIndexOf(',');
+        if (comma > 1 && int.TryParse(value[(comma + 1)..].Trim(), out _)) value = value[..comma];
+        return value.Trim().Trim('"');
+    }
+
+    private static string CommonFolder(string a, string b)
+    {
+        var left = a.TrimEnd('\\').Split('\\');
+        var right = b.TrimEnd('\\').Split('\\');
+        var same = left.Zip(right).TakeWhile(x => x.First.Equals(x.Second, StringComparison.OrdinalIgnoreCase)).Count();
+        return string.Join('\\', left.Take(same));
+    }
+}
