@@ -14,10 +14,13 @@ public sealed class ProfileAndStart11Tests : IDisposable
     readonly DataRoot _root = new();
     public void Dispose() => _root.Dispose();
 
-    [Fact]
-    public void Start11BackupListsEveryPinWithGroupAndTileKey()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void Start11BackupListsEveryPinWithGroupAndTileKey(bool archived)
     {
-        // A regedit export: UTF-16 with escaped backslashes; the second group has no pins.
+        // A regedit export: UTF-16 with escaped backslashes; the second group has no pins. An
+        // .S11Backup archive holds such an export.
         var reg = Path.Combine(_root.Path, "start11.reg");
         File.WriteAllText(reg, """
             Windows Registry Editor Version 5.00
@@ -34,7 +37,11 @@ public sealed class ProfileAndStart11Tests : IDisposable
             "%APPDATA%_Test_Demo.lnk"="C:\\Icons\\demo.png"
             """, Encoding.Unicode);
 
-        var items = Start11Service.LoadBackup(reg);
+        var backup = Path.Combine(_root.Path, "start11.S11Backup");
+        if (archived)
+            using (var zip = ZipFile.Open(backup, ZipArchiveMode.Create)) zip.CreateEntryFromFile(reg, "settings.reg");
+
+        var items = Start11Service.LoadBackup(archived ? backup : reg);
 
         Assert.Equal(2, items.Count);
         Assert.All(items, x => Assert.True(x.GroupName == "Testgruppe" && x.GroupId == "GRP1"));
