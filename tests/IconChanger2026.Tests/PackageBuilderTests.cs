@@ -108,7 +108,7 @@ public class PackageBuilderTests
         // Light (rank 1) gets exactly the five basic system objects among the shell targets.
         Assert.Equal(["system:network", "system:recycle-empty", "system:recycle-full", "system:this-pc", "system:user-files"],
             TargetCatalog.All.Where(x => x.Kind == "ShellRegistry" && x.MinimumEditionRank == 1).Select(x => x.Id).Order());
-        Assert.DoesNotContain(TargetCatalog.All, x => x.Kind == "ShellRegistry" && x.MinimumEditionRank == 0);
+        Assert.All(TargetCatalog.All.Where(x => x.Kind == "ShellRegistry" && x.MinimumEditionRank != 1), x => Assert.True(x.MinimumEditionRank >= 2));
         // Synthesised file types are in Pro, as the regular-edition package needs.
         Assert.Equal(2, TargetCatalog.ResolveCanonical("filetype", "codextest", "base")!.MinimumEditionRank);
         // The canonical file names of the theme import must lead back to one target each.
