@@ -300,7 +300,7 @@ public class PackageBuilderTests
     public void ThemeImport_FromAPeFileExtractsTheLargestIconFrame()
     {
         using var root = new DataRoot();
-        // This test assembly carries TestIcon.ico (32 and 256 px) as its icon group.
+        // This test assembly carries the app icon (32 and 256 px) as its icon group, as the app exe does.
         string source = Folder(root, "pe");
         File.Copy(typeof(PackageBuilderTests).Assembly.Location, Path.Combine(source, "sample.dll"));
 
