@@ -16,7 +16,7 @@ internal static class PortableDockService
     private static readonly string StateFolder = Path.Combine(AppPaths.DataRoot, "PortableDocks");
     private static readonly string OriginalFile = Path.Combine(StateFolder, "originals.json");
     private static readonly string IconFolder = Path.Combine(StateFolder, "Icons");
-    public static List<PortableDockItem> LoadItems(string? explicitConfig = null)
+    public static List<PortableDockItem> LoadItems(string? explicitConfig = null, bool loadIcons = true)
     {
         // An existing explicit file replaces discovery entirely; a null or missing path falls back
         // to DiscoverConfigs.
@@ -46,12 +46,16 @@ internal static class PortableDockService
                     Name = name,
                     Target = target,
                     IconPath = icon,
-                    Icon = LoadBest(config, icon, target)
                 });
             }
         }
+        if (loadIcons) items.ForEach(LoadIcon);
         return items.OrderBy(x => x.Product).ThenBy(x => x.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
     }
+    /// <summary>
+    /// The icons are loaded in their own method, so reading the INI files needs no WPF imaging.
+    /// </summary>
+    static void LoadIcon(PortableDockItem item) => item.Icon = LoadBest(item.ConfigPath, item.IconPath, item.Target);
     public static string SaveManagedPng(string source, PortableDockItem item)
     {
         Directory.CreateDirectory(IconFolder);
@@ -257,7 +261,7 @@ internal static class PortableDockService
         try { return Path.GetFullPath(value, Path.GetDirectoryName(config)!); }
         catch { return value; }
     }
-    static void SavePngFile(string source, string destination)
+    internal static void SavePngFile(string source, string destination)
     {
         if (!File.Exists(source)) throw new FileNotFoundException("Image file not found.", source);
         Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
