@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
