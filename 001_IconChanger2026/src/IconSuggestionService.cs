@@ -1,0 +1,172 @@
+using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+
+namespace IconChanger2026;
+
+/// <summary>
+/// Proposes icon files from one folder for the targets of one tab, by file name. Each target gets
+/// at most three suggestions, best first, and at most one of them is preselected; one source file
+/// (by content hash) is preselected for one target only. An entry of the folder's mapping file
+/// wins with score 120. Nexus and Start11 take PNG files, the other targets ICO files: a file is
+/// left out when the same name exists in the other format somewhere in the scan.
+/// </summary>
+internal static class IconSuggestionService
+{
+    /// <summary>Name scores below this are no match.</summary>
+    private const int MinimumScore = 70;
+
+    public static List<IconSuggestionItem> Find(string folder, bool recursive, bool english, IEnumerable<ShortcutItem> shortcuts,
+        IEnumerable<(string Category, string Search, IEnumerable<IconTarget> Targets)> groups,
+        IEnumerable<NexusDockItem>? nexusTargets = null, IEnumerable<Start11Item>? start11Targets = null, IReadOnlySet<string>? usedHashes = null)
+    {
+        folder = Path.GetFullPath(folder);
+        if (!Directory.Exists(folder)) throw new DirectoryNotFoundException(folder);
+        var files = Directory.EnumerateFiles(folder, "*", new EnumerationOptions { RecurseSubdirectories = recursive, IgnoreInaccessible = true })
+            .Where(x => Path.GetExtension(x).ToLowerInvariant() is ".ico" or ".png")
+            .Select(x => (Path: x, Hash: SafeHash(x)))
+            .Where(x => x.Hash.Length > 0 && usedHashes?.Contains(x.Hash) != true).ToList();
+        var icoNames = Stems(files.Select(x => x.Path), ".ico");
+        var pngNames = Stems(files.Select(x => x.Path), ".png");
+        var mapping = LoadMapping(folder);
+
+        var slots = shortcuts.Select(x => new Slot(IconSuggestionKind.Shortcut, english ? "Shortcuts" : "Verknüpfungen", x.Name, "shortcut:" + x.Path, "shortcuts", false,
+                [x.Name, Path.GetFileNameWithoutExtension(x.TargetPath ?? "")], Shortcut: x))
+            .Concat(groups.SelectMany(group => group.Targets.Select(x => new Slot(IconSuggestionKind.WindowsTarget, english ? group.Search : group.Category, english ? x.EnglishName : x.GermanName, x.Id,
+                x.Kind switch { IconTargetKind.FileType => "filetypes", IconTargetKind.Folder => "folders", IconTargetKind.Shortcut => "apps", _ => "system" }, false,
+                [x.GermanName, x.EnglishName, Path.GetFileNameWithoutExtension(x.GermanDetail), Path.GetFileNameWithoutExtension(x.EnglishDetail)], Target: x))))
+            // A file named after the dock ("Nexus-…", "Start11-…") is meant for that dock's tile.
+            .Concat((nexusTargets ?? []).Select(x => new Slot(IconSuggestionKind.Nexus, "Nexus", x.Name, x.Id, "nexus", true, [x.Name, "Nexus " + x.Name], NexusTarget: x)))
+            .Concat((start11Targets ?? []).Select(x => new Slot(IconSuggestionKind.Start11, "Start11", x.Name, x.Id, "start11", true,
+                [x.Name, "Start11 " + x.Name, Path.GetFileNameWithoutExtension(x.Target)], Start11Target: x)));
+
+        var items = new List<IconSuggestionItem>();
+        foreach (var slot in slots)
+        {
+            var mapped = mapping.GetValueOrDefault(slot.Key);
+            (int Score, string Reason) Rate(string path) => path.Equals(mapped, StringComparison.OrdinalIgnoreCase) ? (120, english ? "Mapping file" : "Zuordnungsdatei")
+                : FormatAllowed(slot.Png, path, icoNames, pngNames) ? Score(slot, path, english) : (0, "");
+            var best = files
+                .Select(file => (File: file, Rating: Rate(file.Path))).Select(x => (x.File, x.Rating.Score, x.Rating.Reason))
+                .Where(x => x.Score >= MinimumScore)
+                // Files with the same content count once per target, with their best score.
+                .GroupBy(x => x.File.Hash, StringComparer.OrdinalIgnoreCase).Select(x => x.OrderByDescending(y => y.Score).ThenBy(y => y.File.Path, StringComparer.OrdinalIgnoreCase).First())
+                .OrderByDescending(x => x.Score).ThenBy(x => x.File.Path, StringComparer.OrdinalIgnoreCase).Take(3).ToList();
+            items.AddRange(best.Select((x, i) => new IconSuggestionItem
+            {
+                Kind = slot.Kind, Group = slot.Group, TargetName = slot.Name, TargetKey = slot.Key, IconPath = x.File.Path, SourceHash = x.File.Hash,
+                Score = x.Score, Rank = i + 1, Reason = x.Reason,
+                Confidence = x.Score >= 110 ? (english ? "High" : "Hoch") : x.Score >= 90 ? (english ? "Medium" : "Mittel") : (english ? "Low" : "Niedrig"),
+                Target = slot.Target, Shortcut = slot.Shortcut, NexusTarget = slot.NexusTarget, Start11Target = slot.Start11Target
+            }));
+        }
+        // The best scores choose first: each target and each source file is preselected once.
+        var selectedKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var selectedHashes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var item in items.OrderByDescending(x => x.Score).ThenBy(x => x.Rank))
+            if (!selectedKeys.Contains(item.TargetKey) && !selectedHashes.Contains(item.SourceHash))
+            {
+                item.IsSelected = true;
+                selectedKeys.Add(item.TargetKey);
+                selectedHashes.Add(item.SourceHash);
+            }
+        return items;
+    }
+
+    private sealed record Slot(IconSuggestionKind Kind, string Group, string Name, string Key, string ScoreGroup, bool Png, string[] Names,
+        IconTarget? Target = null, ShortcutItem? Shortcut = null, NexusDockItem? NexusTarget = null, Start11Item? Start11Target = null);
+
+    /// <summary>The best name score of the slot's names against the file name.</summary>
+    private static (int Score, string Reason) Score(Slot slot, string path, bool english)
+    {
+        int best = 0; string reason = "";
+        foreach (var name in slot.Names.Where(x => !string.IsNullOrWhiteSpace(x)))
+        {
+            int score = SuggestionScore(slot.ScoreGroup, slot.Key, slot.Png, name, path, out var nameReason);
+            if (score > best) { best = score; reason = nameReason; }
+        }
+        if (english) reason = reason switch { "Eindeutiger Name" => "Unique name", "Passende Schlüsselwörter" => "Matching keywords", _ => "Similar name" };
+        return (best, reason);
+    }
+
+    /// <summary>
+    /// A PNG is left out for ICO targets when an ICO of the same name was found, and an ICO for PNG
+    /// targets when a PNG of the same name was found.
+    /// </summary>
+    private static bool FormatAllowed(bool png, string path, HashSet<string> icoNames, HashSet<string> pngNames) =>
+        !Path.GetExtension(path).Equals(png ? ".ico" : ".png", StringComparison.OrdinalIgnoreCase)
+        || !(png ? pngNames : icoNames).Contains(Path.GetFileNameWithoutExtension(path).Trim());
+
+    private static HashSet<string> Stems(IEnumerable<string> paths, string extension) =>
+        paths.Where(x => Path.GetExtension(x).Equals(extension, StringComparison.OrdinalIgnoreCase))
+            .Select(x => Path.GetFileNameWithoutExtension(x).Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
+
+    // TEMPORARY stand-ins for WinUiBridge.SuggestionScore/Normalize/Tokens/SafeHash and
+    // IconSearchService.LoadManifest until those files are in the build.
+
+    private static int SuggestionScore(string group, string id, bool acceptsPng, string targetName, string path, out string reason)
+    {
+        var stem = Regex.Replace(Path.GetFileNameWithoutExtension(path), "(?<=[a-z0-9])(?=[A-Z])", " ");
+        var prefix = ""; var boundary = stem.IndexOfAny(new[] { '-', '_', '.' });
+        if (boundary > 0) { prefix = Normalize(stem[..boundary]); if (prefix is "app" or "file" or "sys" or "fldr" or "folder") stem = stem[(boundary + 1)..]; }
+        bool fieldMatches = prefix switch { "app" => group is "shortcuts" or "flickdock" or "taskbar" or "start11" or "apps" or "nexus" or "docks" or "quickstart", "file" => group == "filetypes", "sys" => group is "system" or "control", "fldr" or "folder" => group == "folders" || id.Contains("folder", StringComparison.OrdinalIgnoreCase), _ => true };
+        if (!fieldMatches) { reason = ""; return 0; }
+        var fileName = Normalize(stem); var fileTokens = Tokens(stem);
+        var names = new[] { targetName, id.Replace(':', ' ') }.Where(x => !string.IsNullOrWhiteSpace(x));
+        int score = 0;
+        foreach (var name in names)
+        {
+            var normalized = Normalize(name);
+            if (fileName == normalized) score = Math.Max(score, 112);
+            var nameTokens = Tokens(name);
+            if (nameTokens.Count == 0) continue;
+            int matches = nameTokens.Count(fileTokens.Contains);
+            if (matches == nameTokens.Count && matches > 0) score = Math.Max(score, 86 + Math.Min(12, matches * 4));
+            else if (matches >= 1 && matches * 2 >= nameTokens.Count && fileTokens.IsSubsetOf(nameTokens))
+                score = Math.Max(score, 74 + matches * 4);
+        }
+        if (prefix is "app" or "file" or "sys" or "fldr" or "folder") score += 8;
+        if (Path.GetExtension(path).Equals(acceptsPng ? ".png" : ".ico", StringComparison.OrdinalIgnoreCase)) score += 4;
+        reason = score >= 110 ? "Eindeutiger Name" : score >= 90 ? "Passende Schlüsselwörter" : "Ähnliche Bezeichnung";
+        return score;
+    }
+
+    private static string Normalize(string value)
+    {
+        var decomposed = value.ToLowerInvariant().Normalize(NormalizationForm.FormD);
+        var builder = new StringBuilder();
+        foreach (char ch in decomposed)
+            if (CharUnicodeInfo.GetUnicodeCategory(ch) != UnicodeCategory.NonSpacingMark)
+                builder.Append(char.IsLetterOrDigit(ch) ? ch : ' ');
+        return string.Join(' ', builder.ToString().Split(' ', StringSplitOptions.RemoveEmptyEntries));
+    }
+
+    private static HashSet<string> Tokens(string value)
+        => Normalize(value).Split(' ', StringSplitOptions.RemoveEmptyEntries)
+            .Where(x => x.Length >= 2 && x is not "icon" and not "app" and not "application" and not "windows")
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+
+    private static string SafeHash(string path)
+    {
+        try { using var stream = File.OpenRead(path); return Convert.ToHexString(SHA256.HashData(stream)); }
+        catch { return ""; }
+    }
+
+    private static Dictionary<string, string> LoadMapping(string root)
+    {
+        var mappings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var path = Path.Combine(root, "icon-mapping.json");
+        if (!File.Exists(path)) return mappings;
+        try
+        {
+            using var document = JsonDocument.Parse(File.ReadAllText(path));
+            var element = document.RootElement.TryGetProperty("mappings", out var nested) ? nested : document.RootElement;
+            foreach (var p in element.EnumerateObject().Where(x => x.Value.ValueKind == JsonValueKind.String))
+                mappings[p.Name] = Path.GetFullPath(Path.Combine(root, p.Value.GetString() ?? ""));
+        }
+        catch { }
+        return mappings;
+    }
+}
