@@ -13,7 +13,7 @@ internal static class PackageService
     /// limit in binary units.
     /// </summary>
     private const long MaxTotalIconBytes = 1500L * 1000 * 1000;
-    private static readonly byte[] PackageKey = Convert.FromBase64String("cGFja2FnZS1rZXktcGxhY2Vob2xkZXI=");
+    private static readonly byte[] PackageKey = PackageSignature.Key;
     /// <summary>
     /// Two names map to rank 5. Any unknown value throws, so callers never receive an unranked
     /// edition.
@@ -211,8 +211,11 @@ internal static class PackageService
                     MatchDe = sameTargetDifferentIcon ? "Alternative Doppelzuordnung aus Paket – nicht vorausgewählt" : "Aus IconChanger-Paket geladen",
                     MatchEn = sameTargetDifferentIcon ? "Alternative duplicate assignment from package – not preselected" : "Loaded from IconChanger package",
                     EditionAvailable = target.MinimumEditionRank <= rank,
-                    Preview = loadPreviews ? IconSearchService.LoadPreview(iconPath) : null, English = english,
+                    English = english,
                     IsSelected = !duplicateTarget });
+                // The preview is decoded in its own method, so an import without previews needs no
+                // WPF imaging at all.
+                if (loadPreviews) IconSearchService.LoadPreview(result[^1]);
             }
             var importedWallpapers = new List<WallpaperSource>();
             foreach (var wallpaper in manifest.Wallpapers ?? [])
