@@ -1,8 +1,8 @@
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using System.Text.RegularExpressions;
+using IconChanger2026.PackageBuilder;
 
 namespace IconChanger2026;
 
@@ -25,18 +25,19 @@ internal static class IconSuggestionService
         folder = Path.GetFullPath(folder);
         if (!Directory.Exists(folder)) throw new DirectoryNotFoundException(folder);
         var files = Directory.EnumerateFiles(folder, "*", new EnumerationOptions { RecurseSubdirectories = recursive, IgnoreInaccessible = true })
-            .Where(x => Path.GetExtension(x).ToLowerInvariant() is ".ico" or ".png")
+            .Where(x => NamingRules.ImageExtensions.Contains(Path.GetExtension(x)))
             .Select(x => (Path: x, Hash: SafeHash(x)))
             .Where(x => x.Hash.Length > 0 && usedHashes?.Contains(x.Hash) != true).ToList();
         var icoNames = Stems(files.Select(x => x.Path), ".ico");
         var pngNames = Stems(files.Select(x => x.Path), ".png");
-        var mapping = LoadMapping(folder);
+        var mapping = IconSearchService.LoadManifest(folder);
 
         var slots = shortcuts.Select(x => new Slot(IconSuggestionKind.Shortcut, english ? "Shortcuts" : "Verknüpfungen", x.Name, "shortcut:" + x.Path, "shortcuts", false,
-                [x.Name, Path.GetFileNameWithoutExtension(x.TargetPath ?? "")], Shortcut: x))
+                [x.Name, Path.GetFileNameWithoutExtension(x.TargetPath ?? ""), .. CatalogNames(x.Name)], Shortcut: x))
             .Concat(groups.SelectMany(group => group.Targets.Select(x => new Slot(IconSuggestionKind.WindowsTarget, english ? group.Search : group.Category, english ? x.EnglishName : x.GermanName, x.Id,
                 x.Kind switch { IconTargetKind.FileType => "filetypes", IconTargetKind.Folder => "folders", IconTargetKind.Shortcut => "apps", _ => "system" }, false,
-                [x.GermanName, x.EnglishName, Path.GetFileNameWithoutExtension(x.GermanDetail), Path.GetFileNameWithoutExtension(x.EnglishDetail)], Target: x))))
+                [x.GermanName, x.EnglishName, Path.GetFileNameWithoutExtension(x.GermanDetail), Path.GetFileNameWithoutExtension(x.EnglishDetail),
+                    .. x.Kind == IconTargetKind.Shortcut ? CatalogNames(x.EnglishName) : []], Target: x))))
             // A file named after the dock ("Nexus-…", "Start11-…") is meant for that dock's tile.
             .Concat((nexusTargets ?? []).Select(x => new Slot(IconSuggestionKind.Nexus, "Nexus", x.Name, x.Id, "nexus", true, [x.Name, "Nexus " + x.Name], NexusTarget: x)))
             .Concat((start11Targets ?? []).Select(x => new Slot(IconSuggestionKind.Start11, "Start11", x.Name, x.Id, "start11", true,
@@ -92,6 +93,13 @@ internal static class IconSuggestionService
     }
 
     /// <summary>
+    /// The names and aliases the builder's catalog knows for an app ("Word" also stands for
+    /// "msword" and "winword").
+    /// </summary>
+    private static string[] CatalogNames(string app) =>
+        TargetCatalog.ResolvePrefixed("app", NamingRules.Normalize(app)) is { } known ? [known.NameDe, known.NameEn, known.Target, .. known.Aliases] : [];
+
+    /// <summary>
     /// A PNG is left out for ICO targets when an ICO of the same name was found, and an ICO for PNG
     /// targets when a PNG of the same name was found.
     /// </summary>
@@ -103,8 +111,8 @@ internal static class IconSuggestionService
         paths.Where(x => Path.GetExtension(x).Equals(extension, StringComparison.OrdinalIgnoreCase))
             .Select(x => Path.GetFileNameWithoutExtension(x).Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-    // TEMPORARY stand-ins for WinUiBridge.SuggestionScore/Normalize/Tokens/SafeHash and
-    // IconSearchService.LoadManifest until those files are in the build.
+    // TEMPORARY stand-ins for WinUiBridge.SuggestionScore/Normalize/Tokens/SafeHash until
+    // WinUiBridge is in the build.
 
     private static int SuggestionScore(string group, string id, bool acceptsPng, string targetName, string path, out string reason)
     {
@@ -152,21 +160,5 @@ internal static class IconSuggestionService
     {
         try { using var stream = File.OpenRead(path); return Convert.ToHexString(SHA256.HashData(stream)); }
         catch { return ""; }
-    }
-
-    private static Dictionary<string, string> LoadMapping(string root)
-    {
-        var mappings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        var path = Path.Combine(root, "icon-mapping.json");
-        if (!File.Exists(path)) return mappings;
-        try
-        {
-            using var document = JsonDocument.Parse(File.ReadAllText(path));
-            var element = document.RootElement.TryGetProperty("mappings", out var nested) ? nested : document.RootElement;
-            foreach (var p in element.EnumerateObject().Where(x => x.Value.ValueKind == JsonValueKind.String))
-                mappings[p.Name] = Path.GetFullPath(Path.Combine(root, p.Value.GetString() ?? ""));
-        }
-        catch { }
-        return mappings;
     }
 }

@@ -65,12 +65,16 @@ public class SuggestionTests
     }
 
     [Fact]
-    public void Find_MatchesShortcutsByTheirAppFiles()
+    public void Find_MatchesShortcutsByTheirAppFilesAndTheCatalogAliases()
     {
         using var root = new DataRoot();
-        string folder = Fill(root, "apps", ["app-adobe-lightroom.ico", "app-snipping-tool.ico", "app-synology-drive-client.ico", "app-onlyoffice-desktop-editors.ico", "sys-snipping-tool.ico"]);
+        string folder = Fill(root, "apps", ["app-adobe-lightroom.ico", "app-snipping-tool.ico", "app-synology-drive-client.ico", "app-onlyoffice-desktop-editors.ico", "sys-snipping-tool.ico",
+            "app-wingetui.ico", "app-msword.ico", "WordDocument.ico"]);
         ShortcutItem Link(string name) => new() { Name = name, Path = Path.Combine(root.Path, "Desktop", name + ".lnk") };
-        var found = IconSuggestionService.Find(folder, false, true, [Link("Lightroom"), Link("MIXO"), Link("Snipping Tool")], []);
+        var found = IconSuggestionService.Find(folder, false, true, [Link("Lightroom"), Link("MIXO"), Link("Snipping Tool"), Link("UniGetUI"), Link("Word")], []);
+        // The catalog knows "msword" as Word and "wingetui" as UniGetUI.
+        Assert.Equal(["app-wingetui.ico"], found.Where(x => x.Shortcut?.Name == "UniGetUI").Select(x => x.FileName));
+        Assert.Equal(["app-msword.ico", "WordDocument.ico"], found.Where(x => x.Shortcut?.Name == "Word").Select(x => x.FileName));
         Assert.Equal(["app-adobe-lightroom.ico"], found.Where(x => x.Shortcut?.Name == "Lightroom").Select(x => x.FileName));
         // The sys- prefix belongs to system targets, so only the app- file is offered.
         Assert.Equal(["app-snipping-tool.ico"], found.Where(x => x.Shortcut?.Name == "Snipping Tool").Select(x => x.FileName));

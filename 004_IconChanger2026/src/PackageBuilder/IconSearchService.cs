@@ -232,7 +232,7 @@ internal static class IconSearchService
         catch { return null; }
     }
 
-    private static Dictionary<string, string> LoadManifest(string root)
+    internal static Dictionary<string, string> LoadManifest(string root)
     {
         var mappings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // Only the first existing file of these names is read. The others are ignored even if

@@ -95,6 +95,8 @@ internal static class TargetCatalog
         App("visio", "Visio");
         App("project", "Project", "winproj");
         Add("app", "calculator", "base", "shortcut:portable:calculator", "Shortcut", "Rechner", "Calculator", "", 1, ["calc"], "calc.exe");
+        // UniGetUI was called WingetUI before, and icon sets still name its file after that.
+        App("unigetui", "UniGetUI", "wingetui");
 
         FileType("txt", "txtfile");
         FileType("docx", "Word.Document.12");
