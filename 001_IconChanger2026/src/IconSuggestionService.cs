@@ -1,7 +1,3 @@
-using System.Globalization;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.RegularExpressions;
 using IconChanger2026.PackageBuilder;
 
 namespace IconChanger2026;
@@ -26,7 +22,7 @@ internal static class IconSuggestionService
         if (!Directory.Exists(folder)) throw new DirectoryNotFoundException(folder);
         var files = Directory.EnumerateFiles(folder, "*", new EnumerationOptions { RecurseSubdirectories = recursive, IgnoreInaccessible = true })
             .Where(x => NamingRules.ImageExtensions.Contains(Path.GetExtension(x)))
-            .Select(x => (Path: x, Hash: SafeHash(x)))
+            .Select(x => (Path: x, Hash: WinUiBridge.SafeHash(x)))
             .Where(x => x.Hash.Length > 0 && usedHashes?.Contains(x.Hash) != true).ToList();
         var icoNames = Stems(files.Select(x => x.Path), ".ico");
         var pngNames = Stems(files.Select(x => x.Path), ".png");
@@ -85,7 +81,7 @@ internal static class IconSuggestionService
         int best = 0; string reason = "";
         foreach (var name in slot.Names.Where(x => !string.IsNullOrWhiteSpace(x)))
         {
-            int score = SuggestionScore(slot.ScoreGroup, slot.Key, slot.Png, name, path, out var nameReason);
+            int score = WinUiBridge.SuggestionScore(new() { Id = slot.Key, Group = slot.ScoreGroup, Name = name, AcceptsPng = slot.Png }, path, out var nameReason);
             if (score > best) { best = score; reason = nameReason; }
         }
         if (english) reason = reason switch { "Eindeutiger Name" => "Unique name", "Passende Schlüsselwörter" => "Matching keywords", _ => "Similar name" };
@@ -110,55 +106,4 @@ internal static class IconSuggestionService
     private static HashSet<string> Stems(IEnumerable<string> paths, string extension) =>
         paths.Where(x => Path.GetExtension(x).Equals(extension, StringComparison.OrdinalIgnoreCase))
             .Select(x => Path.GetFileNameWithoutExtension(x).Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
-
-    // TEMPORARY stand-ins for WinUiBridge.SuggestionScore/Normalize/Tokens/SafeHash until
-    // WinUiBridge is in the build.
-
-    private static int SuggestionScore(string group, string id, bool acceptsPng, string targetName, string path, out string reason)
-    {
-        var stem = Regex.Replace(Path.GetFileNameWithoutExtension(path), "(?<=[a-z0-9])(?=[A-Z])", " ");
-        var prefix = ""; var boundary = stem.IndexOfAny(new[] { '-', '_', '.' });
-        if (boundary > 0) { prefix = Normalize(stem[..boundary]); if (prefix is "app" or "file" or "sys" or "fldr" or "folder") stem = stem[(boundary + 1)..]; }
-        bool fieldMatches = prefix switch { "app" => group is "shortcuts" or "flickdock" or "taskbar" or "start11" or "apps" or "nexus" or "docks" or "quickstart", "file" => group == "filetypes", "sys" => group is "system" or "control", "fldr" or "folder" => group == "folders" || id.Contains("folder", StringComparison.OrdinalIgnoreCase), _ => true };
-        if (!fieldMatches) { reason = ""; return 0; }
-        var fileName = Normalize(stem); var fileTokens = Tokens(stem);
-        var names = new[] { targetName, id.Replace(':', ' ') }.Where(x => !string.IsNullOrWhiteSpace(x));
-        int score = 0;
-        foreach (var name in names)
-        {
-            var normalized = Normalize(name);
-            if (fileName == normalized) score = Math.Max(score, 112);
-            var nameTokens = Tokens(name);
-            if (nameTokens.Count == 0) continue;
-            int matches = nameTokens.Count(fileTokens.Contains);
-            if (matches == nameTokens.Count && matches > 0) score = Math.Max(score, 86 + Math.Min(12, matches * 4));
-            else if (matches >= 1 && matches * 2 >= nameTokens.Count && fileTokens.IsSubsetOf(nameTokens))
-                score = Math.Max(score, 74 + matches * 4);
-        }
-        if (prefix is "app" or "file" or "sys" or "fldr" or "folder") score += 8;
-        if (Path.GetExtension(path).Equals(acceptsPng ? ".png" : ".ico", StringComparison.OrdinalIgnoreCase)) score += 4;
-        reason = score >= 110 ? "Eindeutiger Name" : score >= 90 ? "Passende Schlüsselwörter" : "Ähnliche Bezeichnung";
-        return score;
-    }
-
-    private static string Normalize(string value)
-    {
-        var decomposed = value.ToLowerInvariant().Normalize(NormalizationForm.FormD);
-        var builder = new StringBuilder();
-        foreach (char ch in decomposed)
-            if (CharUnicodeInfo.GetUnicodeCategory(ch) != UnicodeCategory.NonSpacingMark)
-                builder.Append(char.IsLetterOrDigit(ch) ? ch : ' ');
-        return string.Join(' ', builder.ToString().Split(' ', StringSplitOptions.RemoveEmptyEntries));
-    }
-
-    private static HashSet<string> Tokens(string value)
-        => Normalize(value).Split(' ', StringSplitOptions.RemoveEmptyEntries)
-            .Where(x => x.Length >= 2 && x is not "icon" and not "app" and not "application" and not "windows")
-            .ToHashSet(StringComparer.OrdinalIgnoreCase);
-
-    private static string SafeHash(string path)
-    {
-        try { using var stream = File.OpenRead(path); return Convert.ToHexString(SHA256.HashData(stream)); }
-        catch { return ""; }
-    }
 }

@@ -565,11 +565,12 @@ public static class WinUiBridge
     /// "file", "sys", "fldr" or "folder" part restricts which groups may match, is stripped before
     /// comparison and adds 8 points. For example, "app-mail.ico" against a shortcut named "Mail"
     /// scores 112 for the exact name, plus 8 for the prefix and 4 for the expected ICO extension,
-    /// which gives 124 and "Eindeutiger Name".
+    /// which gives 124 and "Eindeutiger Name". A CamelCase stem is split first: "FolderOpen"
+    /// reads "Folder Open".
     /// </summary>
-    private static int SuggestionScore(WinUiTargetRow target, string path, out string reason)
+    internal static int SuggestionScore(WinUiTargetRow target, string path, out string reason)
     {
-        var stem = Path.GetFileNameWithoutExtension(path);
+        var stem = System.Text.RegularExpressions.Regex.Replace(Path.GetFileNameWithoutExtension(path), "(?<=[a-z0-9])(?=[A-Z])", " ");
         var prefix = ""; var boundary = stem.IndexOfAny(new[] { '-', '_', '.' });
         if (boundary > 0) { prefix = Normalize(stem[..boundary]); if (prefix is "app" or "file" or "sys" or "fldr" or "folder") stem = stem[(boundary + 1)..]; }
         bool fieldMatches = prefix switch { "app" => target.Group is "shortcuts" or "flickdock" or "taskbar" or "start11" or "apps" or "nexus" or "docks" or "quickstart", "file" => target.Group == "filetypes", "sys" => target.Group is "system" or "control", "fldr" or "folder" => target.Group == "folders" || target.Id.Contains("folder", StringComparison.OrdinalIgnoreCase), _ => true };
@@ -586,10 +587,10 @@ public static class WinUiBridge
             int matches = nameTokens.Count(fileTokens.Contains);
             // When all name tokens occur in the file name, the score is 86 plus 4 per token,
             // capped at 12 extra, so three or more tokens give 98. A partial match needs at least
-            // half the name tokens and at most two extra file tokens. It scores 74 plus 4 per
-            // matching token.
+            // half the name tokens and no file token the name lacks, so "FolderClosed" is no
+            // match for "Open folder". It scores 74 plus 4 per matching token.
             if (matches == nameTokens.Count && matches > 0) score = Math.Max(score, 86 + Math.Min(12, matches * 4));
-            else if (matches >= 1 && matches * 2 >= nameTokens.Count && fileTokens.Count <= nameTokens.Count + 2)
+            else if (matches >= 1 && matches * 2 >= nameTokens.Count && fileTokens.IsSubsetOf(nameTokens))
                 score = Math.Max(score, 74 + matches * 4);
         }
         if (prefix is "app" or "file" or "sys" or "fldr" or "folder") score += 8;
@@ -624,7 +625,7 @@ public static class WinUiBridge
     /// An unreadable or missing file yields an empty string. Callers treat this as "no hash" and
     /// filter it out.
     /// </summary>
-    private static string SafeHash(string path)
+    internal static string SafeHash(string path)
     {
         try { using var stream = File.OpenRead(path); return Convert.ToHexString(SHA256.HashData(stream)); }
         catch { return ""; }
