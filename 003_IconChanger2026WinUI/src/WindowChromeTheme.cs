@@ -1,4 +1,3 @@
-using Microsoft.UI;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -22,16 +21,7 @@ internal sealed class WindowChromeTheme
         Refresh();
     }
 
+    /// <summary>The system-drawn title bar and its caption buttons take the root's light or dark theme.</summary>
     public void Refresh()
-    {
-        var bar = _window.AppWindow.TitleBar;
-        bool dark = _root.ActualTheme == ElementTheme.Dark;
-        bar.PreferredTheme = dark ? TitleBarTheme.Dark : TitleBarTheme.Light;
-        var background = dark ? Windows.UI.Color.FromArgb(255, 32, 32, 32) : Windows.UI.Color.FromArgb(255, 243, 243, 243);
-        var foreground = dark ? Colors.White : Colors.Black;
-        bar.BackgroundColor = bar.ButtonBackgroundColor = bar.InactiveBackgroundColor = bar.ButtonInactiveBackgroundColor = background;
-        bar.ForegroundColor = bar.ButtonForegroundColor = foreground;
-        bar.ButtonHoverBackgroundColor = dark ? Windows.UI.Color.FromArgb(255, 55, 55, 55) : Windows.UI.Color.FromArgb(255, 225, 225, 225);
-        bar.ButtonHoverForegroundColor = foreground;
-    }
+        => _window.AppWindow.TitleBar.PreferredTheme = _root.ActualTheme == ElementTheme.Dark ? TitleBarTheme.Dark : TitleBarTheme.Light;
 }
