@@ -60,7 +60,7 @@ internal sealed record HostRow(
 internal static class Program
 {
     [STAThread]
-    static int Main(string[] args)
+    internal static int Main(string[] args)
     {
         // -darthmode may follow any form; DarthMode reads it from the command line itself.
         if (args.FirstOrDefault() == "--taskbar-watcher")

@@ -56,6 +56,19 @@ public class CoreHostTests
     }
 
     [Fact]
+    public void RequestFile_TheElevatedFormAnswersIntoTheResponseFile()
+    {
+        using var root = new DataRoot();
+        string request = Path.Combine(root.Path, "request.json"), response = Path.Combine(root.Path, "response.json");
+        File.WriteAllText(request, """{"Command":"clear-builder"}""");
+        Assert.Equal(0, Program.Main(["--request-file", request, response]));
+        Assert.True(JsonDocument.Parse(File.ReadAllText(response)).RootElement.GetProperty("Success").GetBoolean());
+        File.WriteAllText(request, """{"Command":"nope"}""");
+        Assert.Equal(1, Program.Main(["--request-file", request, response]));
+        Assert.Equal("Unknown command: nope", JsonDocument.Parse(File.ReadAllText(response)).RootElement.GetProperty("Error").GetString());
+    }
+
+    [Fact]
     public void BuilderMode_ListsStagesAndResetsARowFoundByItsId()
     {
         using var root = new DataRoot();
