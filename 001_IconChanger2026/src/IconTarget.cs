@@ -27,12 +27,17 @@ public sealed class IconTarget : INotifyPropertyChanged
 
     public string Name => _english ? EnglishName : GermanName;
     public string Detail => _english ? EnglishDetail : GermanDetail;
+    // Texts of the target card in App.xaml.
+    public string DropHint => _english ? "Drop icon here" : "Icon hier ablegen";
+    public string ResetLabel => _english ? "Default" : "Standard";
 
     public void SetLanguage(bool english)
     {
         _english = english;
         Notify(nameof(Name));
         Notify(nameof(Detail));
+        Notify(nameof(DropHint));
+        Notify(nameof(ResetLabel));
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;

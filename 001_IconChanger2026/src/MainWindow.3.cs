@@ -146,15 +146,20 @@ public partial class MainWindow : Window
     /// </summary>
     private void InitializeComponent()
     {
+        Title = "IconChanger 2026";
+        Width = 1180;
+        Height = 800;
         AllowDrop = true;
         Drop += Window_Drop;
         DragOver += Window_DragOver;
 
         SubtitleText = new TextBlock();
         CopyrightText = new TextBlock();
-        ThemeSelector = new ComboBox();
+        // The selectors hold the choice (indexes as in AppSettings); the radio buttons below show
+        // it, so the selectors themselves stay hidden.
+        ThemeSelector = new ComboBox { Items = { "System", "Hell", "Dunkel" }, Visibility = Visibility.Collapsed };
         ThemeSelector.SelectionChanged += ThemeSelector_SelectionChanged;
-        LanguageSelector = new ComboBox();
+        LanguageSelector = new ComboBox { Items = { "Deutsch", "English" }, Visibility = Visibility.Collapsed };
         LanguageSelector.SelectionChanged += LanguageSelector_SelectionChanged;
         SystemThemeItem = NewRadio(ThemeOption_Checked);
         LightThemeItem = NewRadio(ThemeOption_Checked);
@@ -162,6 +167,8 @@ public partial class MainWindow : Window
         ThemeOptionsPanel = new Border { Child = Stack(Orientation.Horizontal, SystemThemeItem, LightThemeItem, DarkThemeItem) };
         GermanLanguageOption = NewRadio(LanguageOption_Checked);
         EnglishLanguageOption = NewRadio(LanguageOption_Checked);
+        GermanLanguageOption.Content = "Deutsch";
+        EnglishLanguageOption.Content = "English";
         LanguageOptionsPanel = new Border { Child = Stack(Orientation.Horizontal, GermanLanguageOption, EnglishLanguageOption) };
         DonateButton = NewButton(Donate_Click);
         UndoButton = NewButton(UndoLast_Click);
@@ -180,6 +187,11 @@ public partial class MainWindow : Window
         BuilderProEdition = NewRadio(BuilderEdition_Checked);
         BuilderUltraEdition = NewRadio(BuilderEdition_Checked);
         BuilderInternalEdition = NewRadio(BuilderEdition_Checked);
+        // Every build writes the one universal package, so only its radio is shown; its Tag is the
+        // edition that BuilderEdition_Checked stores.
+        BuilderLightEdition.Tag = "IconChanger2026";
+        BuilderLightEdition.IsChecked = true;
+        BuilderProEdition.Visibility = BuilderUltraEdition.Visibility = BuilderInternalEdition.Visibility = Visibility.Collapsed;
         BuilderEditionPanel = new Border { Child = Stack(Orientation.Horizontal, BuilderEditionLabel, BuilderLightEdition, BuilderProEdition, BuilderUltraEdition, BuilderInternalEdition) };
         ExportAllEditionsButton = NewButton(ExportAllEditions_Click);
 
@@ -189,7 +201,7 @@ public partial class MainWindow : Window
         PublicDesktopButton = NewButton(PublicDesktop_Click);
         RefreshButton = NewButton(Refresh_Click);
         ChooseFolderButton = NewButton(ChooseFolder_Click);
-        ShortcutList = new ListBox { ItemTemplate = CreateCardTemplate() };
+        ShortcutList = new ListBox { ItemTemplate = CreateCardTemplate(), ItemsSource = Shortcuts };
         EmptyTitle = new TextBlock();
         EmptyDescription = new TextBlock { TextWrapping = TextWrapping.Wrap };
         EmptyState = EmptyPanel(EmptyTitle, EmptyDescription);
@@ -204,7 +216,7 @@ public partial class MainWindow : Window
         TaskbarDescriptionText = new TextBlock { TextWrapping = TextWrapping.Wrap };
         TaskbarPathText = new TextBlock();
         RefreshTaskbarButton = NewButton(RefreshTaskbar_Click);
-        TaskbarList = new ListBox { ItemTemplate = CreateCardTemplate() };
+        TaskbarList = new ListBox { ItemTemplate = CreateCardTemplate(), ItemsSource = TaskbarShortcuts };
         TaskbarEmptyTitle = new TextBlock();
         TaskbarEmptyDescription = new TextBlock { TextWrapping = TextWrapping.Wrap };
         TaskbarEmptyState = EmptyPanel(TaskbarEmptyTitle, TaskbarEmptyDescription);
@@ -219,7 +231,7 @@ public partial class MainWindow : Window
         FolderLevelHintText = new TextBlock { TextWrapping = TextWrapping.Wrap };
         RefreshFoldersButton = NewButton(RefreshFolders_Click);
         ChooseFolderRootButton = NewButton(ChooseFolderRoot_Click);
-        FolderTargetList = new ListBox();
+        FolderTargetList = new ListBox { ItemsSource = FolderTargets };
         EmptyFoldersTitle = new TextBlock();
         EmptyFoldersDescription = new TextBlock { TextWrapping = TextWrapping.Wrap };
         EmptyFoldersState = EmptyPanel(EmptyFoldersTitle, EmptyFoldersDescription);
@@ -235,7 +247,7 @@ public partial class MainWindow : Window
         RestoreNexusBackupButton = NewButton(RestoreNexusBackup_Click);
         RestartNexusButton = NewButton(RestartNexus_Click);
         RefreshNexusButton = NewButton(RefreshNexus_Click);
-        NexusTargetList = new ListBox();
+        NexusTargetList = new ListBox { ItemsSource = NexusTargets };
         EmptyNexusTitle = new TextBlock();
         EmptyNexusDescription = new TextBlock { TextWrapping = TextWrapping.Wrap };
         EmptyNexusState = EmptyPanel(EmptyNexusTitle, EmptyNexusDescription);
@@ -251,7 +263,7 @@ public partial class MainWindow : Window
         OpenStart11BackupButton = NewButton(OpenStart11Backup_Click);
         RestoreStart11BackupButton = NewButton(RestoreStart11Backup_Click);
         RefreshStart11Button = NewButton(RefreshStart11_Click);
-        Start11TargetList = new ListBox();
+        Start11TargetList = new ListBox { ItemsSource = Start11Targets };
         EmptyStart11Title = new TextBlock();
         EmptyStart11Description = new TextBlock { TextWrapping = TextWrapping.Wrap };
         EmptyStart11State = EmptyPanel(EmptyStart11Title, EmptyStart11Description);
@@ -273,12 +285,12 @@ public partial class MainWindow : Window
         {
             Content = Page(
                 Stack(Orientation.Vertical, PortableDocksTitle, PortableDocksDescription, Stack(Orientation.Horizontal, OpenPortableDockConfigButton, RefreshPortableDocksButton)),
-                EmptyPortableDocksState)
+                new ListBox { ItemsSource = PortableDockTargets }, EmptyPortableDocksState)
         };
 
         WallpaperTitle = new TextBlock();
         WallpaperDescription = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        WallpaperList = new ListBox { MinHeight = 120 };
+        WallpaperList = new ListBox { MinHeight = 120, ItemsSource = Wallpapers };
         WallpaperList.SelectionChanged += WallpaperSelectionChanged;
         AddWallpapersButton = NewButton(AddWallpapers_Click);
         RemoveWallpaperButton = NewButton(RemoveWallpaper_Click);
@@ -304,7 +316,7 @@ public partial class MainWindow : Window
         IconPackagerStatusDescription = new TextBlock { TextWrapping = TextWrapping.Wrap };
         RefreshIconPackagerButton = NewButton(RefreshIconPackager_Click);
         ExportIconPackagerButton = NewButton(ExportIconPackager_Click);
-        IconPackagerTargetList = new ListBox();
+        IconPackagerTargetList = new ListBox { ItemsSource = IconPackagerTargets };
         EmptyIconPackagerTitle = new TextBlock();
         EmptyIconPackagerDescription = new TextBlock { TextWrapping = TextWrapping.Wrap };
         EmptyIconPackagerState = EmptyPanel(EmptyIconPackagerTitle, EmptyIconPackagerDescription);
@@ -315,10 +327,11 @@ public partial class MainWindow : Window
                 IconPackagerTargetList, EmptyIconPackagerState)
         };
 
-        SystemTab = new TabItem();
-        ControlPanelTab = new TabItem();
-        AppsTab = new TabItem();
-        FileTypesTab = new TabItem();
+        // The item templates for targets come from App.xaml, keyed by the item type.
+        SystemTab = new TabItem { Content = new ListBox { ItemsSource = SystemTargets, Margin = new Thickness(12) } };
+        ControlPanelTab = new TabItem { Content = new ListBox { ItemsSource = ControlPanelTargets, Margin = new Thickness(12) } };
+        AppsTab = new TabItem { Content = new ListBox { ItemsSource = AppTargets, Margin = new Thickness(12) } };
+        FileTypesTab = new TabItem { Content = new ListBox { ItemsSource = FileTypeTargets, Margin = new Thickness(12) } };
 
         MainTabs = new TabControl();
         MainTabs.Items.Add(ShortcutsTab);
