@@ -92,6 +92,7 @@ namespace IconChanger2026
                 "Start11 muss installiert und ein Menü mit angehefteten Einträgen vorhanden sein.",
                 "Start11 must be installed and a menu with pinned items must exist.");
 
+            PortableDocksTitle.Text = "QuickStart-Dock / FlickDock";
             PortableDocksDescription.Text = T(
                 "Kacheln und Unterkacheln werden aus der INI-Konfiguration gelesen; verwendet werden ausschließlich PNG-Dateien.",
                 "Tiles and subtiles are read from the INI configuration; PNG files are used exclusively.");

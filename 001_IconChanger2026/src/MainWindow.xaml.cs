@@ -185,6 +185,7 @@ internal async void PortableDock_Drop(object sender, DragEventArgs e)
         string previous = UndoSupport.PreserveIconLocation(target.IconPath);
         string icon = await Task.Run(() => PortableDockService.SaveManagedPng(source!, target));
         PortableDockService.Apply(target, icon);
+        ProfileCatalog.Record(target, icon);
         SetUndo(async () =>
         {
             // Undo prefers the saved original over the previous path. If neither is available,
@@ -217,6 +218,7 @@ internal void PortableDock_Reset_Click(object sender, RoutedEventArgs e)
             MessageBox.Show(T("Kein gesicherter Originalwert vorhanden.", "No saved original value is available."), Title);
             return;
         }
+        ProfileCatalog.Remove(target.Id);
         StatusText.Text = T("Original wiederhergestellt. Dock bitte neu starten.", "Original restored. Please restart the dock.");
     }
     catch (Exception ex) { ShowError(T("Das Dock-Original konnte nicht wiederhergestellt werden.", "The original dock icon could not be restored."), ex); }
@@ -407,6 +409,8 @@ private void LoadFolder(string? folder)
             CatalogEntry? builderEntry = _builderMode ? ProfileCatalog.GetBuilder("shortcut:" + file) : null;
             if (builderEntry is not null && File.Exists(builderEntry.IconPath))
                 item.Icon = ShortcutService.LoadIconFile(builderEntry.IconPath) ?? item.Icon;
+            else if (EmptyBuilderView)
+                item.Icon = NeutralIcon();
             Shortcuts.Add(item);
         }
 
