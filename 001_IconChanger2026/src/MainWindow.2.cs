@@ -85,8 +85,9 @@ namespace IconChanger2026
                 // so the next call runs the load again.
                 _advancedLoaded = true;
                 // Previews need all collections filled first, because builder mode may replace any
-                // icon that was just added.
-                ApplyBuilderPreviews();
+                // icon that was just added. Outside builder mode they would swap every target without
+                // a custom icon for the neutral one.
+                if (_builderMode) ApplyBuilderPreviews();
                 UpdateLicenseUi();
                 UpdateStatus();
             }
