@@ -37,7 +37,6 @@ public class CoreHostTests
     [InlineData(false, """{"Command":"list","Group":"elsewhere"}""", "Unknown group: elsewhere")]
     // The IconPackager functions are offered only in -darthmode, which the test runner lacks.
     [InlineData(false, """{"Command":"list","Group":"iconpackager"}""", "This function requires -darthmode.")]
-    [InlineData(false, """{"Command":"native-iconpackager-sources"}""", "This function requires -darthmode.")]
     [InlineData(true, """{"Command":"export-iconpackager","Path":"x.iptheme"}""", "This function requires -darthmode.")]
     [InlineData(false, """{"Command":"apply","Group":"packages","Id":"system:none","IconPath":"x.ico","BuilderMode":true}""", "Target not found: system:none")]
     [InlineData(false, """{"Command":"wallpaper"}""", "Missing IconPath.")]

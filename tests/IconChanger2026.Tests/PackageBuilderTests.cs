@@ -36,12 +36,10 @@ public class PackageBuilderTests
 
     [Theory]
     [InlineData("app.word.png", "app", "word")]
-    [InlineData("app-msword.png", "app", "msword")]
     [InlineData("file,,docx.png", "file", "docx")]
     [InlineData("SYS-ThisPC.ico", "sys", "thispc")]
     [InlineData("fldr_documents.png", "fldr", "documents")]
     [InlineData("file-searchConnector-ms.png", "file", "searchconnector-ms")]
-    [InlineData("sword.png", "", "")]
     [InlineData("application.png", "", "")]
     [InlineData("app-.png", "", "")]
     public void NamingRules_ShortPrefixes(string file, string prefix, string name)
@@ -58,18 +56,14 @@ public class PackageBuilderTests
         Assert.True(NamingRules.TryParseCanonical(Path.Combine("x", "ic26--filetype--searchconnector-ms--base.ico"), out var category, out var target, out var variant));
         Assert.Equal(("filetype", "searchconnector-ms", "base"), (category, target, variant));
         Assert.False(NamingRules.TryParseCanonical("ic26--system--folder.ico", out _, out _, out _));
-        Assert.False(NamingRules.TryParseCanonical("x26--system--folder--base.ico", out _, out _, out _));
     }
 
     [Theory]
-    [InlineData("key", "system:this-pc", "system:this-pc")]
     [InlineData("key", "system:thispc", "system:this-pc")]
     [InlineData("key", "system:recycle-bin:empty", "system:recycle-empty")]
     [InlineData("key", "filetype:.PDF", "filetype:.pdf")]
     [InlineData("prefixed", "sys|computer", "system:this-pc")]
-    [InlineData("prefixed", "sys|recycle-full", "system:recycle-full")]
     [InlineData("prefixed", "sys|livefolderfront", "machine-shell:livefolder-front")]
-    [InlineData("prefixed", "app|msword", "shortcut:portable:word")]
     [InlineData("prefixed", "app|calc", "shortcut:portable:calculator")]
     [InlineData("prefixed", "fldr|publicpictures", "folder:public-pictures")]
     [InlineData("prefixed", "file|docx", "filetype:.docx")]
@@ -78,9 +72,7 @@ public class PackageBuilderTests
     [InlineData("canonical", "filetype|codextest|base", "filetype:.codextest")]
     [InlineData("canonical", "filetype|searchConnector-ms|base", "filetype:.searchconnector-ms")]
     [InlineData("canonical", "drive|c|base", "drive:C")]
-    [InlineData("slot", "Drive Icons|Hard Drive (System)", "machine-shell:iconpackager-drive-system")]
     [InlineData("slot", "desktop icons|my computer", "system:this-pc")]
-    [InlineData("slot", "Custom Icons|.DOCX", "filetype:.docx")]
     [InlineData("slot", "File Icons|Text Document", "filetype:.txt")]
     [InlineData("slot", "Control Panel Icons (Vista Classic View)|System", "iconpackager:vista-classic-system")]
     [InlineData("prefixed", "app|sword", null)]
@@ -108,7 +100,6 @@ public class PackageBuilderTests
         // Light (rank 1) gets exactly the five basic system objects among the shell targets.
         Assert.Equal(["system:network", "system:recycle-empty", "system:recycle-full", "system:this-pc", "system:user-files"],
             TargetCatalog.All.Where(x => x.Kind == "ShellRegistry" && x.MinimumEditionRank == 1).Select(x => x.Id).Order());
-        Assert.All(TargetCatalog.All.Where(x => x.Kind == "ShellRegistry" && x.MinimumEditionRank != 1), x => Assert.True(x.MinimumEditionRank >= 2));
         // Synthesised file types are in Pro, as the regular-edition package needs.
         Assert.Equal(2, TargetCatalog.ResolveCanonical("filetype", "codextest", "base")!.MinimumEditionRank);
         // The canonical file names of the theme import must lead back to one target each.

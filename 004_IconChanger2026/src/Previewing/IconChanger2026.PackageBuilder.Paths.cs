@@ -6,7 +6,7 @@ namespace IconChanger2026.Previewing
     internal enum PreviewSourceChoice
     {
         /// <summary>
-        /// First member, so a default or unset value means Cancel.
+        /// First member, so a default or unset value means None (cancelled).
         /// </summary>
         None,
         Current,
