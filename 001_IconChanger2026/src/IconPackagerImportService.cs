@@ -23,13 +23,19 @@ internal static class IconPackagerImportService
         // Icons from two places could give a folder as wide as a drive; only a Stardock or
         // IconPackager folder is searched.
         if (!folder.Contains("IconPackager", StringComparison.OrdinalIgnoreCase) && !folder.Contains("Stardock", StringComparison.OrdinalIgnoreCase)) return [];
-        var workspace = Path.Combine(AppPaths.DataRoot, "IconPackagerImport");
-        try { Directory.Delete(workspace, true); } catch (DirectoryNotFoundException) { }
-        Directory.CreateDirectory(workspace);
+        // The list may still show an earlier load's files (open), so each load gets its own folder
+        // and the old ones go where they can.
+        var root = Path.Combine(AppPaths.DataRoot, "IconPackagerImport");
+        if (Directory.Exists(root))
+            foreach (var old in Directory.GetDirectories(root)) { try { Directory.Delete(old, true); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
+        var workspace = Directory.CreateDirectory(Path.Combine(root, Guid.NewGuid().ToString("N"))).FullName;
         ThemeImportService.ImportActiveIconPackagerMappings(folder, workspace, 0);
         var name = Path.GetFileName(folder);
         var result = new List<IconPackagerImportItem>();
-        foreach (var file in Directory.EnumerateFiles(Path.Combine(workspace, "_IconChangerMapped"), "*", SearchOption.AllDirectories).Order())
+        // The import creates the mapped folder only when something maps.
+        var mapped = Path.Combine(workspace, "_IconChangerMapped");
+        if (!Directory.Exists(mapped)) return result;
+        foreach (var file in Directory.EnumerateFiles(mapped, "*", SearchOption.AllDirectories).Order())
         {
             if (!NamingRules.TryParseCanonical(file, out var category, out var slot, out var variant)
                 || TargetCatalog.ResolveCanonical(category, slot!, variant!) is not { } definition) continue;

@@ -193,10 +193,12 @@ internal async void PortableDock_Drop(object sender, DragEventArgs e)
             if (PortableDockService.HasOriginal(target))
             {
                 PortableDockService.Restore(target);
+                ProfileCatalog.Remove(target.Id);
             }
             else if (!string.IsNullOrWhiteSpace(previous))
             {
                 PortableDockService.Apply(target, UndoSupport.IconPath(previous));
+                ProfileCatalog.Record(target, UndoSupport.IconPath(previous));
             }
             await Task.CompletedTask;
         }, target.Name);

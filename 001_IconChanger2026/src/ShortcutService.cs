@@ -41,13 +41,14 @@ internal static class ShortcutService
         string? location;
         if (IsUrl(path))
         {
-            var values = UrlValues(File.ReadAllLines(path));
+            var values = UrlValues(File.ReadAllLines(path, System.Text.Encoding.Latin1));
             string? file = values.GetValueOrDefault("IconFile");
             // A missing or unreadable IconIndex means the first icon, as the shell reads it.
             location = string.IsNullOrWhiteSpace(file) ? null : file + "," + (int.TryParse(values.GetValueOrDefault("IconIndex"), out int index) ? index : 0);
         }
         else location = TargetService.GetShortcutIcon(path);
-        return string.IsNullOrWhiteSpace(UndoSupport.IconPath(location ?? string.Empty)) ? string.Empty : location!;
+        string iconFile = UndoSupport.IconPath(location ?? string.Empty);
+        return string.IsNullOrWhiteSpace(iconFile) || iconFile.StartsWith(',') ? string.Empty : location!;
     }
 
     /// <summary>
@@ -120,10 +121,11 @@ internal static class ShortcutService
     /// <summary>
     /// Replaces IconFile and IconIndex in [InternetShortcut], or removes both when file is empty.
     /// Every other line stays as it is; a file without the section gets one at the top.
+    /// .url files are ANSI INI files: Latin1 keeps every byte of the other lines as it is.
     /// </summary>
     static void WriteUrlIcon(string path, string file, int index)
     {
-        var lines = File.ReadAllLines(path).ToList();
+        var lines = File.ReadAllLines(path, System.Text.Encoding.Latin1).ToList();
         int section = lines.FindIndex(x => x.Trim().Equals(UrlSection, StringComparison.OrdinalIgnoreCase));
         if (section < 0)
         {
@@ -141,6 +143,6 @@ internal static class ShortcutService
         // The new entries go after the section's last line, before any blank lines that end it.
         while (end - 1 > section && string.IsNullOrWhiteSpace(lines[end - 1])) end--;
         if (!string.IsNullOrWhiteSpace(file)) lines.InsertRange(end, ["IconFile=" + file, "IconIndex=" + index]);
-        File.WriteAllLines(path, lines);
+        File.WriteAllLines(path, lines, System.Text.Encoding.Latin1);
     }
 }
