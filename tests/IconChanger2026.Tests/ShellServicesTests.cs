@@ -33,16 +33,16 @@ public class ShellServicesTests
     }
 
     [Fact]
-    public void UrlShortcut_OnlyTheInternetShortcutSectionIsReadAndWritten()
+    public void UrlShortcut_OnlyTheInternetShortcutSectionIsReadAndWrittenAndAnsiBytesStay()
     {
         using var root = new DataRoot();
         string url = Path.Combine(NewFolder(root), "site.url");
-        File.WriteAllLines(url, ["[{000214A0-0000-0000-C000-000000000046}]", "IconFile=other.ico", "", "[InternetShortcut]", "URL=https://example.invalid", "", "[Extra]", "IconIndex=7"]);
+        File.WriteAllLines(url, ["[{000214A0-0000-0000-C000-000000000046}]", "IconFile=other.ico", "", "[InternetShortcut]", "URL=https://example.invalid", "", "[Extra]", "IconIndex=7", "Name=Müller"], System.Text.Encoding.Latin1);
         Assert.Equal("", ShortcutService.GetIconLocation(url));
         ShortcutService.SetIconLocation(url, @"C:\Icons\app.dll,-5");
         Assert.Equal(@"C:\Icons\app.dll,-5", ShortcutService.GetIconLocation(url));
         Assert.Equal(["[{000214A0-0000-0000-C000-000000000046}]", "IconFile=other.ico", "", "[InternetShortcut]", "URL=https://example.invalid",
-            @"IconFile=C:\Icons\app.dll", "IconIndex=-5", "", "[Extra]", "IconIndex=7"], File.ReadAllLines(url));
+            @"IconFile=C:\Icons\app.dll", "IconIndex=-5", "", "[Extra]", "IconIndex=7", "Name=Müller"], File.ReadAllLines(url, System.Text.Encoding.Latin1));
     }
 
     [Fact]
