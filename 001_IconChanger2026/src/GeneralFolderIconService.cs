@@ -9,8 +9,6 @@ namespace IconChanger2026;
 /// </summary>
 internal static class GeneralFolderIconService
 {
-    const string ShellIcons = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\Shell Icons";
-
     public static void Apply(string valueName, string iconPath) => Write(valueName, iconPath + ",0");
 
     /// <summary>Copies what the reset left in the 64-bit view: the restored original or no value.</summary>
@@ -21,7 +19,7 @@ internal static class GeneralFolderIconService
         // On 32-bit Windows there is only one view, which TargetService has written already.
         if (!Environment.Is64BitOperatingSystem) return;
         using var machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-        using var key = machine.CreateSubKey(ShellIcons);
+        using var key = machine.CreateSubKey(TargetService.MachineShellIcons);
         if (location is null) key.DeleteValue(valueName, false);
         else key.SetValue(valueName, location, RegistryValueKind.String);
     }

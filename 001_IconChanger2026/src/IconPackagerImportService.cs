@@ -14,7 +14,7 @@ internal static class IconPackagerImportService
     public static List<IconPackagerImportItem> Load(IEnumerable<IconTarget> system, IEnumerable<IconTarget> fileTypes, bool english)
     {
         var targets = system.Concat(fileTypes).ToList();
-        var applied = targets.Select(x => { try { return IconFile(TargetService.CurrentIconPath(x)); } catch { return null; } })
+        var applied = targets.Select(x => { try { return ThemeImportService.NormalizeIconLocation(TargetService.CurrentIconPath(x)); } catch { return null; } })
             .Where(x => x is not null && (x.Contains(@"\IconPackager\", StringComparison.OrdinalIgnoreCase) || x.Contains(@"\Stardock\", StringComparison.OrdinalIgnoreCase)))
             .Select(x => Path.GetDirectoryName(x)!)
             .ToList();
@@ -50,16 +50,6 @@ internal static class IconPackagerImportService
             result.Add(item);
         }
         return result;
-    }
-
-    /// <summary>"\"%SystemRoot%\x.ico\",0" gives the expanded bare path.</summary>
-    private static string? IconFile(string? location)
-    {
-        if (string.IsNullOrWhiteSpace(location)) return null;
-        var value = Environment.ExpandEnvironmentVariables(location.Trim());
-        var comma = value.LastIndexOf(',');
-        if (comma > 1 && int.TryParse(value[(comma + 1)..].Trim(), out _)) value = value[..comma];
-        return value.Trim().Trim('"');
     }
 
     private static string CommonFolder(string a, string b)

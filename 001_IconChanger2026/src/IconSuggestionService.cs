@@ -44,7 +44,7 @@ internal static class IconSuggestionService
         {
             var mapped = mapping.GetValueOrDefault(slot.Key);
             (int Score, string Reason) Rate(string path) => path.Equals(mapped, StringComparison.OrdinalIgnoreCase) ? (120, english ? "Mapping file" : "Zuordnungsdatei")
-                : FormatAllowed(slot.Png, path, icoNames, pngNames) ? Score(slot, path, english) : (0, "");
+                : IconSearchService.FormatAllowed(slot.Png, path, icoNames, pngNames) ? Score(slot, path, english) : (0, "");
             var best = files
                 .Select(file => (File: file, Rating: Rate(file.Path))).Select(x => (x.File, x.Rating.Score, x.Rating.Reason))
                 .Where(x => x.Score >= MinimumScore)
@@ -94,14 +94,6 @@ internal static class IconSuggestionService
     /// </summary>
     private static string[] CatalogNames(string app) =>
         TargetCatalog.ResolvePrefixed("app", NamingRules.Normalize(app)) is { } known ? [known.NameDe, known.NameEn, known.Target, .. known.Aliases] : [];
-
-    /// <summary>
-    /// A PNG is left out for ICO targets when an ICO of the same name was found, and an ICO for PNG
-    /// targets when a PNG of the same name was found.
-    /// </summary>
-    private static bool FormatAllowed(bool png, string path, HashSet<string> icoNames, HashSet<string> pngNames) =>
-        !Path.GetExtension(path).Equals(png ? ".ico" : ".png", StringComparison.OrdinalIgnoreCase)
-        || !(png ? pngNames : icoNames).Contains(Path.GetFileNameWithoutExtension(path).Trim());
 
     private static HashSet<string> Stems(IEnumerable<string> paths, string extension) =>
         paths.Where(x => Path.GetExtension(x).Equals(extension, StringComparison.OrdinalIgnoreCase))

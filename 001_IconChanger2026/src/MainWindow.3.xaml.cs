@@ -402,9 +402,9 @@ public partial class MainWindow : Window
     }
     /// <summary>
     /// Tries the change in-process first and starts the elevated helper only when the error is an
-    /// access denial. The shortcut's first icon location is kept for Reset all.
+    /// access denial.
     /// </summary>
-    private static void SetShortcutWithElevation(string shortcut, string icon) { ShortcutOriginalStore.Capture(shortcut, ShortcutService.GetIconLocation(shortcut)); try { ShortcutService.SetIcon(shortcut, icon); } catch (Exception ex) when (AccessDenied(ex)) { RunElevated("--set-icon", shortcut, icon); } }
+    private static void SetShortcutWithElevation(string shortcut, string icon) { try { ShortcutService.SetIcon(shortcut, icon); } catch (Exception ex) when (AccessDenied(ex)) { RunElevated("--set-icon", shortcut, icon); } }
     private static void SetShortcutLocationWithElevation(string shortcut, string location) { try { ShortcutService.SetIconLocation(shortcut, location); } catch (Exception ex) when (AccessDenied(ex)) { RunElevated("--restore-icon-location", shortcut, location); } }
     /// <summary>
     /// The reset flag chooses between restoring and applying. The original value is captured only

@@ -20,10 +20,7 @@ internal static class ShellService
     /// SHCNE_ASSOCCHANGED tells Explorer that icons may have changed anywhere, so it rebuilds the
     /// images it holds.
     /// </summary>
-    public static void RefreshIcons() => SHChangeNotify(0x08000000, 0x0000, null, 0);
-
-    [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
-    internal static extern void SHChangeNotify(uint eventId, uint flags, string? item1, nint item2);
+    public static void RefreshIcons() => TargetService.SHChangeNotifyPath(0x08000000, 0x0000, null, 0);
 
     public static ImageSource? GetIconFromLocation(string? value)
     {

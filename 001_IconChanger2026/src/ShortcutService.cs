@@ -15,6 +15,8 @@ internal static class ShortcutService
     /// <summary>Points the shortcut at an icon file; the index is always reset to 0.</summary>
     public static void SetIcon(string path, string iconPath)
     {
+        // The shortcut's first icon location is kept for Reset all, whichever front end changes it.
+        ShortcutOriginalStore.Capture(path, GetIconLocation(path));
         if (IsUrl(path)) WriteUrlIcon(path, iconPath, 0);
         else TargetService.SetShortcutIcon(path, iconPath);
     }
@@ -58,7 +60,7 @@ internal static class ShortcutService
     public static void RefreshShellIcons(string? path = null)
     {
         if (path is null) ShellService.RefreshIcons();
-        else ShellService.SHChangeNotify(0x00002000, 0x2005, path, 0);
+        else TargetService.SHChangeNotifyPath(0x00002000, 0x2005, path, 0);
     }
 
     /// <summary>The shortcut's own icon; null when it has none or it cannot be read.</summary>

@@ -19,7 +19,7 @@ namespace IconChanger2026;
 internal static class TargetService
 {
     const string ExplorerClsid = @"Software\Microsoft\Windows\CurrentVersion\Explorer\CLSID";
-    const string MachineShellIcons = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\Shell Icons";
+    internal const string MachineShellIcons = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\Shell Icons";
     const string DriveIcons = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\DriveIcons";
     readonly static string ManagedIconFolder = Path.Combine(AppPaths.DataRoot, "Icons");
     const uint FCSM_ICONFILE = 0x00000010;
@@ -46,7 +46,7 @@ internal static class TargetService
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
     static extern int SHGetSetFolderCustomSettings(ref SHFOLDERCUSTOMSETTINGS settings, string path, uint readWrite);
     [DllImport("shell32.dll", EntryPoint = "SHChangeNotify", CharSet = CharSet.Unicode)]
-    static extern void SHChangeNotifyPath(uint eventId, uint flags, string? item1, nint item2);
+    internal static extern void SHChangeNotifyPath(uint eventId, uint flags, string? item1, nint item2);
 
     public static List<IconTarget> LoadSystemTargets()
     {

@@ -140,7 +140,7 @@ internal static class Program
         "preview" => HighResolutionPreview.Resolve(r.Path),
         "search" => BuilderWinUiBridge.Search(Need(r.Path), r.Recursive, r.English, r.Category ?? "all"),
         "import" => BuilderWinUiBridge.Import(Need(r.Path), r.English),
-        "export" => r.Package != null ? BuilderWinUiBridge.ExportPackage(Need(r.Path), r.Package) : BuilderWinUiBridge.Export(Need(r.Path), r.Name ?? "", r.Description ?? "", r.Rows ?? []),
+        "export" => Export(r, Need(r.Path)),
         _ => throw new NotSupportedException("Unknown command: " + r.Command)
     };
 
@@ -187,8 +187,12 @@ internal static class Program
         var folder = Path.Combine(AppPaths.DataRoot, "Staged");
         Directory.CreateDirectory(folder);
         var path = Path.Combine(folder, $"Draft-{DateTime.Now:yyyyMMdd-HHmmss-fff}.icpackage.zip");
-        return BuilderWinUiBridge.ExportPackage(path, r.Package ?? new() { Name = r.Name ?? "", Description = r.Description ?? "", Rows = r.Rows ?? [] });
+        return Export(r, path);
     }
+
+    /// <summary>The package the request carries, or its name, description and rows.</summary>
+    private static string Export(EditorRequest r, string path) => r.Package != null ? BuilderWinUiBridge.ExportPackage(path, r.Package)
+        : BuilderWinUiBridge.Export(path, r.Name ?? "", r.Description ?? "", r.Rows ?? []);
 
     private static object? Run(Action action)
     {

@@ -309,9 +309,13 @@ internal static class IconSearchService
     private static bool FormatAllowed(
         TargetDefinition target, string path,
         IReadOnlySet<string> icoNames, IReadOnlySet<string> pngNames)
+        => FormatAllowed(target.Kind is "Nexus" or "Start11" or "QuickStartDock" or "FlickDock", path, icoNames, pngNames);
+
+    /// <summary>PNG targets leave out an ICO beside a same-name PNG, the others a PNG beside a same-name ICO.</summary>
+    internal static bool FormatAllowed(bool png, string path, IReadOnlySet<string> icoNames, IReadOnlySet<string> pngNames)
     {
         string extension = Path.GetExtension(path);
-        if (target.Kind is "Nexus" or "Start11" or "QuickStartDock" or "FlickDock")
+        if (png)
             return !extension.Equals(".ico", StringComparison.OrdinalIgnoreCase) || !pngNames.Contains(FormatName(path));
         return !extension.Equals(".png", StringComparison.OrdinalIgnoreCase) || !icoNames.Contains(FormatName(path));
     }

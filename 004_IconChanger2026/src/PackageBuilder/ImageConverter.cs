@@ -80,12 +80,9 @@ internal static class ImageConverter
         return memory.ToArray();
     }
 
-    static BitmapSource LargestFrame(string source)
-    {
-        using FileStream stream = File.OpenRead(source);
-        return BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad).Frames
-            .OrderByDescending(x => (long)x.PixelWidth * x.PixelHeight).ThenByDescending(x => x.Format.BitsPerPixel).First();
-    }
+    /// <summary>The largest, deepest frame, chosen as the builder's previews choose it.</summary>
+    static BitmapSource LargestFrame(string source) =>
+        IconSearchService.LoadPreview(source) as BitmapSource ?? throw new InvalidDataException("The image could not be read: " + source);
 
     /// <summary>
     /// Fits the image into a square of the given size, centred, keeping its aspect ratio.
