@@ -179,13 +179,9 @@ internal static class Start11Service
 
     private static void RunReg(params string[] arguments)
     {
-        // The output is read here, so reg.exe writes nothing into the core host's JSON answer.
-        var info = new ProcessStartInfo("reg.exe") { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden, RedirectStandardOutput = true, RedirectStandardError = true };
+        var info = new ProcessStartInfo("reg.exe") { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden };
         foreach (var argument in arguments) info.ArgumentList.Add(argument);
         using var process = Process.Start(info) ?? throw new InvalidOperationException("reg.exe could not be started.");
-        var error = process.StandardError.ReadToEndAsync();
-        process.StandardOutput.ReadToEnd();
-        error.Wait();
         process.WaitForExit();
         if (process.ExitCode != 0) throw new IOException("reg.exe " + arguments[0] + " failed for the Start11 configuration.");
     }

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using IconChanger2026;
@@ -62,6 +63,9 @@ internal static class Program
     [STAThread]
     internal static int Main(string[] args)
     {
+        // The standard handles stay with the host: a child (reg.exe, the taskbar watcher) would
+        // otherwise write into the JSON answer or hold the front end's pipe open, so its read never ends.
+        if (OperatingSystem.IsWindows()) foreach (var std in new[] { -10, -11, -12 }) SetHandleInformation(GetStdHandle(std), 1, 0);
         // -darthmode may follow any form; DarthMode reads it from the command line itself.
         if (args.FirstOrDefault() == "--taskbar-watcher")
         {
@@ -193,6 +197,9 @@ internal static class Program
     /// <summary>The package the request carries, or its name, description and rows.</summary>
     private static string Export(EditorRequest r, string path) => r.Package != null ? BuilderWinUiBridge.ExportPackage(path, r.Package)
         : BuilderWinUiBridge.Export(path, r.Name ?? "", r.Description ?? "", r.Rows ?? []);
+
+    [DllImport("kernel32.dll")] private static extern nint GetStdHandle(int handle);
+    [DllImport("kernel32.dll")] private static extern bool SetHandleInformation(nint handle, uint mask, uint flags);
 
     private static object? Run(Action action)
     {
