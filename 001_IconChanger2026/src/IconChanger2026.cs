@@ -143,11 +143,11 @@ internal static class CursorSchemeService
             var line = Expand(raw.Trim());
             if (!line.Contains("Control Panel\\Cursors\\Schemes", StringComparison.OrdinalIgnoreCase)) continue;
             var values = Regex.Matches(line, "\"([^\"]*)\"").Select(m => m.Groups[1].Value).ToList();
-            // Only the first Schemes line with at least three quoted values is used. Its third
+            // Only the first Schemes line with at least three quoted values is used. Its second
             // value is taken as the name and its last as the path list.
             if (values.Count < 3) continue;
             var paths = values.Last().Split(',').Select(x => x.Trim().Trim('"')).Where(x => Regex.IsMatch(x, @"\.(cur|ani)$", RegexOptions.IgnoreCase)).ToList();
-            return (values.Count >= 3 ? values[2] : "", paths);
+            return (values.Count >= 3 ? values[1] : "", paths);
         }
         return ("", []);
     }

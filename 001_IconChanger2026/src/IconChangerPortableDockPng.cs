@@ -26,6 +26,9 @@ public sealed class PortableDockItem : INotifyPropertyChanged
     /// slot, including the shipped FlickDock-Free/FlickDock-Pro aliases.</summary>
     public bool MatchesPackageLocator(string locator)
     {
+        // The package editor writes the INI's full path; only its file name is compared.
+        var bar = locator.LastIndexOf('|');
+        if (bar > 0) locator = Path.GetFileName(locator[..bar]) + locator[bar..];
         if (PackageLocator.Equals(locator, StringComparison.OrdinalIgnoreCase)) return true;
         // A FlickDock item also matches locators naming FlickDock.ini, FlickDock-Free.ini or
         // FlickDock-Pro.ini with the same key, so a slot still matches under any of these config

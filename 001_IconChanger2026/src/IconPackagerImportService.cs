@@ -6,8 +6,8 @@ namespace IconChanger2026;
 /// The assignments of the IconPackager design applied now. The design's folder is the folder
 /// that holds every current system and file-type icon lying under a Stardock or IconPackager
 /// folder; the package builder's theme import then reads the registry state for its catalog and
-/// copies each icon traced back to that folder, and the copies are matched back to the targets
-/// already loaded.
+/// the loaded file types and copies each icon traced back to that folder, and the copies are
+/// matched back to the targets already loaded.
 /// </summary>
 internal static class IconPackagerImportService
 {
@@ -29,7 +29,10 @@ internal static class IconPackagerImportService
         if (Directory.Exists(root))
             foreach (var old in Directory.GetDirectories(root)) { try { Directory.Delete(old, true); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
         var workspace = Directory.CreateDirectory(Path.Combine(root, Guid.NewGuid().ToString("N"))).FullName;
-        ThemeImportService.ImportActiveIconPackagerMappings(folder, workspace, 0);
+        // The catalog lists few file types: every loaded one is read too, under its own registry key.
+        var loadedFileTypes = targets.Where(x => x.Kind == IconTargetKind.FileType).Select(x => TargetCatalog.ResolveCanonical("filetype", x.Id["filetype:".Length..], "base")
+            is { } definition ? definition with { Locator = x.RegistrySubKey + "|" + x.RegistryValueName } : null).OfType<TargetDefinition>();
+        ThemeImportService.ImportActiveIconPackagerMappings(folder, workspace, 0, loadedFileTypes);
         var name = Path.GetFileName(folder);
         var result = new List<IconPackagerImportItem>();
         // The import creates the mapped folder only when something maps.

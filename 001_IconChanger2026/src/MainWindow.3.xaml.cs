@@ -365,7 +365,7 @@ public partial class MainWindow : Window
     /// 5, or a COM error 0x80070005, and checks the whole inner-exception chain. Only errors
     /// matched here lead to the elevated retry, so any other failure reaches the caller unchanged.
     /// </summary>
-    private static bool AccessDenied(Exception ex) => ex is UnauthorizedAccessException || ex is System.ComponentModel.Win32Exception w && w.NativeErrorCode == 5 || ex is COMException c && c.ErrorCode == unchecked((int)0x80070005) || ex.InnerException != null && AccessDenied(ex.InnerException);
+    private static bool AccessDenied(Exception ex) => ex is UnauthorizedAccessException or System.Security.SecurityException || ex is System.ComponentModel.Win32Exception w && w.NativeErrorCode == 5 || ex is COMException c && c.ErrorCode == unchecked((int)0x80070005) || ex.InnerException != null && AccessDenied(ex.InnerException);
     private void SetUndo(Func<Task> undo, string name)
     {
         _undoLast = undo;

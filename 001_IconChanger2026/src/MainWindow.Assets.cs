@@ -106,7 +106,7 @@ public partial class MainWindow
                 {
                     elevated.Add(target);
                 }
-                catch (Exception ex) when (target.Kind is IconTargetKind.Folder or IconTargetKind.FileType && AccessDenied(ex))
+                catch (Exception ex) when (target.Kind is IconTargetKind.Folder or IconTargetKind.FileType or IconTargetKind.MachineShellIcon or IconTargetKind.Drive && AccessDenied(ex))
                 {
                     machineElevated.Add(target);
                 }

@@ -211,6 +211,13 @@ internal void PortableDock_Reset_Click(object sender, RoutedEventArgs e)
 {
     if (sender is not Button { DataContext: PortableDockItem target })
         return;
+    // In builder mode a reset only removes the draft entry. The dock itself is not touched.
+    if (_builderMode)
+    {
+        ProfileCatalog.RemoveBuilder(target.Id);
+        StatusText.Text = T($"„{target.Name}“ wurde aus dem Paketentwurf entfernt.", $"“{target.Name}” was removed from the package draft.");
+        return;
+    }
     try
     {
         // Restore reports false when no original was saved. In that case nothing was changed, so

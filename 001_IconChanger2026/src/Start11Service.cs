@@ -99,7 +99,8 @@ internal static class Start11Service
                 GroupName = string.IsNullOrWhiteSpace(group[1]) ? group[0] : group[1],
                 Target = target,
                 TileKey = tileKey,
-                Name = Path.GetFileNameWithoutExtension(target.TrimEnd('\\').Split('\\')[^1]) is { Length: > 0 } name ? name : target,
+                // The installed app's name (Office app ids by the app), else the file stem.
+                Name = PackageBuilder.BuilderWinUiBridge.ResolveStart11DisplayName(target) ?? (Path.GetFileNameWithoutExtension(target.TrimEnd('\\').Split('\\')[^1]) is { Length: > 0 } name ? name : target),
                 IconPath = icon
             };
             // Images are only loaded for PNGs that exist, so reading a backup needs no imaging.

@@ -514,7 +514,7 @@ internal static class TargetService
             IconTargetKind.MachineShellIcon => !string.IsNullOrWhiteSpace(ReadMachineShellIcon(target.RegistryValueName)),
             IconTargetKind.Drive => !string.IsNullOrWhiteSpace(ReadDriveIcon(target.Id[6..])),
             IconTargetKind.Folder => !string.IsNullOrWhiteSpace(ReadFolderIcon(target.Path!)),
-            IconTargetKind.Shortcut => !string.IsNullOrWhiteSpace(GetShortcutIcon(target.Path!)),
+            IconTargetKind.Shortcut => !string.IsNullOrWhiteSpace(ShortcutService.GetIconLocation(target.Path!)),
             _ => false
         };
     }
@@ -533,7 +533,7 @@ internal static class TargetService
             IconTargetKind.MachineShellIcon => ReadMachineShellIcon(target.RegistryValueName),
             IconTargetKind.Drive => ReadDriveIcon(target.Id[6..]),
             IconTargetKind.Folder => ReadFolderIcon(target.Path!),
-            IconTargetKind.Shortcut => GetShortcutIcon(target.Path!),
+            IconTargetKind.Shortcut => ShortcutService.GetIconLocation(target.Path!),
             _ => null
         };
     }

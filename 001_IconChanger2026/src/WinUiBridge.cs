@@ -308,7 +308,8 @@ public static class WinUiBridge
             "taskbar" => LoadTaskbar(english),
             "folders" => LoadFolders(root, english),
             "system" or "control" or "apps" or "filetypes" => LoadTargets(group, english),
-            "nexus" or "start11" or "quickstart" or "flickdock" or "docks" => LoadSpecial(group, english),
+            "nexus" or "start11" => LoadSpecial(group, english),
+            "quickstart" or "flickdock" or "docks" => LoadSpecial(group, english, root),
             _ => []
         };
         // The target group is mapped onto the narrower set of groups the package search
@@ -545,9 +546,9 @@ public static class WinUiBridge
 
     private static bool RequiresAdministrator(IconTarget target)
     {
-        // Drive icons always require administrator rights. Shortcuts require them only when they
-        // lie below the all-users Start menu.
-        if (target.Kind is IconTargetKind.Drive) return true;
+        // Drive icons and the machine-wide Shell Icons (HKLM) always require administrator rights.
+        // Shortcuts require them only when they lie below the all-users Start menu.
+        if (target.Kind is IconTargetKind.Drive or IconTargetKind.MachineShellIcon) return true;
         if (target.Kind != IconTargetKind.Shortcut || string.IsNullOrWhiteSpace(target.Path)) return false;
         var commonStart = Environment.GetFolderPath(Environment.SpecialFolder.CommonStartMenu);
         // If the CommonStartMenu lookup returns nothing, the path is built from

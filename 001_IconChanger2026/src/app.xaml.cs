@@ -46,6 +46,9 @@ public partial class App : Application {
     /// </summary>
     protected override void OnStartup(StartupEventArgs e) {
         base.OnStartup(e);
+        // A switch ends the process itself with its result: closing a test window must not end it
+        // first with exit code 0. The normal start below again ends when its last window closes.
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
         // Exit code 0 means no console window is attached to this process.
         if(e.Args.Length == 1 && e.Args[0] == "--console-self-test") { Shutdown(GetConsoleWindow() == IntPtr.Zero ? 0 : 1); return; }
         if(e.Args.Length == 1 && e.Args[0] == "--titlebar-self-test") {
@@ -550,6 +553,7 @@ public partial class App : Application {
             return;
         }
         // Normal start, reached only when no switch matched.
+        ShutdownMode = ShutdownMode.OnLastWindowClose;
         MainWindow = new MainWindow(); MainWindow.Show();
         // These targets are of kind ShellRegistry, with the language fixed by SetLanguage(false).
         static IconTarget Target(string id, string germanName, string englishName) {

@@ -119,10 +119,10 @@ public class CoreHostTests
         Assert.True(File.Exists(staged));
 
         string inf = Path.Combine(Directory.CreateDirectory(Path.Combine(root.Path, "Cursors")).FullName, "scheme.inf");
-        File.WriteAllText(inf, "[Strings]\nS=\"Blue\"\n[Scheme]\nHKCU,\"Control Panel\\Cursors\\Schemes\",\"%S%\"\n");
+        File.WriteAllText(inf, "[Strings]\nSCHEME_NAME = \"Blue Glass\"\n[Scheme]\nHKCU,\"Control Panel\\Cursors\\Schemes\",\"%SCHEME_NAME%\",,\"%10%\\Cursors\\Blue\\arrow.cur,%10%\\Cursors\\Blue\\help.cur\"\n");
         File.WriteAllBytes(Path.Combine(root.Path, "Cursors", "arrow.cur"), [0, 0, 2, 0]);
         var cursor = Result(Send(new { Command = "read-cursor", Path = inf }, editor: true));
-        Assert.Equal(inf, cursor.GetProperty("InfPath").GetString());
+        Assert.Equal((inf, "Blue Glass"), (cursor.GetProperty("InfPath").GetString(), cursor.GetProperty("Name").GetString()));
         Assert.Single(cursor.GetProperty("Files").EnumerateArray());
 
         string png = Path.Combine(root.Path, "preview.png");

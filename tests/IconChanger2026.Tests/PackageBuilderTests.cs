@@ -132,6 +132,8 @@ public class PackageBuilderTests
             Assert.Equal(("FlickDock", "flickdock", "FlickDock – Calculator"), (calculator.Kind, calculator.Category, calculator.NameDe));
             Assert.Equal("QuickStart Dock – Explorer", docks.Single(x => x.Kind == "QuickStartDock").NameEn);
             Assert.Contains(TargetCatalog.CompleteCatalog(), x => x.Id == calculator.Id);
+            // The app's tile matches that locator, which names the INI's full path, on any machine.
+            Assert.True(PortableDockService.LoadItems(loadIcons: false).Single(x => x.Target == "calc.exe").MatchesPackageLocator(calculator.Locator));
             // The search gives a dock tile an "app-" PNG when the names lead to the same app.
             string[] identities = [.. calculator.Aliases, calculator.NameDe, calculator.NameEn, calculator.TargetPath!];
             Assert.True(DockAppNameMatcher.Matches(Path.Combine("icons", "app-calculator.png"), identities));
@@ -170,6 +172,19 @@ public class PackageBuilderTests
         // Import workspaces live under the data root and are removed again.
         ThemeImportService.DeleteWorkspace(imported.Workspace);
         Assert.False(Directory.Exists(imported.Workspace));
+        // Without either variable they follow AppPaths (here the local application data), never a
+        // new Data folder beside the exe, which would turn the next start portable.
+        string? xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("ICONCHANGER_TEST_ROOT", null);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", root.Path);
+        try
+        {
+            string workspace = PackageService.Import(package, false, false).Workspace;
+            Assert.StartsWith(Path.Combine(root.Path, "IconChanger2026", "PackageImports"), workspace);
+            ThemeImportService.DeleteWorkspace(workspace);
+            Assert.False(Directory.Exists(workspace));
+        }
+        finally { Environment.SetEnvironmentVariable("ICONCHANGER_TEST_ROOT", root.Path); Environment.SetEnvironmentVariable("XDG_DATA_HOME", xdg); }
         // Hyper is retired as an export target.
         Assert.Contains("eingestellt", Assert.Throws<InvalidDataException>(() => PackageService.Export(package, "Hyper", "Test", "", rows)).Message);
     }

@@ -32,6 +32,7 @@ public sealed class ProfileAndStart11Tests : IDisposable
             [HKEY_CURRENT_USER\Software\Stardock\Start8\Start8.ini\GroupContents11\GRP1]
             "0"="%APPDATA%\\Test\\Demo.lnk|-1|0|0"
             "1"="C:\\Tools\\Calc.exe|-1|0|0"
+            "2"="Microsoft.Office.WINWORD.EXE.15|-1|0|0"
 
             [HKEY_CURRENT_USER\Software\Stardock\Start8\Start8.ini\Start8\CustomTiles]
             "%APPDATA%_Test_Demo.lnk"="C:\\Icons\\demo.png"
@@ -43,7 +44,9 @@ public sealed class ProfileAndStart11Tests : IDisposable
 
         var items = Start11Service.LoadBackup(archived ? backup : reg);
 
-        Assert.Equal(2, items.Count);
+        Assert.Equal(3, items.Count);
+        // An Office app id is named after the app; a tile that names nothing known keeps its stem.
+        Assert.Equal("Microsoft.Office.WINWORD.EXE.15", items.Single(x => x.Name == "Word").Target);
         Assert.All(items, x => Assert.True(x.GroupName == "Testgruppe" && x.GroupId == "GRP1"));
         var demo = items.Single(x => x.Name == "Demo");
         Assert.Equal(@"%APPDATA%\Test\Demo.lnk", demo.Target);

@@ -241,9 +241,9 @@ internal static class CursorInfService
             var expanded=Regex.Replace(line,"%([^%]+)%",m=>strings.TryGetValue(m.Groups[1].Value,out var v)?v:m.Value);
             if(!expanded.Contains("Control Panel\\Cursors\\Schemes",StringComparison.OrdinalIgnoreCase))continue;
             var values=Regex.Matches(expanded,"\"([^\"]*)\"").Select(m=>m.Groups[1].Value).ToList();
-            // In a scheme registry line, the third quoted value is taken as the scheme name. The
+            // In a scheme registry line, the second quoted value is taken as the scheme name. The
             // last matching line wins, and the file name is the fallback.
-            if(values.Count>=3&&!string.IsNullOrWhiteSpace(values[2]))schemeName=values[2];
+            if(values.Count>=3&&!string.IsNullOrWhiteSpace(values[1]))schemeName=values[1];
         }
         return new(schemeName,Path.GetFullPath(infPath),files);
     }

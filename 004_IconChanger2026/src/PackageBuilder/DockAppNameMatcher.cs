@@ -95,9 +95,10 @@ internal static class DockAppNameMatcher
             if (key.StartsWith(p, StringComparison.OrdinalIgnoreCase)) key = key[p.Length..];
         const string officePrefix = "microsoft-office-";
         // Office ids are settled only through OfficeIds, so "winword" and "word" both become
-        // "word"; an unknown Office app gives "" rather than falling through to the catalog.
+        // "word"; an unknown Office app gives "" rather than falling through to the catalog. The
+        // app is the first part after the prefix: "Microsoft.Office.WINWORD.EXE.15" is Word.
         if (key.StartsWith(officePrefix, StringComparison.OrdinalIgnoreCase))
-            return OfficeIds.GetValueOrDefault(key[officePrefix.Length..], "");
+            return OfficeIds.GetValueOrDefault(key[officePrefix.Length..].Split('-')[0], "");
         if (key.Length < 2 || Generic.Contains(key)) return "";
         if (key.StartsWith("microsoft-windows-", StringComparison.OrdinalIgnoreCase))
             key = key["microsoft-".Length..];

@@ -125,12 +125,9 @@ internal static class PackageService
     public static PackageImportResult Import(string path, bool english, bool loadPreviews = true)
     {
         if (!File.Exists(path)) throw new FileNotFoundException("Package not found.", path);
-        // A null ProcessPath falls back to the application base directory.
-        string root = Path.GetDirectoryName(Environment.ProcessPath) ?? AppContext.BaseDirectory;
-        // The test root takes precedence over the data root, which takes precedence over Data
-        // beside the executable.
-        string workspace = Path.Combine(Environment.GetEnvironmentVariable("ICONCHANGER_TEST_ROOT")
-            ?? Environment.GetEnvironmentVariable("ICONCHANGER_DATA_ROOT") ?? Path.Combine(root, "Data"), "PackageImports", "Package-" + Guid.NewGuid().ToString("N"));
+        // The workspace lies under the program's own data root (AppPaths: test root, data root,
+        // portable Data folder, local application data).
+        string workspace = Path.Combine(AppPaths.DataRoot, "PackageImports", "Package-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(workspace);
         try
         {
