@@ -81,7 +81,5 @@ internal static class ShellService
         [MarshalAs(UnmanagedType.ByValTStr,SizeConst=260)]public string DisplayName;
         [MarshalAs(UnmanagedType.ByValTStr,SizeConst=80)]public string TypeName;
     }
-    private const uint ShgfiIcon=0x000000100;private const uint ShgfiLargeIcon=0;
-    private const uint ShgfiUseFileAttributes=0x000000010;
-    private const uint FileAttributeNormal=0x000000080;private const uint FileAttributeDirectory=0x000000010;
+    private const uint FileAttributeNormal=0x000000080;
 }

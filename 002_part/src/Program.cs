@@ -81,7 +81,7 @@ internal static class Program
         }
         var input = Console.In.ReadToEnd();
         var response = args.FirstOrDefault() == "--package-editor" ? HandleEditor(input) : Handle(input);
-        Console.Out.Write(System.Text.Json.JsonSerializer.Serialize(response));
+        Console.Out.Write(JsonSerializer.Serialize(response));
         return response.Success ? 0 : 1;
     }
 
@@ -89,7 +89,7 @@ internal static class Program
     {
         try
         {
-            var request = System.Text.Json.JsonSerializer.Deserialize<HostRequest>(json) ?? throw new System.IO.InvalidDataException("Empty request.");
+            var request = JsonSerializer.Deserialize<HostRequest>(json) ?? throw new InvalidDataException("Empty request.");
             return new HostResponse(true, null, Dispatch(request));
         }
         catch (Exception ex) { return new HostResponse(false, ex.Message, null); }

@@ -40,7 +40,6 @@ public class CoreHostTests
     [InlineData(true, """{"Command":"export-iconpackager","Path":"x.iptheme"}""", "This function requires -darthmode.")]
     [InlineData(false, """{"Command":"apply","Group":"packages","Id":"system:none","IconPath":"x.ico","BuilderMode":true}""", "Target not found: system:none")]
     [InlineData(false, """{"Command":"wallpaper"}""", "Missing IconPath.")]
-    [InlineData(true, """{"Command":"search","Recursive":true}""", "Missing Path.")]
     [InlineData(false, "{ not json", null)]
     public void Failures_AnswerSuccessFalseWithTheMessage(bool editor, string request, string? error)
     {

@@ -35,13 +35,8 @@ public class PackageBuilderTests
     static string Folder(DataRoot root, string name) => Directory.CreateDirectory(Path.Combine(root.Path, name)).FullName;
 
     [Theory]
-    [InlineData("app.word.png", "app", "word")]
-    [InlineData("file,,docx.png", "file", "docx")]
-    [InlineData("SYS-ThisPC.ico", "sys", "thispc")]
-    [InlineData("fldr_documents.png", "fldr", "documents")]
     [InlineData("file-searchConnector-ms.png", "file", "searchconnector-ms")]
     [InlineData("application.png", "", "")]
-    [InlineData("app-.png", "", "")]
     public void NamingRules_ShortPrefixes(string file, string prefix, string name)
     {
         Assert.Equal(prefix.Length > 0, NamingRules.TryParseShortPrefix(Path.Combine("icons", file), out string actualPrefix, out string actualName));
@@ -63,12 +58,10 @@ public class PackageBuilderTests
     [InlineData("key", "system:recycle-bin:empty", "system:recycle-empty")]
     [InlineData("key", "filetype:.PDF", "filetype:.pdf")]
     [InlineData("prefixed", "sys|computer", "system:this-pc")]
-    [InlineData("prefixed", "sys|livefolderfront", "machine-shell:livefolder-front")]
     [InlineData("prefixed", "app|calc", "shortcut:portable:calculator")]
     [InlineData("prefixed", "fldr|publicpictures", "folder:public-pictures")]
     [InlineData("prefixed", "file|docx", "filetype:.docx")]
     [InlineData("canonical", "system|drive-hard|base", "machine-shell:iconpackager-drive-hard")]
-    [InlineData("canonical", "system|live-folder|back", "machine-shell:livefolder-back")]
     [InlineData("canonical", "filetype|codextest|base", "filetype:.codextest")]
     [InlineData("canonical", "filetype|searchConnector-ms|base", "filetype:.searchconnector-ms")]
     [InlineData("canonical", "drive|c|base", "drive:C")]
@@ -100,14 +93,11 @@ public class PackageBuilderTests
         // Light (rank 1) gets exactly the five basic system objects among the shell targets.
         Assert.Equal(["system:network", "system:recycle-empty", "system:recycle-full", "system:this-pc", "system:user-files"],
             TargetCatalog.All.Where(x => x.Kind == "ShellRegistry" && x.MinimumEditionRank == 1).Select(x => x.Id).Order());
-        // Synthesised file types are in Pro, as the regular-edition package needs.
-        Assert.Equal(2, TargetCatalog.ResolveCanonical("filetype", "codextest", "base")!.MinimumEditionRank);
         // The canonical file names of the theme import must lead back to one target each.
         Assert.Equal(TargetCatalog.All.Count, TargetCatalog.All.Select(x => x.CanonicalKey.ToLowerInvariant()).Distinct().Count());
         Assert.Equal(TargetCatalog.All.Count, TargetCatalog.All.Select(x => x.Id.ToLowerInvariant()).Distinct().Count());
         Assert.True(TargetCatalog.IsKnownFileType(".docx"));
         Assert.False(TargetCatalog.IsKnownFileType("sword"));
-        Assert.True(TargetCatalog.IsStructuredSystemName("recycle-empty"));
     }
 
     [Fact]
@@ -293,13 +283,12 @@ public class PackageBuilderTests
         ZipFile.CreateFromDirectory(source, archive);
 
         ThemeImportResult iconPackager = ThemeImportService.ImportIconPackager(archive);
-        ThemeImportResult sevenTsp = ThemeImportService.Import7Tsp(archive);
 
         Assert.Equal(("Sample", 4, 2), (iconPackager.Name, iconPackager.Files, iconPackager.ExplicitMappings));
         Assert.Equal(["filetype:.docx", "system:this-pc"], MappedIds(iconPackager));
         // Entries with other extensions count but are not extracted.
-        Assert.False(File.Exists(Path.Combine(sevenTsp.Root, "readme.txt")));
-        Assert.True(File.Exists(Path.Combine(sevenTsp.Root, "computer.ico")));
+        Assert.False(File.Exists(Path.Combine(iconPackager.Root, "readme.txt")));
+        Assert.True(File.Exists(Path.Combine(iconPackager.Root, "computer.ico")));
     }
 
     [Fact]

@@ -51,9 +51,8 @@ public class ShellServicesTests
         using var root = new DataRoot();
         string url = Path.Combine(root.Path, "store.url");
         File.WriteAllLines(url, ["[InternetShortcut]", "URL=https://example.invalid", "IconFile=first.ico", "IconIndex=1"]);
-        ShortcutOriginalStore.Capture(url, ShortcutService.GetIconLocation(url));
+        // SetIcon captures the original itself; the second change keeps the first one.
         ShortcutService.SetIcon(url, "second.ico");
-        ShortcutOriginalStore.Capture(url, ShortcutService.GetIconLocation(url));
         ShortcutService.SetIcon(url, "third.ico");
         Assert.True(ShortcutOriginalStore.RestoreOrDefault(url));
         Assert.Equal("first.ico,1", ShortcutService.GetIconLocation(url));

@@ -10,7 +10,7 @@ public class StoreTests
     static IconTarget Folder(string id) => new() { Id = id, Kind = IconTargetKind.Folder, GermanName = "Ordner", EnglishName = "Folder", Path = @"C:\Users\Test\Documents" };
 
     [Fact]
-    public void AppSettingsStore_SavesLoadsAndDefaultsTheLanguageToTheCulture()
+    public void AppSettingsStore_SavesLoadsDeletesAndReadsAMissingOrBrokenFileAsDefaults()
     {
         using var root = new DataRoot();
         Assert.Equal(-1, AppSettingsStore.Load().LanguageIndex);

@@ -38,7 +38,7 @@ internal static class ImageConverter
     /// first, or null when the bytes are no ICO or hold no 256-px frame (width byte 0). The image
     /// data stays in place; each entry keeps its own offset.
     /// </summary>
-    internal static byte[]? SortIco(byte[] bytes)
+    private static byte[]? SortIco(byte[] bytes)
     {
         if (bytes.Length < 22 || BitConverter.ToUInt16(bytes, 0) != 0 || BitConverter.ToUInt16(bytes, 2) != 1) return null;
         int count = BitConverter.ToUInt16(bytes, 4);
