@@ -182,10 +182,11 @@ internal static class CoreClient
         process.StandardInput.Write(JsonSerializer.Serialize(request));
         // Closing stdin marks the end of the request so the host can stop reading.
         process.StandardInput.Close();
-        // Stdout is read fully before stderr; a host that fills the stderr pipe first would block
-        // both processes.
+        // Stderr is read in the background while stdout is read, so a host that fills the stderr
+        // pipe first cannot block both processes.
+        var errorRead = process.StandardError.ReadToEndAsync();
         var output = process.StandardOutput.ReadToEnd();
-        var error = process.StandardError.ReadToEnd();
+        var error = errorRead.GetAwaiter().GetResult();
         process.WaitForExit();
 
         // Stderr is used only when stdout is empty, as the best available error text.

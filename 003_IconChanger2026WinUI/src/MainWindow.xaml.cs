@@ -810,9 +810,9 @@ public sealed partial class MainWindow : Window
         SetBusy(true, _english ? "Restoring the selected icon …" : "Ausgewähltes Icon wird zurückgesetzt …");
         try
         {
-            // The undo entry is recorded before the reset runs. If the reset throws, _lastUndo is
-            // still replaced, but the Undo button stays as it was.
-            _lastUndo = [new UndoEntry(row.Group, row.Id, row.CurrentIconPath, row.IsCustomized, BuilderMode)];
+            // The undo entry is taken before the reset runs and kept only once it succeeded, so a
+            // failed reset leaves the earlier undo in place.
+            var undo = new UndoEntry(row.Group, row.Id, row.CurrentIconPath, row.IsCustomized, BuilderMode);
             var root = CurrentRoot;
             var recursive = RecursiveBox.IsChecked == true;
             var english = _english;
@@ -821,6 +821,7 @@ public sealed partial class MainWindow : Window
             // is not already elevated. Builder-mode edits never touch Windows.
             var elevate = !builderMode && row.RequiresAdministrator && !IsAdministrator();
             await Task.Run(() => CoreClient.Reset(row, root, recursive, english, builderMode, elevate));
+            _lastUndo = [undo];
             UndoButton.IsEnabled = true;
             _lastFocusedTargets[_group] = row.Id;
             Reload();
@@ -874,14 +875,16 @@ public sealed partial class MainWindow : Window
             : (_english ? "Applying icon …" : "Icon wird angewendet …"));
         try
         {
-            // This captures the icon in place before the change, so undo can restore it.
-            _lastUndo = [new UndoEntry(row.Group, row.Id, row.CurrentIconPath, row.IsCustomized, BuilderMode)];
+            // This captures the icon in place before the change, so undo can restore it; it is kept
+            // only once the change succeeded.
+            var undo = new UndoEntry(row.Group, row.Id, row.CurrentIconPath, row.IsCustomized, BuilderMode);
             var root = CurrentRoot;
             var recursive = RecursiveBox.IsChecked == true;
             var english = _english;
             var builderMode = BuilderMode;
             bool elevate = !builderMode && row.RequiresAdministrator && !IsAdministrator();
             await Task.Run(() => CoreClient.Apply(row, root, recursive, english, path, builderMode, elevate));
+            _lastUndo = [undo];
             UndoButton.IsEnabled = true;
             _lastFocusedTargets[_group] = row.Id;
             Reload();

@@ -78,10 +78,11 @@ internal static class PackageEditorClient
   // helper can read to end of input.
   process.StandardInput.Write(JsonSerializer.Serialize(request));
   process.StandardInput.Close();
-  // Output is read to the end before error, then the process is awaited; the helper is expected to
-  // write little to standard error, or it could block while standard output is still being read.
+  // Standard error is read in the background while output is read to the end, then the process is
+  // awaited, so a helper that writes much to standard error cannot block.
+  var errorRead = process.StandardError.ReadToEndAsync();
   var output = process.StandardOutput.ReadToEnd();
-  var error = process.StandardError.ReadToEnd();
+  var error = errorRead.GetAwaiter().GetResult();
   process.WaitForExit();
   // Empty output means the helper gave no JSON at all, so its standard error text becomes the
   // exception message.
