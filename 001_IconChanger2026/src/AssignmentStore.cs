@@ -15,7 +15,7 @@ internal static class AssignmentStore
     {
         lock (Sync)
         {
-            var items = Load();
+            var items = Load(beforeWrite: true);
             items[target.Id] = iconPath;
             Save(items);
         }
@@ -43,7 +43,8 @@ internal static class AssignmentStore
         File.WriteAllText(FilePath, JsonSerializer.Serialize(items));
     }
 
-    private static Dictionary<string, string> Load()
+    /// <summary>An unreadable file reads as empty, except before a record, which must not save over it.</summary>
+    private static Dictionary<string, string> Load(bool beforeWrite = false)
     {
         try
         {
@@ -51,6 +52,6 @@ internal static class AssignmentStore
                 ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(FilePath)) ?? new()
                 : new();
         }
-        catch { return new(); }
+        catch when (!beforeWrite) { return new(); }
     }
 }

@@ -104,7 +104,7 @@ internal static class ShortcutOriginalStore
     {
         lock (Sync)
         {
-            var values = Load();
+            var values = Load(beforeWrite: true);
             string key = Normalize(path);
             // Only the first capture is kept, so later edits never replace the true original.
             if (values.ContainsKey(key)) return;
@@ -140,18 +140,18 @@ internal static class ShortcutOriginalStore
         catch { return path; }
     }
 
-    private static Dictionary<string, string> Load()
+    private static Dictionary<string, string> Load(bool beforeWrite = false)
     {
         try
         {
             // Keys are compared ignoring case, matching Windows paths; an unreadable or empty file
-            // counts as no entries.
+            // counts as no entries, except before a capture, which must not save over it.
             return File.Exists(FilePath)
                 ? new(System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(
                     File.ReadAllText(FilePath)) ?? [], StringComparer.OrdinalIgnoreCase)
                 : new(StringComparer.OrdinalIgnoreCase);
         }
-        catch { return new(StringComparer.OrdinalIgnoreCase); }
+        catch when (!beforeWrite) { return new(StringComparer.OrdinalIgnoreCase); }
     }
 
     private static void Save(Dictionary<string, string> values)

@@ -55,7 +55,9 @@ public partial class MainWindow : Window
             ClearUndo();
             // The wallpaper list is replaced with the package's wallpapers. The preselected
             // wallpaper is the one chosen in the preview, otherwise the package default, otherwise
-            // the first entry. With an empty package the selection is null.
+            // the first entry. With an empty package the selection is null. The appearance before
+            // the import is kept for the backup.
+            var previousAppearance = (Wallpapers: Wallpapers.ToList(), WallpaperId: SelectedWallpaper?.Id, Cursor: _cursorScheme);
             Wallpapers.Clear();
             foreach (var wallpaper in appearance.Wallpapers)
                 Wallpapers.Add(new WallpaperSource { Id = wallpaper.Id, Name = wallpaper.Name, Path = wallpaper.Path });
@@ -72,6 +74,7 @@ public partial class MainWindow : Window
                 _pendingWallpaper = preview.SelectedWallpaper;
                 _pendingCursor = preview.ApplyCursorScheme;
                 _pendingBackup = preview.CreateBackup;
+                _pendingBackupAppearance = previousAppearance;
                 if (!_builderMode)
                     BuilderModeCheckBox.IsChecked = true;
                 _cursorScheme = appearance.CursorScheme == null ? null : CursorSchemeService.Import(appearance.CursorScheme.InfPath);
@@ -126,8 +129,8 @@ public partial class MainWindow : Window
                     Path.Combine(backupFolder,
                         $"Before-import-{DateTime.Now:yyyyMMdd-HHmmss}.icpackage.zip"),
                     "Automatische Sicherung", "Vor Profilimport",
-                    false, "IconChanger2026", Wallpapers, SelectedWallpaper?.Id,
-                    _cursorScheme);
+                    false, "IconChanger2026", previousAppearance.Wallpapers, previousAppearance.WallpaperId,
+                    previousAppearance.Cursor);
             }
             var applied = 0;
             var failed = 0;
@@ -242,8 +245,8 @@ public partial class MainWindow : Window
                 ProfileService.Export(
                     Path.Combine(backupFolder, $"Before-draft-{DateTime.Now:yyyyMMdd-HHmmss}.icpackage.zip"),
                     "Automatische Sicherung", "Vor dem Anwenden eines Paketentwurfs",
-                    false, "IconChanger2026", Wallpapers, SelectedWallpaper?.Id,
-                    _cursorScheme);
+                    false, "IconChanger2026", _pendingBackupAppearance.Wallpapers, _pendingBackupAppearance.WallpaperId,
+                    _pendingBackupAppearance.Cursor);
             }
             // Builder mode is switched off before applying, so the changes are made for real and
             // not recorded as a draft.
@@ -329,6 +332,7 @@ public partial class MainWindow : Window
             _pendingWallpaper = null;
             _pendingCursor = false;
             _pendingBackup = false;
+            _pendingBackupAppearance = default;
             ShellService.RefreshIcons();
             UpdateLicenseUi();
             StatusText.Text = T($"Entwurf angewendet: {applied}, fehlgeschlagen: {failed}.",

@@ -141,6 +141,7 @@ public partial class MainWindow
         }
         if (nexusManaged.Count > 0)
         {
+            var nexusFailed = 0;
             try
             {
                 RunNexusChange(() =>
@@ -148,13 +149,14 @@ public partial class MainWindow
                     foreach (var target in nexusManaged)
                     {
                         // Restore reports failure through its return value as well as through
-                        // exceptions, so both paths increment failed.
-                        if (!NexusService.Restore(target)) failed++;
+                        // exceptions, so both paths increment failed; an exception counts the
+                        // whole batch, less the items already counted.
+                        if (!NexusService.Restore(target)) { failed++; nexusFailed++; }
                         else SuggestionUsageStore.Remove(target.Id);
                     }
                 }, false);
             }
-            catch { failed += nexusManaged.Count; }
+            catch { failed += nexusManaged.Count - nexusFailed; }
         }
         foreach (var target in start11Managed)
         {

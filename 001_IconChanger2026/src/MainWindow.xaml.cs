@@ -570,12 +570,12 @@ private void Card_Drop(object sender, DragEventArgs e)
             // recording a default icon.
             if (string.IsNullOrWhiteSpace(previousLocation))
                 ProfileCatalog.Remove((item.IsTaskbar ? "taskbar:" : "shortcut:") + item.Path);
-            else if (EmptyBuilderView)
-                item.Icon = NeutralIcon();
             else if (item.IsTaskbar)
                 ProfileCatalog.RecordTaskbarShortcut(item, UndoSupport.IconPath(previousLocation));
             else
                 ProfileCatalog.RecordShortcut(item.Path, item.Name, UndoSupport.IconPath(previousLocation));
+            if (!string.IsNullOrWhiteSpace(previousLocation) && EmptyBuilderView)
+                item.Icon = NeutralIcon();
             SuggestionUsageStore.Restore(usageKey, previousUsage);
             await Task.CompletedTask;
         }, item.Name);

@@ -27,7 +27,7 @@ internal static class NexusService
     private static readonly string[] ImageExtensions = { ".ico", ".png", ".tif", ".tiff", ".webp", ".bmp", ".jpg", ".jpeg", ".exe", ".dll" };
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
-    public static bool IsInstalled => FindExecutable() is not null || Registry.CurrentUser.OpenSubKey(DefaultRoot) is not null;
+    public static bool IsInstalled { get { if (FindExecutable() is not null) return true; using var key = Registry.CurrentUser.OpenSubKey(DefaultRoot); return key is not null; } }
     public static bool IsRunning => Process.GetProcessesByName("WorkShelf").Length > 0;
 
     internal static void UseTestDataRoot(string? path) => _testDataRoot = path;
@@ -181,7 +181,7 @@ internal static class NexusService
 
     private static void CaptureOriginal(NexusDockItem item)
     {
-        var originals = LoadOriginals();
+        var originals = LoadOriginals(beforeWrite: true);
         if (originals.ContainsKey(item.Id)) return;
         originals[item.Id] = new NexusSavedValue(item.RootSubKey, item.RegistrySubKey, item.RegistryValueName,
             item.IconPath!, (int)item.RegistryValueKind, DateTime.UtcNow);
@@ -254,6 +254,7 @@ internal static class NexusService
         var executable = FindExecutable();
         foreach (var process in Process.GetProcessesByName("WorkShelf"))
         {
+            using var owned = process;
             // Kill(true) also ends child processes, and each wait is capped at 8 seconds, so
             // shutdown may still be running when this returns.
             process.Kill(true);
@@ -310,7 +311,7 @@ internal static class NexusService
 
     private static string BuildId(string keyPath, string valueName) => "nexus:" + keyPath + "|" + valueName;
 
-    private static Dictionary<string, NexusSavedValue> LoadOriginals()
+    private static Dictionary<string, NexusSavedValue> LoadOriginals(bool beforeWrite = false)
     {
         try
         {
@@ -318,10 +319,11 @@ internal static class NexusService
                 ? JsonSerializer.Deserialize<Dictionary<string, NexusSavedValue>>(File.ReadAllText(OriginalsFile))
                 : null;
             // The loaded data is copied into a case-insensitive dictionary because deserialization
-            // produces an ordinal one; an unreadable or corrupt file yields an empty set.
+            // produces an ordinal one; an unreadable or corrupt file yields an empty set, except
+            // before a capture, which must not save over it.
             return values is null ? new(StringComparer.OrdinalIgnoreCase) : new Dictionary<string, NexusSavedValue>(values, StringComparer.OrdinalIgnoreCase);
         }
-        catch { return new(StringComparer.OrdinalIgnoreCase); }
+        catch when (!beforeWrite) { return new(StringComparer.OrdinalIgnoreCase); }
     }
 
     private static void SaveOriginals(Dictionary<string, NexusSavedValue> values)

@@ -17,7 +17,7 @@ internal static class OriginalValueStore
     {
         lock (Sync)
         {
-            var items = Load();
+            var items = Load(beforeWrite: true);
             // The first capture wins: a later capture for the same id never replaces the stored
             // value.
             if (items.ContainsKey(id)) return;
@@ -45,16 +45,17 @@ internal static class OriginalValueStore
         }
     }
 
-    private static Dictionary<string, string> Load()
+    private static Dictionary<string, string> Load(bool beforeWrite = false)
     {
         try
         {
-            // A missing, empty-null or corrupt file reads as no originals, so a damaged file
-            // quietly loses every saved value on the next write.
+            // A missing or empty-null file reads as no originals, and so does an unreadable one
+            // for a lookup. Before a capture the error is passed on, so a locked or damaged file
+            // is never saved over.
             return File.Exists(FilePath)
                 ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(FilePath)) ?? new()
                 : new();
         }
-        catch { return new(); }
+        catch when (!beforeWrite) { return new(); }
     }
 }

@@ -172,12 +172,13 @@ internal static class PortableDockService
         return key;
     }
     /// <summary>
-    /// Lines without '=' or starting with it are ignored. A key repeated in the file makes
-    /// ToDictionary throw.
+    /// Lines without '=' or starting with it are ignored. A key repeated in the file, as under
+    /// another section, keeps its first value; Rewrite changes every line of it.
     /// </summary>
     static Dictionary<string, string> Read(string path) => File.ReadLines(path)
         .Select(x => (Line: x, Separator: x.IndexOf('=')))
         .Where(x => x.Separator > 0)
+        .DistinctBy(x => x.Line[..x.Separator].Trim(), StringComparer.OrdinalIgnoreCase)
         .ToDictionary(x => x.Line[..x.Separator].Trim(), x => x.Line[(x.Separator + 1)..].Trim(),
             StringComparer.OrdinalIgnoreCase);
     static void Rewrite(string path, string key, string? value)
@@ -211,20 +212,21 @@ internal static class PortableDockService
     }
     static void Capture(PortableDockItem item, bool existed, string value)
     {
-        var all = LoadOriginals();
+        var all = LoadOriginals(beforeWrite: true);
         if (!all.ContainsKey(item.Id))
         {
             all[item.Id] = new(item.ConfigPath, item.IconKey, existed, value);
             SaveOriginals(all);
         }
     }
-    static Dictionary<string, PortableDockOriginal> LoadOriginals()
+    static Dictionary<string, PortableDockOriginal> LoadOriginals(bool beforeWrite = false)
     {
         // A missing or unreadable originals file gives an empty map, so restore then reports
-        // nothing to restore. The deserialized dictionary uses the default case-sensitive
+        // nothing to restore. Before a capture only a missing file does, so an unreadable one is
+        // never saved over. The deserialized dictionary uses the default case-sensitive
         // comparer, unlike the empty fallback.
         try { return JsonSerializer.Deserialize<Dictionary<string, PortableDockOriginal>>(File.ReadAllText(OriginalFile)) ?? new(StringComparer.OrdinalIgnoreCase); }
-        catch { return new(StringComparer.OrdinalIgnoreCase); }
+        catch (Exception ex) when (!beforeWrite || ex is FileNotFoundException or DirectoryNotFoundException) { return new(StringComparer.OrdinalIgnoreCase); }
     }
     static void SaveOriginals(Dictionary<string, PortableDockOriginal> x)
     {

@@ -44,18 +44,15 @@ internal static class ProfileCatalog
     /// Lookup ignores case, while Put and the Remove methods match Id exactly.
     /// </summary>
     public static CatalogEntry? GetBuilder(string id) => BuilderAll().FirstOrDefault(x => x.Id.Equals(id, StringComparison.OrdinalIgnoreCase));
-    /// <summary>
-    /// BuilderAll takes Sync again inside this lock, which works because the lock is reentrant.
-    /// </summary>
-    public static void RemoveBuilder(string id) { lock (Sync) { var l = BuilderAll(); l.RemoveAll(x => x.Id == id); Save(BuilderFilePath, l); } }
+    public static void RemoveBuilder(string id) { lock (Sync) { var l = Load(BuilderFilePath, true); l.RemoveAll(x => x.Id == id); Save(BuilderFilePath, l); } }
     public static void ClearBuilder() { lock (Sync) Save(BuilderFilePath, []); }
-    public static void Remove(string id) { lock (Sync) { var l = Load(); l.RemoveAll(x => x.Id == id); Save(l); } }
+    public static void Remove(string id) { lock (Sync) { var l = Load(FilePath, true); l.RemoveAll(x => x.Id == id); Save(l); } }
     /// <summary>
     /// Removing first and then appending replaces an existing Id and moves it to the end of the
     /// list.
     /// </summary>
-    private static void Put(CatalogEntry entry) { lock (Sync) { var l = Load(); l.RemoveAll(x => x.Id == entry.Id); l.Add(entry); Save(l); } }
-    private static void PutBuilder(CatalogEntry entry) { lock (Sync) { var l = BuilderAll(); l.RemoveAll(x => x.Id == entry.Id); l.Add(entry); Save(BuilderFilePath, l); } }
+    private static void Put(CatalogEntry entry) { lock (Sync) { var l = Load(FilePath, true); l.RemoveAll(x => x.Id == entry.Id); l.Add(entry); Save(l); } }
+    private static void PutBuilder(CatalogEntry entry) { lock (Sync) { var l = Load(BuilderFilePath, true); l.RemoveAll(x => x.Id == entry.Id); l.Add(entry); Save(BuilderFilePath, l); } }
     /// <summary>
     /// For folders, drives and file types, the value name travels with the key, as "key|value". A
     /// null value name still leaves the trailing "|".
@@ -63,10 +60,11 @@ internal static class ProfileCatalog
     public static CatalogEntry Create(IconTarget target, string icon) { string source = target.Path ?? target.RegistrySubKey ?? target.Id; if (target.Kind is IconTargetKind.Folder or IconTargetKind.Drive or IconTargetKind.FileType) source += "|" + target.RegistryValueName; return new(target.Id, target.Kind.ToString(), target.Name, Portable(source), icon, null, null); }
     private static List<CatalogEntry> Load() => Load(FilePath);
     /// <summary>
-    /// A missing file, a JSON null or any read or parse error all yield an empty list. The next
-    /// save then overwrites the file with that list.
+    /// A missing file or a JSON null yields an empty list, and so does a read or parse error for a
+    /// lookup. Before a change the error is passed on, so a locked or damaged file is never saved
+    /// over.
     /// </summary>
-    private static List<CatalogEntry> Load(string path) { try { return File.Exists(path) ? JsonSerializer.Deserialize<List<CatalogEntry>>(File.ReadAllText(path)) ?? [] : []; } catch { return []; } }
+    private static List<CatalogEntry> Load(string path, bool beforeWrite = false) { try { return File.Exists(path) ? JsonSerializer.Deserialize<List<CatalogEntry>>(File.ReadAllText(path)) ?? [] : []; } catch when (!beforeWrite) { return []; } }
     private static void Save(List<CatalogEntry> list) => Save(FilePath, list);
     /// <summary>
     /// The whole list is rewritten on every change.

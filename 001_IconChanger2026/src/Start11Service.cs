@@ -126,7 +126,7 @@ internal static class Start11Service
         if (!File.Exists(png)) throw new FileNotFoundException("Icon file not found.", png);
         // The first value seen is kept as the original; an empty original means the tile had no
         // custom PNG, and restoring it deletes the value again.
-        var originals = LoadOriginals();
+        var originals = LoadOriginals(beforeWrite: true);
         if (!originals.ContainsKey(item.TileKey))
         {
             originals[item.TileKey] = item.IconPath;
@@ -193,14 +193,15 @@ internal static class Start11Service
         return File.Exists(expanded) ? ShortcutService.LoadIconFile(expanded) : null;
     }
 
-    private static Dictionary<string, string> LoadOriginals()
+    /// <summary>An unreadable file reads as empty, except before a capture, which must not save over it.</summary>
+    private static Dictionary<string, string> LoadOriginals(bool beforeWrite = false)
     {
         try
         {
             var values = File.Exists(OriginalsFile) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(OriginalsFile)) : null;
             return values is null ? new(StringComparer.OrdinalIgnoreCase) : new(values, StringComparer.OrdinalIgnoreCase);
         }
-        catch { return new(StringComparer.OrdinalIgnoreCase); }
+        catch when (!beforeWrite) { return new(StringComparer.OrdinalIgnoreCase); }
     }
 
     private static void SaveOriginals(Dictionary<string, string> values)

@@ -85,7 +85,7 @@ internal static class SuggestionUsageStore
         {
             // Load, change and write run under one lock, so concurrent updates in this process
             // cannot drop each other's entries.
-            var map = Load();
+            var map = Load(beforeWrite: true);
             change(map);
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
             File.WriteAllText(
@@ -98,10 +98,10 @@ internal static class SuggestionUsageStore
     }
 
     /// <summary>
-    /// Any read or parse failure yields an empty map, so a corrupt file is treated as no history
-    /// and is overwritten by the next Update.
+    /// Any read or parse failure yields an empty map for a lookup, so a corrupt file is treated as
+    /// no history. Update passes the failure on, so the file is never saved over.
     /// </summary>
-    private static Dictionary<string, SuggestionUsage> Load()
+    private static Dictionary<string, SuggestionUsage> Load(bool beforeWrite = false)
     {
         try
         {
@@ -115,7 +115,7 @@ internal static class SuggestionUsageStore
                     StringComparer.OrdinalIgnoreCase)
                 : new(StringComparer.OrdinalIgnoreCase);
         }
-        catch
+        catch when (!beforeWrite)
         {
             return new(StringComparer.OrdinalIgnoreCase);
         }

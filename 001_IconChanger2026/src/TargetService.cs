@@ -243,8 +243,8 @@ internal static class TargetService
     static void AddShell(List<IconTarget> list, string id, string de, string en, string clsid, string value = "")
     {
         // The named value is tried first, then the default value.
-        var iconLocation = Registry.ClassesRoot.OpenSubKey($@"CLSID\{clsid}\DefaultIcon")?.GetValue(value) as string
-            ?? Registry.ClassesRoot.OpenSubKey($@"CLSID\{clsid}\DefaultIcon")?.GetValue("") as string;
+        using var defaultIcon = Registry.ClassesRoot.OpenSubKey($@"CLSID\{clsid}\DefaultIcon");
+        var iconLocation = defaultIcon?.GetValue(value) as string ?? defaultIcon?.GetValue("") as string;
         list.Add(new IconTarget { Id = "system:"+id, Kind = IconTargetKind.ShellRegistry, GermanName = de, EnglishName = en, GermanDetail = "Windows-Systemobjekt", EnglishDetail = "Windows system object", RegistrySubKey = ExplorerClsid+"\\"+clsid+"\\DefaultIcon", RegistryValueName = value, Icon = ShellService.GetIconFromLocation(iconLocation) ?? ShellService.GetShellIcon(".ico", true) });
     }
     static void AddFolder(List<IconTarget> list, string id, string de, string en, string path)
@@ -452,7 +452,9 @@ internal static class TargetService
             case IconTargetKind.Drive:
                 // Drive ids have the form "drive:X", and the six-character prefix is cut off to
                 // leave the letter; for example, "drive:C" gives "C". The same slice appears in
-                // Reset, IsManaged, HasCustomAssignment and CurrentIconPath.
+                // Reset, IsManaged, HasCustomAssignment and CurrentIconPath. As for machine shell
+                // icons, the existing value is captured first, so that ResetDriveIcon restores it.
+                OriginalValueStore.Capture(target.Id, ReadDriveIcon(target.Id[6..]));
                 SetDriveIcon(target.Id[6..], iconPath);
                 break;
             case IconTargetKind.Folder: SetFolderIcon(target.Path!, iconPath); break;
@@ -500,8 +502,9 @@ internal static class TargetService
             };
             // A target counts as managed when its current icon string contains the app's own icon
             // folder path, compared without regard to case. Folders are checked against the whole
-            // desktop.ini text. Any read failure is reported as false.
-            return current?.Contains(ManagedIconFolder, StringComparison.OrdinalIgnoreCase) == true;
+            // desktop.ini text, which names the icon that SetFolderIcon copied into the folder by
+            // its ".IconChanger2026-" prefix. Any read failure is reported as false.
+            return current?.Contains(target.Kind is IconTargetKind.Folder ? ".IconChanger2026-" : ManagedIconFolder, StringComparison.OrdinalIgnoreCase) == true;
         }
         catch { return false; }
     }

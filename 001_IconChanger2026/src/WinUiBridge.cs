@@ -177,7 +177,8 @@ public static class WinUiBridge
             if(row.Group=="taskbar"){var win=TaskbarWindowService.Find(row.TargetPath,row.AppUserModelId);if(win!=null)TaskbarWindowService.Apply(win,iconPath);}
             if(row.Group=="taskbar")ProfileCatalog.RecordTaskbarShortcut(shortcutPath,row.Name,iconPath,row.TargetPath,row.AppUserModelId);else ProfileCatalog.RecordShortcut(shortcutPath,row.Name,iconPath);
         }
-        row.CurrentIconPath = iconPath;
+        // Start11 and the portable docks keep the managed PNG set above.
+        if (row.NativeTarget is not (Start11Item or PortableDockItem)) row.CurrentIconPath = iconPath;
         row.IsCustomized = true;
     }
 

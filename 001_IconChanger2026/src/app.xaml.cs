@@ -377,7 +377,7 @@ public partial class App : Application {
                     item.SetValue("IconPath", original, Microsoft.Win32.RegistryValueKind.String);
                 }
                 var items = NexusService.LoadItems(key);
-                if(items.Count != 1 || items[0].Name != "Test entry") { Shutdown(1); return; }
+                if(items.Count != 1 || items[0].Name != "Test entry") { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(key, false); Shutdown(1); return; }
                 // Backup restores the exact icon that existed before the replace/restore cycle.
                 string? backup = NexusService.CreateFullBackup(key);
                 if(backup == null) throw new InvalidOperationException("Full backup was not created.");
@@ -448,7 +448,7 @@ public partial class App : Application {
                 using(var start8 = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(root + @"\Start8\CustomTiles", true)!)
                     start8.SetValue(tileKey, original, Microsoft.Win32.RegistryValueKind.String);
                 var items = Start11Service.LoadItems();
-                if(items.Count != 1 || items[0].GroupName != "Testgruppe") { Shutdown(1); return; }
+                if(items.Count != 1 || items[0].GroupName != "Testgruppe") { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(root, false); Shutdown(1); return; }
                 // The backup is only checked for being non-null. Restoring uses the per-item
                 // Restore.
                 string? backup = Start11Service.CreateFullBackup();

@@ -123,6 +123,7 @@ public class CoreHostTests
         var cursor = Result(Send(new { Command = "read-cursor", Path = inf }, editor: true));
         Assert.Equal((inf, "Blue Glass"), (cursor.GetProperty("InfPath").GetString(), cursor.GetProperty("Name").GetString()));
         Assert.Single(cursor.GetProperty("Files").EnumerateArray());
+        Assert.Equal("Blue Glass", IconChanger2026.PackageBuilder.CursorInfService.Import(inf).Name);
 
         string png = Path.Combine(root.Path, "preview.png");
         File.WriteAllBytes(png, [0x89, 0x50, 0x4E, 0x47]);

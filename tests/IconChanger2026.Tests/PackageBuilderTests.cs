@@ -110,7 +110,9 @@ public class PackageBuilderTests
         File.WriteAllLines(Path.Combine(configs, "FlickDock.ini"), ["FormatVersion=4",
             "Dock1.Tile1.Label=" + B64("Calculator"), "Dock1.Tile1.Target=" + B64("calc.exe"), "Dock1.Tile1.Icon=" + B64(@"Data\Icons\tile01.png"),
             "Dock1.Tile2.Label=" + B64("Recycle Bin"), "Dock1.Tile2.RecycleBin.Enabled=True",
-            "Dock1.Tile2.RecycleBin.EmptyIcon=" + B64(@"Data\Icons\empty.png"), "Dock1.Tile2.RecycleBin.FullIcon=" + B64(@"Data\Icons\full.png")]);
+            "Dock1.Tile2.RecycleBin.EmptyIcon=" + B64(@"Data\Icons\empty.png"), "Dock1.Tile2.RecycleBin.FullIcon=" + B64(@"Data\Icons\full.png"),
+            // A key name repeated under another section.
+            "[Backup]", "FormatVersion=3"]);
         string? previous = Environment.GetEnvironmentVariable("ICONCHANGER_PORTABLE_DOCK_CONFIG");
         Environment.SetEnvironmentVariable("ICONCHANGER_PORTABLE_DOCK_CONFIG", configs);
         try
@@ -277,15 +279,16 @@ public class PackageBuilderTests
         string source = Folder(root, "source");
         Icon(source, "computer.ico", 1, 256);
         Icon(source, "document.ico", 2, 256);
-        File.WriteAllText(Path.Combine(source, "Sample.iconpackage"), "[System Icons]\r\nMyComputer=computer.ico\r\n[File Types]\r\ndocx=document.ico\r\n");
+        // Saved with a byte-order mark, as editors do.
+        File.WriteAllText(Path.Combine(source, "Sample.iconpackage"), "[.txt]\r\nDefault=document.ico\r\n[System Icons]\r\nMyComputer=computer.ico\r\n[File Types]\r\ndocx=document.ico\r\n", new UTF8Encoding(true));
         File.WriteAllText(Path.Combine(source, "readme.txt"), "not an icon");
         string archive = Path.Combine(root.Path, "Sample-Theme.zip");
         ZipFile.CreateFromDirectory(source, archive);
 
         ThemeImportResult iconPackager = ThemeImportService.ImportIconPackager(archive);
 
-        Assert.Equal(("Sample", 4, 2), (iconPackager.Name, iconPackager.Files, iconPackager.ExplicitMappings));
-        Assert.Equal(["filetype:.docx", "system:this-pc"], MappedIds(iconPackager));
+        Assert.Equal(("Sample", 4, 3), (iconPackager.Name, iconPackager.Files, iconPackager.ExplicitMappings));
+        Assert.Equal(["filetype:.docx", "filetype:.txt", "system:this-pc"], MappedIds(iconPackager));
         // Entries with other extensions count but are not extracted.
         Assert.False(File.Exists(Path.Combine(iconPackager.Root, "readme.txt")));
         Assert.True(File.Exists(Path.Combine(iconPackager.Root, "computer.ico")));

@@ -89,6 +89,7 @@ public class ShellServicesTests
 
         FolderAppearanceService.CompleteFolderAssignment(folder, icon);
         Assert.Equal(icon, TargetService.CurrentIconPath(target));
+        Assert.True(TargetService.IsManaged(target));
 
         // The shell notification at the end of RemoveFolderIcon needs shell32.
         try { TargetService.RemoveFolderIcon(folder); } catch (DllNotFoundException) { }

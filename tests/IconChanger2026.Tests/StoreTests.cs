@@ -62,6 +62,18 @@ public class StoreTests
     }
 
     [Fact]
+    public void Stores_LeaveAnUnreadableFileAsItIsInsteadOfSavingOverIt()
+    {
+        using var root = new DataRoot();
+        string catalog = Path.Combine(root.Path, "profile-catalog.json"), originals = Path.Combine(root.Path, "original-values.json");
+        foreach (var file in new[] { catalog, originals }) File.WriteAllText(file, "{ damaged");
+
+        Assert.Throws<System.Text.Json.JsonException>(() => ProfileCatalog.Record(Folder("folder:documents"), @"C:\Icons\a.ico"));
+        Assert.Throws<System.Text.Json.JsonException>(() => OriginalValueStore.Capture("drive:C", "old.ico,0"));
+        Assert.All(new[] { catalog, originals }, file => Assert.Equal("{ damaged", File.ReadAllText(file)));
+    }
+
+    [Fact]
     public void SuggestionUsageStore_RecordsHashesAndRestoresThePreviousEntry()
     {
         using var root = new DataRoot();

@@ -149,15 +149,16 @@ internal static class IconSearchService
         var selectedTargets = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var selectedIcons = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Rows are visited from highest score down, so each target keeps its best row and each
-        // icon goes to the slot that scored it highest. Unmatched rows (score 0) come last and are
-        // selected only if no match row took the target first.
+        // icon goes to the slot that scored it highest; only a selected row claims its icon.
+        // Unmatched rows (score 0, no icon) come last and are selected only if no match row took
+        // the target first.
         foreach (BuilderRow row in rows.OrderByDescending(x => x.Score))
         {
             bool editionAllowed = row.EditionAvailable;
             bool firstTarget = selectedTargets.Add(row.Definition.Id);
             // Exakte Zielnamen dürfen dasselbe reale Asset bewusst wiederverwenden
             // (zum Beispiel mehrere Taskmanager-Aktionen in einem Script-Icon).
-            bool distinctIcon = row.Score >= 110 || selectedIcons.Add(row.SourceHash);
+            bool distinctIcon = row.Score >= 110 || row.SourceHash.Length == 0 || !selectedIcons.Contains(row.SourceHash);
             row.IsSelected = editionAllowed && firstTarget && distinctIcon;
             if (row.IsSelected) selectedIcons.Add(row.SourceHash);
         }
