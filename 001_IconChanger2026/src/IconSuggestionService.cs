@@ -44,7 +44,7 @@ internal static class IconSuggestionService
         {
             var mapped = mapping.GetValueOrDefault(slot.Key);
             (int Score, string Reason) Rate(string path) => path.Equals(mapped, StringComparison.OrdinalIgnoreCase) ? (120, english ? "Mapping file" : "Zuordnungsdatei")
-                : IconSearchService.FormatAllowed(slot.Png, path, icoNames, pngNames) ? Score(slot, path, english) : (0, "");
+                : IconSearchService.FormatAllowed(slot.AcceptsPng, path, icoNames, pngNames) ? Score(slot, path, english) : (0, "");
             var best = files
                 .Select(file => (File: file, Rating: Rate(file.Path))).Select(x => (x.File, x.Rating.Score, x.Rating.Reason))
                 .Where(x => x.Score >= MinimumScore)
@@ -72,7 +72,7 @@ internal static class IconSuggestionService
         return items;
     }
 
-    private sealed record Slot(IconSuggestionKind Kind, string Group, string Name, string Key, string ScoreGroup, bool Png, string[] Names,
+    private sealed record Slot(IconSuggestionKind Kind, string Group, string Name, string Key, string ScoreGroup, bool AcceptsPng, string[] Names,
         IconTarget? Target = null, ShortcutItem? Shortcut = null, NexusDockItem? NexusTarget = null, Start11Item? Start11Target = null);
 
     /// <summary>The best name score of the slot's names against the file name.</summary>
@@ -81,7 +81,7 @@ internal static class IconSuggestionService
         int best = 0; string reason = "";
         foreach (var name in slot.Names.Where(x => !string.IsNullOrWhiteSpace(x)))
         {
-            int score = WinUiBridge.SuggestionScore(new() { Id = slot.Key, Group = slot.ScoreGroup, Name = name, AcceptsPng = slot.Png }, path, out var nameReason);
+            int score = WinUiBridge.SuggestionScore(new() { Id = slot.Key, Group = slot.ScoreGroup, Name = name, AcceptsPng = slot.AcceptsPng }, path, out var nameReason);
             if (score > best) { best = score; reason = nameReason; }
         }
         if (english) reason = reason switch { "Eindeutiger Name" => "Unique name", "Passende Schlüsselwörter" => "Matching keywords", _ => "Similar name" };

@@ -234,7 +234,7 @@ namespace IconChanger2026
                 shortcut.DropHint = T("Icon hier ablegen", "Drop icon here");
 
             foreach (var target in FolderTargets
-                .Concat<IconTarget>(SystemTargets)
+                .Concat(SystemTargets)
                 .Concat(ControlPanelTargets)
                 .Concat(AppTargets)
                 .Concat(FileTypeTargets))

@@ -32,7 +32,7 @@ public partial class MainWindow : Window
                 .Concat(AppTargets)
                 .Concat(FileTypeTargets)
                 .ToList();
-            var manifest = ProfileService.Inspect(
+            var inspection = ProfileService.Inspect(
                 dialog.FileName,
                 targets,
                 Start11Targets,
@@ -41,11 +41,11 @@ public partial class MainWindow : Window
                 _english);
             // Appearance is read before the preview dialog so the dialog can offer the package's
             // wallpapers and cursor scheme.
-            var appearance = ProfileService.ExtractAppearance(dialog.FileName, manifest.Manifest);
+            var appearance = ProfileService.ExtractAppearance(dialog.FileName, inspection.Manifest);
             var preview = new ProfileImportWindow(
-                manifest.Manifest.Name,
-                manifest.Manifest.Description,
-                manifest.Items,
+                inspection.Manifest.Name,
+                inspection.Manifest.Description,
+                inspection.Items,
                 _english,
                 appearance)
             {
@@ -72,14 +72,14 @@ public partial class MainWindow : Window
                 _pendingImportItems = preview.Items.Where(x => x.IsSelected).ToList();
                 _pendingImportAppearance = appearance;
                 _pendingWallpaper = preview.SelectedWallpaper;
-                _pendingCursor = preview.ApplyCursorScheme;
-                _pendingBackup = preview.CreateBackup;
+                _pendingApplyCursor = preview.ApplyCursorScheme;
+                _pendingCreateBackup = preview.CreateBackup;
                 _pendingBackupAppearance = previousAppearance;
                 if (!_builderMode)
                     BuilderModeCheckBox.IsChecked = true;
                 _cursorScheme = appearance.CursorScheme == null ? null : CursorSchemeService.Import(appearance.CursorScheme.InfPath);
                 CursorInfText.Text = _cursorScheme == null ? "" : $"{_cursorScheme.Name} · {Path.GetFileName(_cursorScheme.InfPath)} · {_cursorScheme.Files.Count} CUR/ANI";
-                var builtSuccessfully = 0;
+                var staged = 0;
                 // Only items that were recorded are counted. Items with no recognised target are
                 // skipped without being counted.
                 foreach (var item in preview.Items.Where(x => x.IsSelected))
@@ -106,7 +106,7 @@ public partial class MainWindow : Window
                     }
                     else
                         continue;
-                    builtSuccessfully++;
+                    staged++;
                 }
                 // The current folder is reloaded so the draft previews show for the folder already
                 // open.
@@ -114,8 +114,8 @@ public partial class MainWindow : Window
                     LoadFolder(_currentFolder);
                 ApplyBuilderPreviews();
                 StatusText.Text = T(
-                    $"Paket in den Entwurf geladen: {builtSuccessfully}.",
-                    $"Package loaded into the draft: {builtSuccessfully}.");
+                    $"Paket in den Entwurf geladen: {staged}.",
+                    $"Package loaded into the draft: {staged}.");
                 UpdateLicenseUi();
                 return;
             }
@@ -238,7 +238,7 @@ public partial class MainWindow : Window
         if (_pendingImportItems.Count == 0) return;
         try
         {
-            if (_pendingBackup && ProfileCatalog.All().Count > 0)
+            if (_pendingCreateBackup && ProfileCatalog.All().Count > 0)
             {
                 var backupFolder = Path.Combine(AppPaths.DataRoot, "Backups");
                 Directory.CreateDirectory(backupFolder);
@@ -319,7 +319,7 @@ public partial class MainWindow : Window
                 }
             if (_pendingWallpaper != null)
                 WallpaperService.Apply(_pendingWallpaper.Path);
-            if (_pendingCursor && _pendingImportAppearance?.CursorScheme != null)
+            if (_pendingApplyCursor && _pendingImportAppearance?.CursorScheme != null)
             {
                 _cursorScheme = CursorSchemeService.Import(_pendingImportAppearance.CursorScheme.InfPath);
                 CursorSchemeService.Apply(_cursorScheme);
@@ -330,8 +330,8 @@ public partial class MainWindow : Window
             _pendingImportItems.Clear();
             _pendingImportAppearance = null;
             _pendingWallpaper = null;
-            _pendingCursor = false;
-            _pendingBackup = false;
+            _pendingApplyCursor = false;
+            _pendingCreateBackup = false;
             _pendingBackupAppearance = default;
             ShellService.RefreshIcons();
             UpdateLicenseUi();
@@ -476,9 +476,8 @@ public partial class MainWindow : Window
     /// </summary>
     private static void ResetShortcutsElevated(List<IconTarget> targets)
     {
-        var temp = AppPaths.DataRoot;
-        Directory.CreateDirectory(temp);
-        var pathFile = Path.Combine(temp, "reset-" + Guid.NewGuid().ToString("N") + ".txt");
+        Directory.CreateDirectory(AppPaths.DataRoot);
+        var pathFile = Path.Combine(AppPaths.DataRoot, "reset-" + Guid.NewGuid().ToString("N") + ".txt");
         File.WriteAllLines(pathFile, targets.Select(x => x.Path));
         RunElevated("--reset-shortcuts-file", pathFile, null);
     }

@@ -9,7 +9,7 @@ using MessageBox = System.Windows.MessageBox;
 namespace IconChanger2026;
 
 /// <summary>
-/// Sha256 presumably holds a hash of the file to check against; nothing here computes it.
+/// Sha256 is the hex SHA-256 of the archived file; ProfileService writes it on export and checks it on import.
 /// </summary>
 public sealed record WallpaperPackageEntry(string Id, string Name, string File, string Sha256);
 public sealed record CursorAssetPackageEntry(string Name, string File, string Sha256);

@@ -228,10 +228,10 @@ internal static class PortableDockService
         try { return JsonSerializer.Deserialize<Dictionary<string, PortableDockOriginal>>(File.ReadAllText(OriginalFile)) ?? new(StringComparer.OrdinalIgnoreCase); }
         catch (Exception ex) when (!beforeWrite || ex is FileNotFoundException or DirectoryNotFoundException) { return new(StringComparer.OrdinalIgnoreCase); }
     }
-    static void SaveOriginals(Dictionary<string, PortableDockOriginal> x)
+    static void SaveOriginals(Dictionary<string, PortableDockOriginal> originals)
     {
         Directory.CreateDirectory(StateFolder);
-        File.WriteAllText(OriginalFile, JsonSerializer.Serialize(x, new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(OriginalFile, JsonSerializer.Serialize(originals, new JsonSerializerOptions { WriteIndented = true }));
     }
     static string Decode(string? value)
     {

@@ -38,9 +38,8 @@ internal static class ProfileService
         {
             string source = NormalizeIconPath(item.IconPath);
             string hash = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(source)));
-            string id = hash[..24];
             bool bitmap = item.Kind is "Start11" or "Nexus" or "QuickStartDock" or "FlickDock";
-            string archivePath = "icons/" + id + (bitmap ? ".png" : ".ico");
+            string archivePath = "icons/" + hash[..24] + (bitmap ? ".png" : ".ico");
             if (written.Add(archivePath)) zip.CreateEntryFromFile(source, archivePath, CompressionLevel.Optimal);
             entries.Add(new ProfileEntry(item.Id, item.Kind, item.Name, item.Locator, archivePath, hash, item.TargetPath, item.AppUserModelId));
         }
@@ -249,7 +248,7 @@ internal static class ProfileService
         if (separatorIndex < 0) return null;
         string subKey = ProfileCatalog.Expand(entry.Locator[..separatorIndex]);
         string valueName = entry.Locator[(separatorIndex + 1)..];
-        bool allowedExplorerIconValue = subKey.Equals(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\Shell Icons", StringComparison.OrdinalIgnoreCase);
+        bool allowedExplorerIconValue = subKey.Equals(TargetService.MachineShellIcons, StringComparison.OrdinalIgnoreCase);
         bool allowedFileTypeDefault = subKey.StartsWith(@"Software\Classes\", StringComparison.OrdinalIgnoreCase)
             && subKey.EndsWith(@"\DefaultIcon", StringComparison.OrdinalIgnoreCase);
         if (!allowedExplorerIconValue && !allowedFileTypeDefault) return null;

@@ -48,7 +48,7 @@ internal static class ShortcutService
             // A missing or unreadable IconIndex means the first icon, as the shell reads it.
             location = string.IsNullOrWhiteSpace(file) ? null : file + "," + (int.TryParse(values.GetValueOrDefault("IconIndex"), out int index) ? index : 0);
         }
-        else location = TargetService.GetShortcutIcon(path);
+        else location = TargetService.GetShortcutIconLocation(path);
         string iconFile = UndoSupport.IconPath(location ?? string.Empty);
         return string.IsNullOrWhiteSpace(iconFile) || iconFile.StartsWith(',') ? string.Empty : location!;
     }

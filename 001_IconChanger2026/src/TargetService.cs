@@ -123,7 +123,7 @@ internal static class TargetService
                     EnglishName = name,
                     GermanDetail = $"Systemsteuerung · {clsid}",
                     EnglishDetail = $"Control Panel · {clsid}",
-                    RegistrySubKey = $@"Software\Microsoft\Windows\CurrentVersion\Explorer\CLSID\{clsid}\DefaultIcon",
+                    RegistrySubKey = $@"{ExplorerClsid}\{clsid}\DefaultIcon",
                     RegistryValueName = "",
                     Icon = ShellService.GetIconFromLocation(iconLocation) ?? ShellService.GetShellIcon(".ico", true)
                 });
@@ -153,7 +153,7 @@ internal static class TargetService
         "Storage Spaces" => "Speicherplätze", _ => name
     };
 
-    static void CollectControlPanelClsids(RegistryKey hive, HashSet<string> target)
+    static void CollectControlPanelClsids(RegistryKey hive, HashSet<string> clsids)
     {
         try
         {
@@ -162,7 +162,7 @@ internal static class TargetService
             // They are always stored with braces so they match the CLSID\{...} key names.
             foreach (var raw in key?.GetSubKeyNames() ?? [])
                 if (Guid.TryParse(raw.Trim('{', '}'), out _))
-                    target.Add(raw.StartsWith('{') ? raw : "{" + raw + "}");
+                    clsids.Add(raw.StartsWith('{') ? raw : "{" + raw + "}");
         }
         catch { }
     }
@@ -185,7 +185,7 @@ internal static class TargetService
             {
                 var id = "administration:" + Path.GetFileNameWithoutExtension(shortcut).ToLowerInvariant();
                 if (!seen.Add(id)) continue;
-                var loc = GetShortcutIcon(shortcut);
+                var loc = GetShortcutIconLocation(shortcut);
                 result.Add(new IconTarget
                 {
                     Id = id,
@@ -269,7 +269,7 @@ internal static class TargetService
             {
                 try
                 {
-                    var shortcutIconLocation = GetShortcutIcon(shortcut);
+                    var shortcutIconLocation = GetShortcutIconLocation(shortcut);
                     result.Add(new IconTarget
                     {
                         Id = "app:" + shortcut,
@@ -497,7 +497,7 @@ internal static class TargetService
                 IconTargetKind.MachineShellIcon => ReadMachineShellIcon(target.RegistryValueName),
                 IconTargetKind.Drive => ReadDriveIcon(target.Id[6..]),
                 IconTargetKind.Folder => File.Exists(Path.Combine(target.Path!, "desktop.ini")) ? File.ReadAllText(Path.Combine(target.Path!, "desktop.ini")) : null,
-                IconTargetKind.Shortcut => GetShortcutIcon(target.Path!),
+                IconTargetKind.Shortcut => GetShortcutIconLocation(target.Path!),
                 _ => null
             };
             // A target counts as managed when its current icon string contains the app's own icon
@@ -808,7 +808,7 @@ internal static class TargetService
         }
     }
 
-    internal static string? GetShortcutIcon(string shortcutPath)
+    internal static string? GetShortcutIconLocation(string shortcutPath)
     {
         var type = Type.GetTypeFromProgID("WScript.Shell");
         // If Windows Script Host cannot be found, reading returns null, whereas setting

@@ -22,8 +22,8 @@ public sealed record PackageAppearanceImport(List<WallpaperImportItem> Wallpaper
 internal static class WallpaperService
 {
     private const uint SpiSetDeskWallpaper = 0x0014;
-    private const uint UpdateIni = 0x0001;
-    private const uint SendChange = 0x0002;
+    internal const uint UpdateIni = 0x0001;
+    internal const uint SendChange = 0x0002;
 
     [DllImport("user32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
     private static extern bool SystemParametersInfo(uint action, uint parameter, string value, uint flags);
@@ -121,9 +121,8 @@ internal static class CursorSchemeService
         // Always 17 comma-separated fields. With 3 paths, the first 3 fields are filled and 14
         // empty ones follow.
         schemes.SetValue(schemeName, string.Join(",", Enumerable.Range(0, Roles.Length).Select(i => i < paths.Count ? paths[i] : "")), RegistryValueKind.String);
-        // Runs after every registry write so the reload sees them. The flags equal UpdateIni |
-        // SendChange.
-        if (!SystemParametersInfo(0x0057, 0, IntPtr.Zero, 0x0001 | 0x0002))
+        // Runs after every registry write so the reload sees them.
+        if (!SystemParametersInfo(0x0057, 0, IntPtr.Zero, WallpaperService.UpdateIni | WallpaperService.SendChange))
             throw new Win32Exception(Marshal.GetLastWin32Error());
     }
 

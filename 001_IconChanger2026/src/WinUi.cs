@@ -335,14 +335,14 @@ public static class DurableIconStorage
         string marker = Path.Combine(ProfileCatalog.Root, "legacy-data-recovery.json");
         // The marker makes recovery run once. It is written even when nothing was recovered.
         if (File.Exists(marker)) return;
-        string temp = Path.Combine(Path.GetTempPath(), ".net");
-        if (!Directory.Exists(temp)) return;
+        string extractionRoot = Path.Combine(Path.GetTempPath(), ".net");
+        if (!Directory.Exists(extractionRoot)) return;
         string executable = Path.GetFileNameWithoutExtension(Environment.ProcessPath) ?? "";
-        string suffix = Path.Combine(temp, executable);
-        if (!Directory.Exists(suffix)) return;
+        string appExtractionFolder = Path.Combine(extractionRoot, executable);
+        if (!Directory.Exists(appExtractionFolder)) return;
         // Data folders are visited newest first. Because existing destinations are never
         // overwritten, the newest copy of each file name wins.
-        var legacyRoots = Directory.EnumerateDirectories(suffix)
+        var legacyRoots = Directory.EnumerateDirectories(appExtractionFolder)
             .Select(x => Path.Combine(x, "Data"))
             .Where(Directory.Exists)
             .OrderByDescending(x => Directory.GetLastWriteTimeUtc(x))

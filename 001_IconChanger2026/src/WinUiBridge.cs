@@ -320,23 +320,23 @@ public static class WinUiBridge
         var candidates = IconChanger2026.PackageBuilder.BuilderWinUiBridge.Search(iconFolder, recursive: true, english, builderGroup);
         // Symbolbilder, die bereits zugewiesen oder im Paketentwurf vergeben sind, werden nicht erneut vorgeschlagen.
         var occupied = ProfileCatalog.All().Concat(ProfileCatalog.BuilderAll()).Select(x => SafeHash(x.IconPath)).Where(x => x.Length > 0).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var rows = new List<WinUiSuggestion>(); var global=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var rows = new List<WinUiSuggestion>(); var preselectedHashes=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var target in targets)
         {
             // Per target, duplicates of the same image content are folded to their best-scoring
             // row. The tie is broken by path so the order is stable, and at most three suggestions
             // are kept.
-            var graph = candidates.Where(row => !string.IsNullOrWhiteSpace(row.IconPath) && File.Exists(row.IconPath) && BuilderRowMatches(target, row))
+            var matches = candidates.Where(row => !string.IsNullOrWhiteSpace(row.IconPath) && File.Exists(row.IconPath) && BuilderRowMatches(target, row))
                 .Select(row => new { Row = row, Hash = SafeHash(row.IconPath) })
                 .Where(x => x.Hash.Length > 0 && !occupied.Contains(x.Hash))
                 .GroupBy(x => x.Hash, StringComparer.OrdinalIgnoreCase).Select(g => g.OrderByDescending(x => x.Row.Score).ThenBy(x => x.Row.IconPath, StringComparer.OrdinalIgnoreCase).First())
                 .OrderByDescending(x => x.Row.Score).ThenBy(x => x.Row.IconPath, StringComparer.OrdinalIgnoreCase).Take(3).ToList();
-            for(int i=0;i<graph.Count;i++)
+            for(int i=0;i<matches.Count;i++)
             {
                 // Only a target's first-ranked suggestion can be preselected, and only if no
                 // earlier target has already preselected the same image content. This keeps one
                 // image from being chosen for two targets in one pass.
-                var x=graph[i]; bool selected=i==0&&global.Add(x.Hash);
+                var x=matches[i]; bool selected=i==0&&preselectedHashes.Add(x.Hash);
                 rows.Add(new WinUiSuggestion{Id=target.Id,Group=target.Group,TargetName=target.Name,IconPath=x.Row.IconPath,
                     Score=x.Row.Score,Reason=x.Row.Match,Rank=i+1,IsSelected=selected});
             }
@@ -369,8 +369,8 @@ public static class WinUiBridge
         { var aliasNames = ComparableTokens(label); if (names.Count > 0 && aliasNames.Count > 0 && names.Count(aliasNames.Contains)==Math.Min(names.Count,aliasNames.Count) && (Math.Min(names.Count,aliasNames.Count)>1 || names.Intersect(aliasNames).First().Length>=4)) return true; }
         // Colons become spaces on both sides so an id such as "system:recycle" can equal the
         // normalized "system recycle" built from the definition fields.
-        var ids = Normalize(target.Id.Replace(':', ' ')); var definition = Normalize((row.DefinitionCategory + " " + row.DefinitionTarget + " " + row.DefinitionVariant).Replace(':', ' '));
-        return ids.Length > 0 && ids.Equals(definition, StringComparison.OrdinalIgnoreCase);
+        var targetId = Normalize(target.Id.Replace(':', ' ')); var definition = Normalize((row.DefinitionCategory + " " + row.DefinitionTarget + " " + row.DefinitionVariant).Replace(':', ' '));
+        return targetId.Length > 0 && targetId.Equals(definition, StringComparison.OrdinalIgnoreCase);
     }
     /// <summary>
     /// Vendor, install-state and removal words are dropped so labels that differ only in such
