@@ -14,7 +14,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Lookup ignores case, so ".PNG" and ".Jpg" match the same entries as ".png" and ".jpg".
     /// </summary>
-    private static readonly HashSet<string> Images = new(StringComparer.OrdinalIgnoreCase)
+    private static readonly HashSet<string> ImageExtensions = new(StringComparer.OrdinalIgnoreCase)
     {
         ".ico", ".png", ".jpg", ".jpeg", ".bmp", ".gif"
     };

@@ -502,11 +502,11 @@ private static string? PngDroppedFile(DragEventArgs e)
 }
 
 /// <summary>
-/// The extension must be listed in Images. Existence is checked again here, because the
+/// The extension must be listed in ImageExtensions. Existence is checked again here, because the
 /// companion-file swap may return a path the user never dragged.
 /// </summary>
 private static bool ValidImage(string? path) =>
-    path is not null && File.Exists(path) && Images.Contains(Path.GetExtension(path));
+    path is not null && File.Exists(path) && ImageExtensions.Contains(Path.GetExtension(path));
 
 private void Card_DragEnter(object sender, DragEventArgs e)
 {
