@@ -54,7 +54,7 @@ public sealed partial class MainWindow : Window
 
     public ObservableCollection<WinUiTargetRow> Rows { get; } = [];
 
-    public MainWindow(bool previewTest = false)
+    public MainWindow(bool testRun = false)
     {
         InitializeComponent();
         _editor = new PackageEditor(this);
@@ -86,7 +86,7 @@ public sealed partial class MainWindow : Window
         // category is selected, and the elevation warning is shown once per window.
         Activated += (_, _) =>
         {
-            if (previewTest)
+            if (testRun)
             {
                 return;
             }
@@ -391,10 +391,8 @@ public sealed partial class MainWindow : Window
         SetBusy(true, _english ? "Loading and checking package …" : "Paket wird geladen und geprüft …");
         try
         {
-            var path = file;
-            var root = CurrentRoot;
             var english = _english;
-            var package = await Task.Run(() => CoreClient.OpenDraft(path, english));
+            var package = await Task.Run(() => CoreClient.OpenDraft(file, english));
             _loadedPackage = file;
             ApplyPackageButton.IsEnabled = true;
             PackageNameBox.Text = package.Name;
@@ -441,7 +439,6 @@ public sealed partial class MainWindow : Window
         SetBusy(true, _english ? "Applying package …" : "Paket wird angewendet …");
         try
         {
-            var path = _loadedPackage;
             var root = CurrentRoot;
             var english = _english;
             var name = PackageNameBox.Text;
@@ -495,12 +492,11 @@ public sealed partial class MainWindow : Window
         SetBusy(true, _english ? "Saving package …" : "Paket wird gespeichert …");
         try
         {
-            var path = file;
             var name = Path.GetFileNameWithoutExtension(file);
             // Passing false exports the current configuration rather than the builder draft,
             // regardless of the toggle.
             var builderMode = false;
-            await Task.Run(() => CoreClient.ExportPackage(path, name, "IconChanger 2026 · " + ReleaseVersion, builderMode));
+            await Task.Run(() => CoreClient.ExportPackage(file, name, "IconChanger 2026 · " + ReleaseVersion, builderMode));
             Show(_english ? "Package saved." : "Paket gespeichert.", InfoBarSeverity.Success);
         }
         catch (Exception exception)
@@ -625,7 +621,7 @@ public sealed partial class MainWindow : Window
                 TextWrapping = TextWrapping.Wrap
             });
 
-            var source_dialog = new ContentDialog
+            var sourceDialog = new ContentDialog
             {
                 XamlRoot = RootGrid.XamlRoot,
                 RequestedTheme = RootGrid.ActualTheme,
@@ -634,7 +630,7 @@ public sealed partial class MainWindow : Window
                 PrimaryButtonText = english ? "Continue" : "Weiter",
                 CloseButtonText = english ? "Cancel" : "Abbrechen"
             };
-            if (await source_dialog.ShowAsync() != ContentDialogResult.Primary)
+            if (await sourceDialog.ShowAsync() != ContentDialogResult.Primary)
             {
                 return;
             }
@@ -658,8 +654,8 @@ public sealed partial class MainWindow : Window
             SetBusy(false);
             busy = false;
 
-            var name = new TextBox { Header = english ? "Package name" : "Paketname", Text = snapshot.GetProperty("Name").GetString() ?? "IconSet" };
-            var package_description = new TextBox { Header = english ? "Description" : "Beschreibung", Text = snapshot.GetProperty("Description").GetString() ?? "", AcceptsReturn = true, TextWrapping = TextWrapping.Wrap };
+            var nameBox = new TextBox { Header = english ? "Package name" : "Paketname", Text = snapshot.GetProperty("Name").GetString() ?? "IconSet" };
+            var descriptionBox = new TextBox { Header = english ? "Description" : "Beschreibung", Text = snapshot.GetProperty("Description").GetString() ?? "", AcceptsReturn = true, TextWrapping = TextWrapping.Wrap };
 
             var assignments = new StackPanel { Spacing = 6 };
             foreach (var row in snapshot.GetProperty("Rows").EnumerateArray())
@@ -678,22 +674,22 @@ public sealed partial class MainWindow : Window
             selection.Children.Add(all);
             selection.Children.Add(none);
 
-            var export_content = new StackPanel { Spacing = 10 };
-            export_content.Children.Add(name);
-            export_content.Children.Add(package_description);
-            export_content.Children.Add(selection);
-            export_content.Children.Add(new ScrollViewer { Content = assignments, MaxHeight = 300 });
+            var exportContent = new StackPanel { Spacing = 10 };
+            exportContent.Children.Add(nameBox);
+            exportContent.Children.Add(descriptionBox);
+            exportContent.Children.Add(selection);
+            exportContent.Children.Add(new ScrollViewer { Content = assignments, MaxHeight = 300 });
 
-            var export_dialog = new ContentDialog
+            var exportDialog = new ContentDialog
             {
                 XamlRoot = RootGrid.XamlRoot,
                 RequestedTheme = RootGrid.ActualTheme,
                 Title = english ? "Select export assignments" : "Export-Zuordnungen auswählen",
-                Content = export_content,
+                Content = exportContent,
                 PrimaryButtonText = english ? "Export" : "Exportieren",
                 CloseButtonText = english ? "Cancel" : "Abbrechen"
             };
-            if (await export_dialog.ShowAsync() != ContentDialogResult.Primary)
+            if (await exportDialog.ShowAsync() != ContentDialogResult.Primary)
             {
                 return;
             }
@@ -705,19 +701,19 @@ public sealed partial class MainWindow : Window
                 throw new InvalidOperationException(english ? "Select at least one assignment." : "Bitte mindestens eine Zuordnung auswählen.");
             }
             var extension = format.SelectedIndex == 0 ? ".iptheme" : ".ip";
-            var path = await PickSaveFileAsync(name.Text, extension, english ? "Save IconPackager export" : "IconPackager-Export speichern");
+            var path = await PickSaveFileAsync(nameBox.Text, extension, english ? "Save IconPackager export" : "IconPackager-Export speichern");
             if (path is null)
             {
                 return;
             }
-            var title = name.Text;
-            var text = package_description.Text;
+            var name = nameBox.Text;
+            var description = descriptionBox.Text;
             // Only the checked rows are sent, serialized as JSON, with the edited name and
             // description.
-            var selected_json = JsonSerializer.Serialize(selected);
+            var selectedJson = JsonSerializer.Serialize(selected);
             SetBusy(true, english ? "Exporting IconPackager files …" : "IconPackager-Dateien werden exportiert …");
             busy = true;
-            var result = await Task.Run(() => CoreClient.NativeIconPackagerExport(path, title, text, selected_json));
+            var result = await Task.Run(() => CoreClient.NativeIconPackagerExport(path, name, description, selectedJson));
             var exported = result.GetProperty("ExportedCount").GetInt32();
             var skipped = result.GetProperty("SkippedCount").GetInt32();
             Show(english
@@ -748,8 +744,7 @@ public sealed partial class MainWindow : Window
         SetBusy(true, _english ? "Applying wallpaper …" : "Wallpaper wird angewendet …");
         try
         {
-            var path = file;
-            await Task.Run(() => CoreClient.ApplyWallpaper(path));
+            await Task.Run(() => CoreClient.ApplyWallpaper(file));
             Show(_english ? "Wallpaper applied." : "Wallpaper angewendet.", InfoBarSeverity.Success);
         }
         catch (Exception exception)
@@ -772,8 +767,7 @@ public sealed partial class MainWindow : Window
         SetBusy(true, _english ? "Applying cursor scheme …" : "Cursorschema wird angewendet …");
         try
         {
-            var path = file;
-            var name = await Task.Run(() => CoreClient.ApplyCursor(path));
+            var name = await Task.Run(() => CoreClient.ApplyCursor(file));
             Show((_english ? "Cursor scheme applied: " : "Cursorschema angewendet: ") + name, InfoBarSeverity.Success);
         }
         catch (Exception exception)
@@ -972,7 +966,7 @@ public sealed partial class MainWindow : Window
 
     private void LocalizeSection()
     {
-        Dictionary<string, (string Customizing, string Management)> names = new()
+        Dictionary<string, (string German, string English)> names = new()
         {
             ["shortcuts"] = ("Verknüpfungen", "Shortcuts"), ["taskbar"] = ("Taskleiste", "Taskbar"), ["folders"] = ("Ordner", "Folders"),
             ["system"] = ("Systemicons", "System icons"), ["control"] = ("Systemsteuerung und Verwaltung", "Control Panel and administration"),
@@ -980,15 +974,15 @@ public sealed partial class MainWindow : Window
             ["start11"] = ("Start11", "Start11"), ["quickstart"] = ("QuickStart Dock", "QuickStart Dock"), ["flickdock"] = ("FlickDock", "FlickDock"),
             ["appearance"] = ("Wallpaper und Cursor", "Wallpaper and cursors"), ["iconpackager"] = ("IconPackager (intern)", "IconPackager (internal)"), ["packages"] = ("Pakete", "Packages")
         };
-        (string Customizing, string Management) names_pair = names.GetValueOrDefault(_group, ("IconChanger", "IconChanger"));
+        (string German, string English) current = names.GetValueOrDefault(_group, ("IconChanger", "IconChanger"));
         foreach (var item in Navigation.MenuItems)
         {
             if (item is NavigationViewItem entry && entry.Tag is string tag && names.TryGetValue(tag, out var pair))
             {
-                entry.Content = _english ? pair.Management : pair.Customizing;
+                entry.Content = _english ? pair.English : pair.German;
             }
         }
-        SectionTitle.Text = _english ? names_pair.Management : names_pair.Customizing;
+        SectionTitle.Text = _english ? current.English : current.German;
         SectionHint.Text = _english ? "Drop an icon or select it using the button." : "Icon ablegen oder über die Schaltfläche auswählen.";
         if (_group == "taskbar")
         {
@@ -1000,9 +994,9 @@ public sealed partial class MainWindow : Window
         TaskbarLaunchersButton.Content = _english ? "Open launchers …" : "Starter öffnen …";
         // Only these groups work from a user-chosen root folder or .ini file, so only they show
         // the chooser button.
-        bool customizing = _group is "shortcuts" or "folders" or "quickstart" or "flickdock";
+        bool choosesRoot = _group is "shortcuts" or "folders" or "quickstart" or "flickdock";
         UnassignedOnlyToggle.Visibility = _group is "appearance" or "packages" ? Visibility.Collapsed : Visibility.Visible;
-        ChooseRootButton.Visibility = customizing ? Visibility.Visible : Visibility.Collapsed;
+        ChooseRootButton.Visibility = choosesRoot ? Visibility.Visible : Visibility.Collapsed;
         RecursiveBox.Visibility = _group == "shortcuts" ? Visibility.Visible : Visibility.Collapsed;
         ChooseRootButton.Content = _group is "quickstart" or "flickdock" ? (_english ? "Choose INI …" : "INI auswählen …") : (_english ? "Choose folder …" : "Ordner wählen …");
     }
@@ -1269,7 +1263,7 @@ public sealed partial class MainWindow : Window
                         // 256-pixel source.
                         if (bytes.Length >= 24 && bytes[0] == 137 && bytes[1] == 80)
                         {
-                            var nativeWidth = Math.Min(1024, (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(bytes.AsSpan(16, 4)));
+                            var nativeWidth = Math.Min(PreviewBitmapCache.MaximumWidth, (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(bytes.AsSpan(16, 4)));
                             if (source.PixelWidth != nativeWidth)
                             {
                                 throw new Exception($"Preview downsampled: {source.PixelWidth}, expected {nativeWidth}");
@@ -1593,15 +1587,15 @@ public sealed partial class MainWindow : Window
                 shellDialog.SetDefaultFolder(initial);
                 shellDialog.SetFolder(initial);
             }
-            int show = shellDialog.Show(WinRT.Interop.WindowNative.GetWindowHandle(this));
+            int hr = shellDialog.Show(WinRT.Interop.WindowNative.GetWindowHandle(this));
             // The user cancelling comes back as this HRESULT and is returned as null rather than
             // thrown.
-            if (show == unchecked((int)0x800704C7))
+            if (hr == unchecked((int)0x800704C7))
             {
                 return null;
             }
             // Any other failure HRESULT is thrown as an exception.
-            Marshal.ThrowExceptionForHR(show);
+            Marshal.ThrowExceptionForHR(hr);
             shellDialog.GetResult(out selected);
             selected.GetDisplayName(0x80058000, out var display);
             // The shell allocates the name string, which must be freed with CoTaskMemFree after

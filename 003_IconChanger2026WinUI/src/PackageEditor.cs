@@ -110,7 +110,7 @@ public sealed partial class PackageEditor : UserControl
                 }
             }
         }
-        List<Image> by = TestImages(TileView).ToList();
+        List<Image> images = DescendantImages(TileView).ToList();
         return new
         {
             Name = package.Name,
@@ -118,7 +118,7 @@ public sealed partial class PackageEditor : UserControl
             Rows = Rows.Count,
             Previews = Rows.Count(x => !string.IsNullOrWhiteSpace(x.PreviewPath) && File.Exists(x.PreviewPath)),
             Checked = checkedTiles,
-            Images = by.Select(x => new { Path = IconChanger2026.UiPreview.AsyncIconPreview.GetPath(x), Loaded = x.IsLoaded, PixelWidth = (x.Source as Microsoft.UI.Xaml.Media.Imaging.BitmapImage)?.PixelWidth ?? 0, State = IconChanger2026.UiPreview.AsyncIconPreview.Describe(x) }).ToList(),
+            Images = images.Select(x => new { Path = IconChanger2026.UiPreview.AsyncIconPreview.GetPath(x), Loaded = x.IsLoaded, PixelWidth = (x.Source as Microsoft.UI.Xaml.Media.Imaging.BitmapImage)?.PixelWidth ?? 0, State = IconChanger2026.UiPreview.AsyncIconPreview.Describe(x) }).ToList(),
             ExportVisible = ExportNativeButton.Visibility == Visibility.Visible
         };
     }
@@ -135,7 +135,7 @@ public sealed partial class PackageEditor : UserControl
         {
             await Task.Delay(100);
             DependencyObject? container = TileView.ContainerFromItem(row);
-            Microsoft.UI.Xaml.Media.Imaging.BitmapImage? actual = container == null ? null : TestImages(container).FirstOrDefault()?.Source as Microsoft.UI.Xaml.Media.Imaging.BitmapImage;
+            Microsoft.UI.Xaml.Media.Imaging.BitmapImage? actual = container == null ? null : DescendantImages(container).FirstOrDefault()?.Source as Microsoft.UI.Xaml.Media.Imaging.BitmapImage;
             // A tile only counts once its bitmap has decoded (PixelWidth > 0) and came from this
             // row's own preview file. A recycled container can briefly show another row's bitmap,
             // so a decoded image alone proves nothing.
@@ -146,7 +146,7 @@ public sealed partial class PackageEditor : UserControl
                 // offset 16. The expected tile width is that width capped at 1024. For example, a
                 // 256-pixel preview must decode to 256 and a 2048-pixel preview to 1024. Any other
                 // width fails the check.
-                int expected = Math.Min(1024, (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(bytes.AsSpan(16, 4)));
+                int expected = Math.Min(IconChanger2026.UiPreview.PreviewBitmapCache.MaximumWidth, (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(bytes.AsSpan(16, 4)));
                 if (actual.PixelWidth != expected)
                 {
                     throw new Exception("Tile preview lost native resolution: " + row.Id);
@@ -155,18 +155,18 @@ public sealed partial class PackageEditor : UserControl
             }
         }
         DependencyObject? finalContainer = TileView.ContainerFromItem(row);
-        throw new Exception("Actual tile has no matching visible image: " + row.Id + "; container=" + finalContainer + "; images=" + string.Join(" | ", finalContainer == null ? Array.Empty<string>() : TestImages(finalContainer).Select(x => $"loaded={x.IsLoaded}; path={IconChanger2026.UiPreview.AsyncIconPreview.GetPath(x)}; source={x.Source}; pixels={(x.Source as Microsoft.UI.Xaml.Media.Imaging.BitmapImage)?.PixelWidth}; origin={((x.Source as Microsoft.UI.Xaml.Media.Imaging.BitmapImage) is {} source ? IconChanger2026.UiPreview.PreviewBitmapCache.OriginOf(source) : null)}; expected={row.PreviewPath}; {IconChanger2026.UiPreview.AsyncIconPreview.Describe(x)}")));
+        throw new Exception("Actual tile has no matching visible image: " + row.Id + "; container=" + finalContainer + "; images=" + string.Join(" | ", finalContainer == null ? Array.Empty<string>() : DescendantImages(finalContainer).Select(x => $"loaded={x.IsLoaded}; path={IconChanger2026.UiPreview.AsyncIconPreview.GetPath(x)}; source={x.Source}; pixels={(x.Source as Microsoft.UI.Xaml.Media.Imaging.BitmapImage)?.PixelWidth}; origin={((x.Source as Microsoft.UI.Xaml.Media.Imaging.BitmapImage) is {} source ? IconChanger2026.UiPreview.PreviewBitmapCache.OriginOf(source) : null)}; expected={row.PreviewPath}; {IconChanger2026.UiPreview.AsyncIconPreview.Describe(x)}")));
     }
 
     /// <summary>
     /// Walks the visual tree depth-first and yields every Image, including the root itself when it
     /// is one.
     /// </summary>
-    private static IEnumerable<Image> TestImages(DependencyObject root)
+    private static IEnumerable<Image> DescendantImages(DependencyObject root)
     {
         if (root is Image image) yield return image;
         for (int i = 0; i < Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChildrenCount(root); i++)
-            foreach (Image child in TestImages(Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChild(root, i))) yield return child;
+            foreach (Image child in DescendantImages(Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChild(root, i))) yield return child;
     }
 
     private void TileView_ContainerContentChanging(ListViewBase sender, ContainerContentChangingEventArgs args)
@@ -175,14 +175,14 @@ public sealed partial class PackageEditor : UserControl
         // so a reused container never keeps the previous row's preview.
         if (args.InRecycleQueue)
         {
-            foreach (Image image in TestImages(args.ItemContainer)) IconChanger2026.UiPreview.AsyncIconPreview.Recycle(image);
+            foreach (Image image in DescendantImages(args.ItemContainer)) IconChanger2026.UiPreview.AsyncIconPreview.Recycle(image);
             return;
         }
         // Phase 0 only registers a callback for phase 1, so image binding happens in a later pass.
         // This keeps the first layout pass cheap while scrolling.
         if (args.Phase == 0) { args.RegisterUpdateCallback(1u, TileView_ContainerContentChanging); return; }
         if (args.Item is not BuilderRowDto row) return;
-        foreach (Image image in TestImages(args.ItemContainer))
+        foreach (Image image in DescendantImages(args.ItemContainer))
         {
             // The path is bound one-way to PreviewPath, so a later manual replacement in
             // AssignIcon updates the tile without rebuilding the container.

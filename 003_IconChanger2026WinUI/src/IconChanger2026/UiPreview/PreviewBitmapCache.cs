@@ -17,7 +17,8 @@ namespace IconChanger2026.UiPreview;
 /// </summary>
 public static class PreviewBitmapCache
 {
-    private const int MaximumWidth = 1024, MaximumEntries = 512;
+    internal const int MaximumWidth = 1024;
+    private const int MaximumEntries = 512;
     private static readonly Dictionary<string, BitmapImage> Cache = new(StringComparer.OrdinalIgnoreCase);
     private static readonly ConditionalWeakTable<BitmapImage, string> Origins = [];
     private static int _decodes, _failures;
