@@ -56,12 +56,12 @@ internal static class BuilderSelfTest
             if (!rows.Any(x => x.Definition.Id == "folder:documents" && x.IsSelected))
                 throw new InvalidDataException("Folder prefix failed.");
 
-            string flickPrefix = Path.Combine(root, "FalsePositive");
-            Directory.CreateDirectory(flickPrefix);
+            string falsePositiveFolder = Path.Combine(root, "FalsePositive");
+            Directory.CreateDirectory(falsePositiveFolder);
             // "sword" contains "word" as a substring. Matching must work on whole name parts, or
             // this image would be assigned to Word.
-            CreateImage(Path.Combine(flickPrefix, "sword.png"), Color.Silver);
-            if (IconSearchService.Search(flickPrefix, false, 3, false, null).Any(x => x.Definition.Id == "shortcut:portable:word" && x.IconPath.EndsWith("sword.png", StringComparison.OrdinalIgnoreCase)))
+            CreateImage(Path.Combine(falsePositiveFolder, "sword.png"), Color.Silver);
+            if (IconSearchService.Search(falsePositiveFolder, false, 3, false, null).Any(x => x.Definition.Id == "shortcut:portable:word" && x.IconPath.EndsWith("sword.png", StringComparison.OrdinalIgnoreCase)))
                 throw new InvalidDataException("Substring false positive was accepted.");
 
             string dockConfigFolder = Path.Combine(root, "DockConfigs");
@@ -206,13 +206,13 @@ internal static class BuilderSelfTest
             // A package with wallpapers and a cursor scheme must be written and read back as
             // format version 3.
             PackageService.Export(appearancePath, "IconChanger2026", "Appearance", "Wallpaper and cursor", rows, [appearanceWallpaper], appearanceWallpaper.Id, appearanceCursors);
-            var imported3 = PackageService.Import(appearancePath, false, true);
+            var appearanceImport = PackageService.Import(appearancePath, false, true);
             try
             {
-                if (imported3.Manifest.FormatVersion != 3 || imported3.Wallpapers.Count != 1 || imported3.DefaultWallpaperId != "night" || imported3.CursorScheme?.Files.Count != 1)
+                if (appearanceImport.Manifest.FormatVersion != 3 || appearanceImport.Wallpapers.Count != 1 || appearanceImport.DefaultWallpaperId != "night" || appearanceImport.CursorScheme?.Files.Count != 1)
                     throw new InvalidDataException("Wallpaper/cursor package round trip failed.");
             }
-            finally { ThemeImportService.DeleteWorkspace(imported3.Workspace); }
+            finally { ThemeImportService.DeleteWorkspace(appearanceImport.Workspace); }
 
             string duplicatePackagePath = Path.Combine(root, "SelfTest-Duplicate-Targets.icpackage.zip");
             // The copy adds one exact duplicate of assignment 0 and one entry with the same target
@@ -278,10 +278,10 @@ internal static class BuilderSelfTest
                 using var writer = new StreamWriter(archive.CreateEntry("profile.json").Open());
                 writer.Write("{}");
             }
-            bool tampered = false;
+            bool tamperedRejected = false;
             try { PackageService.Import(tamperedPath, false, true); }
-            catch (InvalidDataException) { tampered = true; }
-            if (!tampered) throw new InvalidDataException("Tampered package was accepted.");
+            catch (InvalidDataException) { tamperedRejected = true; }
+            if (!tamperedRejected) throw new InvalidDataException("Tampered package was accepted.");
 
             // Native IconPackager desktop and known-folder slots. The visible File Explorer slots as well as
             // the default drive/search registry locations are part of IconPackager's file format, so this

@@ -22,11 +22,11 @@ public static class BuilderWinUiBridge
     }
     public static bool IsStructuredSystemFile(string path)
     {
-        if (NamingRules.TryParseShortPrefix(path,out var cat,out var tgt))
+        if (NamingRules.TryParseShortPrefix(path,out var prefix,out var name))
         {
             // A path counts only if it has a parsable short prefix with category "sys" and a
             // target the catalog lists as a structured system name.
-            return cat.Equals("sys",StringComparison.OrdinalIgnoreCase)&&TargetCatalog.IsStructuredSystemName(tgt);
+            return prefix.Equals("sys",StringComparison.OrdinalIgnoreCase)&&TargetCatalog.IsStructuredSystemName(name);
         }
         return false;
     }

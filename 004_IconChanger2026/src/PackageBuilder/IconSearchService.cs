@@ -79,9 +79,9 @@ internal static class IconSearchService
                 }
                 foreach (TargetDefinition target in catalog)
                 {
-                    int exact = LegacyScore(file, target);
-                    if (exact >= 76 && FormatAllowed(target, file.Path, icoNames, pngNames))
-                        matches.Add(new(target, file, exact, "Alias-/Schlüsselworttreffer", "Alias/keyword match"));
+                    int nameScore = LegacyScore(file, target);
+                    if (nameScore >= 76 && FormatAllowed(target, file.Path, icoNames, pngNames))
+                        matches.Add(new(target, file, nameScore, "Alias-/Schlüsselworttreffer", "Alias/keyword match"));
                 }
             }
         }
@@ -171,9 +171,9 @@ internal static class IconSearchService
     {
         foreach (TargetDefinition target in targets.Where(x => x.Category is "start11" or "flickdock"))
         {
-            int exact = LegacyScore(file, target);
-            if (exact >= 76 && FormatAllowed(target, file.Path, icoNames, pngNames))
-                matches.Add(new(target, file, Math.Clamp(exact + categoryBonus, 110, 119),
+            int nameScore = LegacyScore(file, target);
+            if (nameScore >= 76 && FormatAllowed(target, file.Path, icoNames, pngNames))
+                matches.Add(new(target, file, Math.Clamp(nameScore + categoryBonus, 110, 119),
                     "Strenger App-Namensabgleich für Start11/FlickDock",
                     "Strict app-name match for Start11/FlickDock"));
         }
@@ -244,16 +244,16 @@ internal static class IconSearchService
         try
         {
             using JsonDocument document = JsonDocument.Parse(File.ReadAllText(path));
-            JsonElement root2 = document.RootElement;
+            JsonElement mappingRoot = document.RootElement;
             // Accepts either a flat key-to-path object or one nested under "mappings". Any other
             // root shape yields an empty manifest.
-            if (root2.TryGetProperty("mappings", out JsonElement nested)) root2 = nested;
-            if (root2.ValueKind != JsonValueKind.Object) return mappings;
+            if (mappingRoot.TryGetProperty("mappings", out JsonElement nested)) mappingRoot = nested;
+            if (mappingRoot.ValueKind != JsonValueKind.Object) return mappings;
             // The trailing separator stops a sibling folder whose name starts with the root's name
             // from counting as inside it. Mapped paths that are outside the root or missing are
             // dropped.
             string basePath = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            foreach (JsonProperty p in root2.EnumerateObject())
+            foreach (JsonProperty p in mappingRoot.EnumerateObject())
             {
                 if (p.Value.ValueKind != JsonValueKind.String) continue;
                 string full = Path.GetFullPath(Path.Combine(root, p.Value.GetString() ?? ""));

@@ -135,7 +135,7 @@ internal static class PackageService
             // This allows 20000 assignments plus 256 other entries. The exporter writes at most 50
             // wallpapers, 128 cursor files, scheme.inf, profile.json and signature.bin, which is
             // 181 entries.
-            if (zip.Entries.Count > 20000 + 256) throw new InvalidDataException("Das Paket enthält zu viele Dateien.");
+            if (zip.Entries.Count > MaxAssignments + 256) throw new InvalidDataException("Das Paket enthält zu viele Dateien.");
             // Names are compared case-insensitively, so two entries differing only in case count
             // as duplicates. This removes any doubt about which entry GetEntry returns.
             if (zip.Entries.GroupBy(x => x.FullName, StringComparer.OrdinalIgnoreCase).Any(x => x.Count() > 1)) throw new InvalidDataException("Das Paket enthält doppelte Dateinamen.");
@@ -164,7 +164,7 @@ internal static class PackageService
             var extractedByArchivePath = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             var result = new List<BuilderRow>();
             var assignmentByTarget = new Dictionary<string, ProfileEntry>(StringComparer.OrdinalIgnoreCase);
-            int replaced = 0, suppressedDuplicates = 0;
+            int conflictingDuplicates = 0, duplicateAssignments = 0;
             var knownTargets = TargetCatalog.All.ToDictionary(x => x.Id, StringComparer.OrdinalIgnoreCase);
             long extractedTotal = 0;
             foreach (var assignment in manifest.Assignments)
@@ -193,14 +193,14 @@ internal static class PackageService
                     throw new InvalidDataException("SHA-256-Prüfung fehlgeschlagen: " + archivePath);
                 // A repeated target with the same icon hash is counted and dropped. One with a
                 // different hash is kept as an unselected alternative and also counted in
-                // replaced.
+                // conflictingDuplicates.
                 bool duplicateTarget = assignmentByTarget.TryGetValue(assignment.Id, out var existingAssignment);
                 bool sameTargetDifferentIcon = duplicateTarget && !existingAssignment!.Sha256.Equals(assignment.Sha256, StringComparison.OrdinalIgnoreCase);
                 if (duplicateTarget)
                 {
-                    suppressedDuplicates++;
+                    duplicateAssignments++;
                     if (!sameTargetDifferentIcon) continue;
-                    replaced++;
+                    conflictingDuplicates++;
                 }
                 else assignmentByTarget.Add(assignment.Id, assignment);
                 TargetDefinition target = ResolveImportedTarget(assignment, rank, knownTargets);
@@ -233,7 +233,7 @@ internal static class PackageService
                     files.Add(ExtractMedia(zip, asset.File, asset.Sha256, cursorRoot, Path.GetFileName(asset.Name)));
                 importedCursorScheme = new CursorSchemeSource(manifest.CursorScheme.Name, infPath, files);
             }
-            return new PackageImportResult(manifest, result, workspace, replaced, suppressedDuplicates, importedWallpapers, manifest.DefaultWallpaperId, importedCursorScheme);
+            return new PackageImportResult(manifest, result, workspace, conflictingDuplicates, duplicateAssignments, importedWallpapers, manifest.DefaultWallpaperId, importedCursorScheme);
         }
         catch { ThemeImportService.DeleteWorkspace(workspace); throw; }
     }

@@ -23,7 +23,7 @@ namespace IconChanger2026.Previewing
         {
             using ZipArchive archive = ZipFile.OpenRead(packagePath);
             // This caps the entry count before any entry is enumerated or read.
-            if (archive.Entries.Count > 20256)
+            if (archive.Entries.Count > MaxAssignments + 256)
             {
                 throw new InvalidDataException("Too many package entries / Zu viele Paketdateien.");
             }
@@ -204,7 +204,7 @@ namespace IconChanger2026.Previewing
                 // row, and 1740 / 112 gives 15 file-type tiles.
                 int columns = Math.Max(1, usableWidth / style.TileWidth);
                 List<IReadOnlyList<PreviewEntry>> rows = items.Chunk(columns).Select(x => (IReadOnlyList<PreviewEntry>)x).ToList();
-                bool previousGroupOnPage = false;
+                bool continued = false;
                 for (int rowIndex = 0; rowIndex < rows.Count; rowIndex++)
                 {
                     PagePlan plan = plans[plans.Count - 1];
@@ -221,11 +221,11 @@ namespace IconChanger2026.Previewing
                         // The "continued" flag is set only when the page break falls inside a
                         // group (rowIndex > 0). A group that starts on a fresh page gets a plain
                         // heading.
-                        previousGroupOnPage = rowIndex > 0;
+                        continued = rowIndex > 0;
                     }
                     if (rowIndex == 0 || plan.Blocks.Count == 0)
                     {
-                        plan.Blocks.Add(new HeaderPlan(group, previousGroupOnPage, 64));
+                        plan.Blocks.Add(new HeaderPlan(group, continued, 64));
                         plan.ContentHeight += 64;
                     }
                     plan.Blocks.Add(new RowPlan(group, rows[rowIndex], style.IconSize, style.TileWidth, style.Height));
